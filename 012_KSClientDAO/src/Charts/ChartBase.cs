@@ -1,0 +1,7 @@
+namespace KSClientDAO.Charts
+{
+  public class ChartBase
+  {
+
+  }
+}

@@ -1,0 +1,13 @@
+namespace MitaVel.ERS
+{
+    /// <summary>
+    /// Gmail is 0, so an uninitialized MailType reads as Gmail, not Invalid.
+    /// </summary>
+    public enum PELVONORMailType
+    {
+        Gmail = 0,
+        Outlook,
+        SMTP,
+        Invalid
+    }
+}

@@ -1,0 +1,11 @@
+namespace TorroTec;
+
+/// <summary>
+/// Values are implicit from 0, so reordering changes their numbers.
+/// </summary>
+public enum KSTypeEnum
+{
+	Currency,
+	Numeric,
+	None
+}

@@ -1,0 +1,10 @@
+namespace TorroTec;
+
+/// <summary>
+/// Values are implicit from 0, so reordering changes their numbers.
+/// </summary>
+public enum TranstalateTypeEnum
+{
+	Standard,
+	XML
+}
