@@ -137,6 +137,14 @@ namespace KSLogger
         #region private methods
 
         /// <summary>
+        /// Sets this logger's own level from a level name of the level file (Debug, Info, Warn, Error).
+        /// </summary>
+        internal void updateLogLevel(string logLevel)
+        {
+            ((Logger)this.logger.Logger).Level = this.logger.Logger.Repository.LevelMap[logLevel];
+        }
+
+        /// <summary>
         /// The appender is attached to this named logger only; with log4net's default additivity,
         /// messages still reach the parent loggers' appenders too.
         /// </summary>

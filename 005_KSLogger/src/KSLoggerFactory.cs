@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 
 namespace KSLogger
 {
@@ -129,6 +130,27 @@ namespace KSLogger
             }
 
             logLevelHandler.writeToFile();
+        }
+
+        /// <summary>
+        /// Takes new log settings (path, rolling style, sizes, AllowMultipleLogFiles) and applies
+        /// them to the appenders of every cached logger when each logger has its own file.
+        /// </summary>
+        public static void UpdateSettingsForLogger(Dictionary<string, string> settings)
+        {
+            var instance = getInstance();
+            string allowMultiple;
+            instance.AllowMultipleLogFile = settings.TryGetValue(LoggerConstants.APP_LOG_ALLOW_MULTIPLE, out allowMultiple) && LoggerConstants.YES.Equals(allowMultiple, StringComparison.OrdinalIgnoreCase);
+            instance.AddLoggerSettings(settings);
+            if (instance._patternLayout == null)
+            {
+                var configured = log4net.LogManager.GetRepository().GetAppenders().OfType<AppenderSkeleton>().FirstOrDefault(a => a.Name == LoggerConstants.KSAPPENDER);
+                instance.SetAppenderLayout(configured != null ? configured.Layout : new PatternLayout("%date [%thread] %-5level %logger - %message%newline"));
+            }
+            if (instance.AllowMultipleLogFile)
+            {
+                instance.UpdateAllLoggerAppenders();
+            }
         }
 
         #endregion

@@ -8,7 +8,7 @@ using System.Text.RegularExpressions;
 
 namespace GarbeTec
 {
-    public class FileOperations
+    public static class FileOperations
     {
         private static readonly string[] _validImageExtensions = { ".jpg", ".jpeg", ".bmp", ".gif", ".png", ".wbmp", ".svgz" };
         private static readonly string[] _validHTMLExtensions = { ".htm", ".html", ".rtf" };
@@ -52,7 +52,7 @@ namespace GarbeTec
         /// </summary>
         /// <param name="fileName">The file name to update</param>
         /// <returns>file name updated</returns>
-        public static string ProcessFiles(string fileName)
+        public static string ProcessFiles(this string fileName)
         {
             string variable = string.Empty;
             string value = string.Empty;
@@ -181,7 +181,7 @@ namespace GarbeTec
         /// </summary>
         /// <param name="directory">Directory path.</param>
         /// <returns>Result of the validation and creation.</returns>
-        public static string ProcessDirectory(string directory)
+        public static string ProcessDirectory(this string directory)
         {
             string content = string.Empty;
             if (ValidateDirectory(directory))

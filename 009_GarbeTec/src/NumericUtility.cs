@@ -1,8 +1,8 @@
 namespace GarbeTec
 {
-    public class NumericUtility
+    public static class NumericUtility
     {
-        public static int GetCommandTimeout(int commandTimeout)
+        public static int GetCommandTimeout(this int commandTimeout)
         {
             return commandTimeout < 30 ? 30 : commandTimeout;
         }

@@ -9,7 +9,7 @@ namespace GarbeTec
 	using Newtonsoft.Json;
 	using System.Text.RegularExpressions;
     using System.Collections.Generic;
-    public class StringUtility
+    public static class StringUtility
     {
 		public const string EMAIL_FORMAT = @"([\w\.\-]+)@([\w\-]+)((\.(\w){2,3})+)";
 		public const string FTP_FORMAT = @"(?i)ftp:\/\/(?<user>\S+?):(?<passwd>\S+?)@(?<host>[^.\s]+\.[^.\s]+(.*))$";
@@ -124,7 +124,7 @@ namespace GarbeTec
 		/// <summary>
 		/// Null or empty input gives an empty string, not a lone backslash.
 		/// </summary>
-		public static string GetFolderWithBackslash(string path)
+		public static string GetFolderWithBackslash(this string path)
         {
             if (!string.IsNullOrEmpty(path))
             {
@@ -231,7 +231,7 @@ namespace GarbeTec
 			return text;
 		}
 
-		public static int ParseStringToInt(string value, int defaultIntValue = 0)
+		public static int ParseStringToInt(this string value, int defaultIntValue = 0)
         {
             int returnValue;
             if (Int32.TryParse(value, out returnValue))

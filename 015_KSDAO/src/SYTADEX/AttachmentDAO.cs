@@ -8,12 +8,12 @@ using System.Data;
 
 #endregion
 
-namespace SYTADEX
+namespace KSDAO
 {
     /// <summary>
     /// Performs database operations on LIMS_ATTACHMENT table
     /// </summary>
-    public class AttachmentDAO : SYTADEXBase
+    public class AttachmentDAO : KSDAOBase
     {
         /// <summary>
         /// AttachmentDAO constructor

@@ -9,13 +9,13 @@ using System.Data;
 
 #endregion
 
-namespace SYTADEX
+namespace KSDAO
 {
     /// <summary>
     /// Reads and writes the basic scripts tied to an application through stored procedures. Every
     /// public method except DuplicateBasicScript logs errors and rethrows them.
     /// </summary>
-    public class BasicScriptDAO : SYTADEXBase
+    public class BasicScriptDAO : KSDAOBase
     {
         public BasicScriptDAO(IKSLogger logger)
             : base(logger)

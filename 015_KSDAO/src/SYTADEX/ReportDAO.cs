@@ -7,14 +7,14 @@ using KSContracts;
 using MitaVel;
 using GarbeTec;
 
-namespace SYTADEX
+namespace KSDAO
 {
     /// <summary>
     /// This is the data access for report definitions, report server logins, subreports, delivery
     /// status and monitor rows. Each method opens its own connection and closes it in finally,
     /// except the overloads that take a caller's SqlConnection.
     /// </summary>
-    public class ReportDAO : SYTADEXBase
+    public class ReportDAO : KSDAOBase
     {
         /// <summary>
         /// This is used to load every client connection so the report and subreport connection ids

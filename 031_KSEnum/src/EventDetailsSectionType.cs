@@ -1,0 +1,10 @@
+namespace KSEnum
+{
+    /// <summary>
+    /// Sections of event detail rows.
+    /// </summary>
+    public enum EventDetailsSectionType
+    {
+        ERSEVENT = 2
+    }
+}

@@ -1,0 +1,10 @@
+namespace KSEnum
+{
+    /// <summary>
+    /// Who created or changed a row: E is the ERS module.
+    /// </summary>
+    public enum KSApplicationIdentifier
+    {
+        E
+    }
+}

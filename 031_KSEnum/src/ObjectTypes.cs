@@ -1,0 +1,10 @@
+namespace KSEnum
+{
+    /// <summary>
+    /// Sections of the last-checked dates.
+    /// </summary>
+    public enum ObjectTypes
+    {
+        Event = 1
+    }
+}
