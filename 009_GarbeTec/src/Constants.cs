@@ -13,6 +13,10 @@ namespace GarbeTec
         public const char LOCATION_SEPARATOR1 = '@';
         public const char MULTI_PARAM_SEPARATOR = ',';
         public const char LOCATION_SEPARATOR2 = ':';
+        /// <summary>
+        /// Separates the pieces of a setting value that holds several values (automatedCleanup, V10AutoCompleted).
+        /// </summary>
+        public const char AppSettingsSplitChar = '|';
         public const string FtpPrefix = "ftp://";
         public const string SftpPrefix = "sftp://";
         public const string FtpPathSeparator = "/";

@@ -7,7 +7,6 @@ using KSContracts;
 using KSContracts.KSDAO;
 using MitaVel;
 using MitaVel.ERS;
-using MitaVel.Tag;
 using KSEnum;
 using KSLogger;
 using GarbeTec;

@@ -7,7 +7,6 @@ namespace KSDAO
     using System.Linq;
     using KSContracts;
     using KSContracts.KSDAO;
-    using KSContracts.KSDataTypes;
     using MitaVel;
     using KSEnum;
     public class SubscriberDAO : KSDAOBase, ISubscriberDAO

@@ -17,6 +17,18 @@ namespace MitaVel
         SubmitSQL,
         WebAPI,
         SynWorkFlow,
-        SynDocument
+        SynDocument,
+        // Names the DAOs and generators use for the same types.
+        Sms = SMS,
+        FILE = File,
+        Action_File = CreateFile,
+        Action_Run_Basic_Script = RunBasicScript,
+        Action_Run_Program = RunProgram,
+        Action_Submit_SQL = SubmitSQL,
+        WebApi = WebAPI,
+        Action_Call_Web_API = WebAPI,
+        Synergy_WorkFlow = SynWorkFlow,
+        SynDoc = SynDocument,
+        Synergy_Document = SynDocument
     }
 }

@@ -675,7 +675,12 @@ namespace MitaVel
             EMAILBCC = 3,
             FAX = 4,
             WEBCAST = 5,
-            SMS = 6
+            SMS = 6,
+            Email = EMAIL,
+            CC = EMAILCC,
+            BCC = EMAILBCC,
+            Fax = FAX,
+            Webcast = WEBCAST
         }
 
         private int _id = -1;

@@ -162,7 +162,29 @@ namespace MitaVel
             Scripts = 'V',
             ClientConnection = 'U',
 
-            Default = 'Z'//For NotificationAction
+            Default = 'Z',//For NotificationAction
+
+            // Names the DAOs, triggers and controllers use for the same types.
+            ApplicationFolder = Folder,
+            Query = QueryDefinitions,
+            KSSQLSERVERQUERY = QueryDefinitions,
+            EventQueryLink = QueryDefinitions,
+            Event = EventDefinitions,
+            Report = ReportDefinitions,
+            WebAPITask = WebAPI,
+            EventWebApiLink = WebAPI,
+            BasicScript = Scripts,
+            RUN_BASIC_SCRIPT = Scripts,
+            EventScriptLink = Scripts,
+            KSCHART_PARAM_LIST = 'P'
+        }
+
+        /// <summary>
+        /// Section numbers of event rows.
+        /// </summary>
+        public static class Section
+        {
+            public const int DEFINITION_EVENT_PAK = 500;
         }
 
         /// <summary>

@@ -15,7 +15,12 @@ namespace MitaVel
         public enum LicenseLevels
         {
             MASTER = 1,
-            APPLICATION = 2
+            APPLICATION = 2,
+            Trial = 3,
+            // Names the readers and validators use: the master (KS-wide) and application levels.
+            MasterServer = MASTER,
+            KS = MASTER,
+            Application = APPLICATION
         }
 
         private string _licenseType;

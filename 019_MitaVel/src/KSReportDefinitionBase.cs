@@ -32,7 +32,10 @@ namespace MitaVel
         {
             Crystal = 0,
             Chart = 1,
-            SSRS = 2
+            SSRS = 2,
+            Reports = Crystal,
+            CrystalReport = Crystal,
+            Charts = Chart
         }
 
         private ReportTypes _reportType;

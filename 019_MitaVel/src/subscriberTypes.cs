@@ -11,6 +11,16 @@ namespace MitaVel
         COMPUTERGROUP,
         USERFOLDER,
         COMPUTERFOLDER,
-        ROOT
+        ROOT,
+        // Names the DAOs and controllers use for the same types.
+        User = USER,
+        Users = USER,
+        UserGroup = USERGROUP,
+        Computer = COMPUTER,
+        Computers = COMPUTER,
+        ComputerGroup = COMPUTERGROUP,
+        Folder = USERFOLDER,
+        computerTreeFolder = COMPUTERFOLDER,
+        Root = ROOT
     }
 }

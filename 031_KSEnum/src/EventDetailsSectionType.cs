@@ -5,6 +5,6 @@ namespace KSEnum
     /// </summary>
     public enum EventDetailsSectionType
     {
-        ERSEVENT = 2
+        ERSEVENT = 500
     }
 }

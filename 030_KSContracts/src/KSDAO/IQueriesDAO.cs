@@ -1,0 +1,9 @@
+namespace KSContracts.KSDAO
+{
+    /// <summary>
+    /// Query definitions (KSDAO.QueriesDAO).
+    /// </summary>
+    public interface IQueriesDAO
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace KSContracts.KSDAO
+{
+    /// <summary>
+    /// Subscribers (KSDAO.SubscriberDAO).
+    /// </summary>
+    public interface ISubscriberDAO
+    {
+    }
+}
