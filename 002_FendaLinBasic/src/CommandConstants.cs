@@ -735,6 +735,7 @@ namespace FendaLin.Basic
     /// </summary>
     [Description("Show the current error line.")]
     ShowError                              = 32765,
+    weCommandRunLoadErrors                 = ShowError,
 
     /// <summary>
     /// New module popup menu.

@@ -4,15 +4,15 @@ namespace KSFax {
     using KSModule;
     using KSLogger;
 
-    public class KSFaxModule : KSModule.KSModule {
-        private static KSModule.KSModule module;
+    public class KSFaxModule : global::KSModule.KSModule {
+        private static global::KSModule.KSModule module;
         
         protected KSFaxModule(int id, ILicenseValidator licenseValidator) 
             : base(id, "Fax", licenseValidator) {
 
         }
 
-        public static KSModule.KSModule getInstance(int id, ILicenseValidator licenseValidator) {
+        public static global::KSModule.KSModule getInstance(int id, ILicenseValidator licenseValidator) {
             // Not thread-safe: two concurrent first calls can each construct a module. Later calls
             // return the first instance and ignore their id and licenseValidator arguments.
             if ((object)module == null) {

@@ -173,9 +173,9 @@ namespace FendaLin.Basic.Classic
     /// <summary>
     /// Raw window handle of the owner for modal windows. A handler may replace it.
     /// </summary>
-    public nint OwnerHandle;
+    public IntPtr OwnerHandle;
 
-    public OverrideModalWindowOwnerEventArgs(nint ownerHandle)
+    public OverrideModalWindowOwnerEventArgs(IntPtr ownerHandle)
     {
       this.OwnerHandle = ownerHandle;
     }
