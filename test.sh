@@ -7,5 +7,6 @@ if ! command -v mono >/dev/null 2>&1; then
   DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete
 fi
 export MONO_IOMAP=all
+bash scripts/db-start.sh
 dotnet build Backend.sln
 dotnet test tests/Backend.Tests/Backend.Tests.csproj --no-build

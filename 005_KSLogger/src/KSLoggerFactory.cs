@@ -64,6 +64,7 @@ namespace KSLogger
             return factory;
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)] // callers on several threads share the cache
         public KSLogger getKSLogger(string loggerName)
         {
             string methodName = "getKSLogger";

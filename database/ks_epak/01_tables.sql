@@ -1,0 +1,2 @@
+-- KS_Epak: the event-pak tables (KSEventPakDAO reads them with SELECT * and fills them with
+-- SqlBulkCopy). None is needed by the start-up paths yet; they come with the event-pak import.
