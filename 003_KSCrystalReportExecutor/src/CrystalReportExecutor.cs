@@ -942,7 +942,7 @@ namespace KSCrystalReportExecutor
                     case KSReportDefinitionBase.ReportFormatEnum.PDF:
                         exportFormatType = ExportFormatType.PortableDocFormat;
                         break;
-                    case KSReportDefinitionBase.ReportFormatEnum.HTML32:
+                    case KSReportDefinitionBase.ReportFormatEnum.HTML3:
                         // A description that contains "3.2" switches the HTML32 request to HTML
                         // 4.0 output.
                         if (report.Description.Contains("3.2"))
@@ -955,79 +955,56 @@ namespace KSCrystalReportExecutor
                         }
 
                         break;
-                    case KSReportDefinitionBase.ReportFormatEnum.HTML:
-                    case KSReportDefinitionBase.ReportFormatEnum.HTML40:
+                    case KSReportDefinitionBase.ReportFormatEnum.HTML1:
+                    case KSReportDefinitionBase.ReportFormatEnum.HTML2:
                         exportFormatType = ExportFormatType.HTML40;
                         break;
-                    case KSReportDefinitionBase.ReportFormatEnum.EXCELRECORD:
-                    case KSReportDefinitionBase.ReportFormatEnum.FILTERSTRUCT:
+                    case KSReportDefinitionBase.ReportFormatEnum.EXCEL1:
+                    case KSReportDefinitionBase.ReportFormatEnum.EXCEL2:
                     case KSReportDefinitionBase.ReportFormatEnum.EXCEL:
-                    case KSReportDefinitionBase.ReportFormatEnum.FILTERED:
+                    case KSReportDefinitionBase.ReportFormatEnum.EXCEL3:
+                    case KSReportDefinitionBase.ReportFormatEnum.EXCEL4:
                         // ExcelUseConstantColumnWidth: Retrieves a value indicating whether columns widths are same or not
                         excelOptions.ExcelUseConstantColumnWidth = false;
                         excelOptions.ExcelAreaType = AreaSectionKind.WholeReport;
                         excelOptions.ShowGridLines = true;
                         exportFormatType = ExportFormatType.Excel;
                         break;
-                    case KSReportDefinitionBase.ReportFormatEnum.EXCELTAB:
+                    case KSReportDefinitionBase.ReportFormatEnum.XLSX:
+                    case KSReportDefinitionBase.ReportFormatEnum.EXCELOPENXML:
                         excelOptions.ExcelUseConstantColumnWidth = false;
                         excelOptions.ExcelAreaType = AreaSectionKind.WholeReport;
                         excelOptions.ShowGridLines = true;
                         exportFormatType = ExportFormatType.ExcelWorkbook;
                         break;
-                    case KSReportDefinitionBase.ReportFormatEnum.TABCSV:
+                    case KSReportDefinitionBase.ReportFormatEnum.TAB:
                         exportFormatType = ExportFormatType.TabSeperatedText;
                         break;
-                    case KSReportDefinitionBase.ReportFormatEnum.RPT83:
+                    case KSReportDefinitionBase.ReportFormatEnum.RPT:
                         exportFormatType = ExportFormatType.CrystalReport;
                         break;
                     case KSReportDefinitionBase.ReportFormatEnum.XML:
                         exportFormatType = ExportFormatType.Xml;
                         break;
                     case KSReportDefinitionBase.ReportFormatEnum.CSV:
-                    case KSReportDefinitionBase.ReportFormatEnum.PIPECSV:
+                    case KSReportDefinitionBase.ReportFormatEnum.CSV_PIPE:
                         // CSV and pipe CSV set the destination file and CSV options on the
                         // document itself. ExportRequiredReport must then call Export() so that
                         // those options are used.
                         exportFormatType = GetExportFormatType(report, rpt, repOutputType);
                         break;
-                    case KSReportDefinitionBase.ReportFormatEnum.FLAT:
+                    case KSReportDefinitionBase.ReportFormatEnum.CSV_DEFAULT:
                         exportFormatType = ExportFormatType.CharacterSeparatedValues;
                         break;
-                    case KSReportDefinitionBase.ReportFormatEnum.RTFWORD:
+                    case KSReportDefinitionBase.ReportFormatEnum.RTF:
                         exportFormatType = ExportFormatType.EditableRTF;
                         break;
                     case KSReportDefinitionBase.ReportFormatEnum.WORD:
+                    case KSReportDefinitionBase.ReportFormatEnum.DOC:
                         exportFormatType = ExportFormatType.WordForWindows;
                         break;
-                    // These formats leave exportFormatType as NoFormat and still reach
-                    // ExportRequiredReport with that value.
-                    case KSReportDefinitionBase.ReportFormatEnum.PAGELESS:
-                        break;
-                    case KSReportDefinitionBase.ReportFormatEnum.PAGELESSDIMENSION:
-                        break;
-                    case KSReportDefinitionBase.ReportFormatEnum.PAGELESSKEEP:
-                        break;
-                    case KSReportDefinitionBase.ReportFormatEnum.PAGELESSDIMENSIONTWAIN:
-                        break;
-                    case KSReportDefinitionBase.ReportFormatEnum.LASER:
-                        break;
-                    case KSReportDefinitionBase.ReportFormatEnum.LASERDIMENSION:
-                        break;
-                    case KSReportDefinitionBase.ReportFormatEnum.NONE:
-                        break;
-                    case KSReportDefinitionBase.ReportFormatEnum.FILE:
-                        break;
-                    case KSReportDefinitionBase.ReportFormatEnum.NOTEPAD:
-                        break;
-                    case KSReportDefinitionBase.ReportFormatEnum.XNONE:
-                        break;
-                    case KSReportDefinitionBase.ReportFormatEnum.XCSV:
-                        break;
-                    case KSReportDefinitionBase.ReportFormatEnum.XRTFWORD:
-                        break;
-                    case KSReportDefinitionBase.ReportFormatEnum.XLABEL:
-                        break;
+                    // Other formats (IMAGE, MHTML, PNG, JPG, SVG) leave exportFormatType as NoFormat
+                    // and still reach ExportRequiredReport with that value.
                 }
 
                 // rpt is the caller's document. This using block disposes it, so the caller must
@@ -1059,7 +1036,7 @@ namespace KSCrystalReportExecutor
             {
                 csvOption.SeparatorText = ",";
             }
-            else if (KSReportDefinitionBase.ReportFormatEnum.PIPECSV.Equals(reportFormat))
+            else if (KSReportDefinitionBase.ReportFormatEnum.CSV_PIPE.Equals(reportFormat))
             {
                 csvOption.SeparatorText = "|";
             }
@@ -1088,7 +1065,7 @@ namespace KSCrystalReportExecutor
             // FLAT also maps to CharacterSeparatedValues, but it has no options set on the
             // document, so it goes through ExportToDisk with its file name. Only CSV and PIPECSV
             // use the options prepared in GetExportFormatType.
-            if (formatType == ExportFormatType.CharacterSeparatedValues && !KSReportDefinitionBase.ReportFormatEnum.FLAT.Equals(reportFormat))
+            if (formatType == ExportFormatType.CharacterSeparatedValues && !KSReportDefinitionBase.ReportFormatEnum.CSV_DEFAULT.Equals(reportFormat))
             {
                 rpt.Export();
             }

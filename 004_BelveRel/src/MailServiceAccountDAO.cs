@@ -3,6 +3,7 @@ using KSDAO;
 using PrinoNor;
 using MitaVel;
 using MitaVel.ERS;
+using OAuth2 = MitaVel.OAuth2;
 using KSEnum;
 using GarbeTec;
 using System;

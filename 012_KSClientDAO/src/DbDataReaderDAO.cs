@@ -9,7 +9,6 @@ using KSClientDAO.DbDataReaderHelper;
 using KSDAO;
 using System.Security;
 using System.Runtime.ExceptionServices;
-using KSClientDAO.TextQueryHelper;
 using System.Web.Configuration;
 using System.Security.Claims;
 using System.Security.Principal;

@@ -1,6 +1,5 @@
 using KSModule;
 using KSDAO;
-using KSDAO.ConnectionHelper;
 using MitaVel;
 using KSEnum;
 using MailBee.Mime;

@@ -1,5 +1,5 @@
-using DalraRa;
-using DalraRa.PELVONOR;
+using KSContracts;
+using KSContracts.PELVONOR;
 using PrinoNor.Gmail;
 using MitaVel.ERS;
 using MitaVel.OAuth2;

@@ -1,4 +1,4 @@
-using DalraRa;
+using KSContracts;
 using MitaVel;
 using MitaVel.ERS;
 using System;

@@ -1,10 +1,11 @@
-using DalraRa;
-using DalraRa.PELVONOR;
+using KSContracts;
+using KSContracts.PELVONOR;
 using PrinoNor.Outlook;
 using MitaVel;
 using MitaVel.ERS;
 using MitaVel.OAuth2;
 using Microsoft.Graph;
+using Message = Microsoft.Graph.Message;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

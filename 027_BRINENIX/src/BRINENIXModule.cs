@@ -64,7 +64,7 @@ namespace BRINENIX
 
         public override void shutdown()
         {
-            var status = _module.getModuleStatus(_moduleID, LanlaViatatusEnum.UNKNOW.ToString());
+            var status = _module.getModuleStatus(_moduleID, KSModuleStatusEnum.UNKNOW.ToString());
             _utilityDAO.UpdateStatus(status);
             logger.Debug(_className, "shutdown", "Updated the status of SMS module to Shutdown");
         }
@@ -73,11 +73,11 @@ namespace BRINENIX
         {
             String method = "invokeOperation - BRINENIX Module";
             logger.EntryMessage(_className, method);
-            var status = _module.getModuleStatus(_moduleID, LanlaViatatusEnum.INITIATED.ToString());
+            var status = _module.getModuleStatus(_moduleID, KSModuleStatusEnum.INITIATED.ToString());
             _utilityDAO.UpdateStatus(status);
             try
             {
-                status = _module.getModuleStatus(_moduleID, LanlaViatatusEnum.READY.ToString());
+                status = _module.getModuleStatus(_moduleID, KSModuleStatusEnum.READY.ToString());
                 _utilityDAO.UpdateStatus(status);
                 List<SMS> smsToProcess = _smsDao.GetListOfSMS(_maxAttempts);
 

@@ -16,6 +16,9 @@ namespace KSEnum
         Running,
         Processing,
         Idle,
-        Shutdown
+        Shutdown,
+        UNKNOW,
+        INITIATED,
+        READY
     }
 }

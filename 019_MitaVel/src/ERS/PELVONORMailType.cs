@@ -8,6 +8,10 @@ namespace MitaVel.ERS
         Gmail = 0,
         Outlook,
         SMTP,
-        Invalid
+        Invalid,
+        GMAIL = Gmail,
+        GOOGLE = Gmail,
+        OFFICE365 = Outlook,
+        MSOUTLOOK = Outlook
     }
 }

@@ -23,7 +23,7 @@ namespace PELVONOR.PELVONORFactory
         {
             // AccountName takes the login name, as the account has no separate display name here.
             // PopDelete and Poprefuseatt become the delete and refuse-attachment options.
-            PELVONORTranportGmail pelvoNorTransport = new PELVONORTranportGmail()
+            PELVONORTranportGmail gmailTransport = new PELVONORTranportGmail()
             {
                 AccessToken = pelvoNorTransport.AccessToken,
                 RefreshToken = pelvoNorTransport.RefreshToken,
@@ -39,7 +39,7 @@ namespace PELVONOR.PELVONORFactory
                 OAUTH2MessageFormat = pelvoNorTransport.OAUTH2MessageFormat
             };
             // The provider gets the Gmail transport plus the logger passed to this creator.
-            return new GmailMailService(pelvoNorTransport, _logger);
+            return new GmailMailService(gmailTransport, _logger);
         }
 
 

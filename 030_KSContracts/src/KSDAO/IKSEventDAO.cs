@@ -8,5 +8,6 @@ namespace KSContracts.KSDAO
     public interface IKSEventDAO
     {
         EventDefinition GetEventDefinitionByLookup(string lookup);
+        int SaveEventDefinition(EventDefinition eventDef);
     }
 }

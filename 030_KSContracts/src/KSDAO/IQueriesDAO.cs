@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using MitaVel;
+
 namespace KSContracts.KSDAO
 {
     /// <summary>
@@ -5,5 +8,9 @@ namespace KSContracts.KSDAO
     /// </summary>
     public interface IQueriesDAO
     {
+        Query GetQueryDetails(Query inQuery);
+        void FillQueryParameters(int eventId, Query query);
+        int SaveQuery(Query q);
+        List<Query> GetQueriesByConnectionId(int connectionId);
     }
 }
