@@ -39,7 +39,7 @@ namespace KSAction
             ConnectionsHolder.Logger = _logger;
             // Sets the shared static logger before the connection-count check, so concurrent
             // executors overwrite each other's logger.
-            ConnectionsHolder.Instance.ValidateNumberOfConnections(clientConnection, ConnectionsHolder.OperationType.SubmitSQL);
+            ConnectionsHolder.Instance.ValidateNumberOfConnections(clientConnection, ConnectionsHolder.OperationType.SQLScript);
 
             IDataReader connectionData = null;
             DataTable dataTable = new DataTable();

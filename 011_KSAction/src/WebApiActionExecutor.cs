@@ -59,7 +59,7 @@ namespace KSAction
                     WebApiURI = this._webAPIDeliverable.WebApi.URI
                 };
                 // Checked before the call so a connection limit surfaces as a task error.
-                Instance.ValidateNumberOfConnections(connection, OperationType.WebApi);
+                Instance.ValidateNumberOfConnections(connection, OperationType.WebApiAction);
 
                 this._webApiExecutor.ExecuteWebApi(this._webAPIDeliverable.WebApi, true, false);
                 task.IsComplete = true;

@@ -3,6 +3,7 @@ using KSDAO;
 using MitaVel;
 using TorroTec;
 using KSModule;
+using KSEnum;
 using GarbeTec;
 using System;
 using System.Collections.Generic;

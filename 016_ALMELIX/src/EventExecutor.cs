@@ -8,7 +8,6 @@ using System.Linq;
 using System.Threading;
 using KSClientDAO.Services;
 using KSContracts;
-using KSContracts.KSDAO.KSService;
 using KSDAO;
 using MitaVel;
 using TorroTec;

@@ -6,9 +6,13 @@ using GarbeTec;
 namespace ALMELIX
 {
     /// <summary>
-    /// Declares no members of its own, so all behaviour comes from DeliverableGeneratorBase.
+    /// Generator for fax deliverables; producing one creates no record (nothing creates this generator
+    /// and no deliverable type names faxes).
     /// </summary>
     public class FaxDeliverableGenerator : DeliverableGeneratorBase
     {
+        public override void GenerateDeliverable(SubscriberBase Subscriber)
+        {
+        }
     }
 }

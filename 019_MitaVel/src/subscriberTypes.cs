@@ -15,7 +15,9 @@ namespace MitaVel
         // Names the DAOs and controllers use for the same types.
         User = USER,
         Users = USER,
+        UserList = USER,
         UserGroup = USERGROUP,
+        KS_User = USERGROUP,
         Computer = COMPUTER,
         Computers = COMPUTER,
         ComputerGroup = COMPUTERGROUP,

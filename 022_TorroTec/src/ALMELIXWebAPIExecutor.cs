@@ -34,7 +34,7 @@ namespace TorroTec
             _eventWebApi = EventTrigger as EventWebApiLink;
 
             KSConnectionsConfiguration.ConnectionsHolder.Logger = logger;
-            ConnectionsHolder.Instance.ValidateNumberOfConnections(_eventWebApi.Connection, ConnectionsHolder.OperationType.READ);
+            ConnectionsHolder.Instance.ValidateNumberOfConnections(_eventWebApi.Connection, ConnectionsHolder.OperationType.WebApiTrigger);
         }
 
         public override void Execute(int resultSetIndex, bool triggerOrBehavior)

@@ -1,4 +1,4 @@
-namespace TorroTec;
+namespace TorroTec {
 
 /// <summary>
 /// Values are implicit from 0, so reordering changes their numbers.
@@ -7,4 +7,5 @@ public enum KSAlignEnum
 {
 	Left,
 	Right
+}
 }

@@ -1,4 +1,4 @@
-namespace TorroTec;
+namespace TorroTec {
 
 /// <summary>
 /// Values are implicit from 0, so reordering changes their numbers.
@@ -8,4 +8,5 @@ public enum KSTypeEnum
 	Currency,
 	Numeric,
 	None
+}
 }

@@ -59,7 +59,7 @@ namespace TorroTec
             }
 
             ConnectionsHolder.Logger = logger;
-            ConnectionsHolder.Instance.ValidateNumberOfConnections(_clientConnection, ConnectionsHolder.OperationType.Write);
+            ConnectionsHolder.Instance.ValidateNumberOfConnections(_clientConnection, ConnectionsHolder.OperationType.SQLTrigger);
         }
 
         public override void Execute(int resultSetIndex, bool triggerOrBehavior)

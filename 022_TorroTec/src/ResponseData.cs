@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace TorroTec;
+namespace TorroTec {
 
 /// <summary>
 /// In a default instance initialized is false and indexes is null.
@@ -16,4 +16,5 @@ public struct ResponseData
 	public bool multivalue;
 
 	public List<int> indexes;
+}
 }

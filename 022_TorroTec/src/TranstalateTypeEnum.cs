@@ -1,4 +1,4 @@
-namespace TorroTec;
+namespace TorroTec {
 
 /// <summary>
 /// Values are implicit from 0, so reordering changes their numbers.
@@ -6,5 +6,7 @@ namespace TorroTec;
 public enum TranstalateTypeEnum
 {
 	Standard,
-	XML
+	XML,
+	PlainText = Standard
+}
 }

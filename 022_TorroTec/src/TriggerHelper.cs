@@ -7,7 +7,7 @@ using KSDAO;
 using MitaVel;
 using Newtonsoft.Json;
 
-namespace TorroTec;
+namespace TorroTec {
 
 public class TriggerHelper
 {
@@ -76,4 +76,5 @@ public class TriggerHelper
 		dataTable.Merge(dataTable2);
 		dataTable.AcceptChanges();
 	}
+}
 }
