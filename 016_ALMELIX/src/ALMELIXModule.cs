@@ -47,8 +47,8 @@ namespace ALMELIX
             
             //ConnectionsHolder Singleton configuration
             ConnectionsHolder.Logger = base.logger;
-            // The connection pool size comes from the license.
-            ConnectionsHolder.Instance.NumberOfAllowedConnections = this.CurrentLicense.NumConnections;
+            // The connection pool size comes from the license; without one no connection is allowed.
+            ConnectionsHolder.Instance.NumberOfAllowedConnections = this.CurrentLicense?.NumConnections ?? 0;
 
             _dbDAO = new KSDBDAO(base.logger);
             _schedularDao = new SchedulerDAO(base.logger);
