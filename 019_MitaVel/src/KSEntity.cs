@@ -200,7 +200,9 @@ namespace MitaVel
             ReportGeneration = 5,
             ActionTaken = 6,
             EmailResponse = 7,
-            SMSDelivery = 8
+            SMSDelivery = 8,
+            EVENT = ApplicationEvents, EMAIL = EmailDelivery, FILE_COPY = FileDelivery, WEBCAST = WebcastDelivery,
+            REPORT = ReportGeneration, ACTION = ActionTaken, SMS = SMSDelivery
         }
 
         #endregion

@@ -7,6 +7,7 @@ namespace MitaVel
     {
         Imported = 1,
    
-        Builder
+        Builder,
+        Built_In = Builder
     }
 }

@@ -89,12 +89,12 @@ namespace DataWebApi.App_Start
 			var licenseDAO = new LicenseDAO(logger);
 			user.LicenseByUser = licenseDAO.GetLicenses();
 
-			logger.Info(this._className, "Configuration", "License Owner Name: " + user.MasterLicense.Owner);
-			logger.Info(this._className, "Configuration", string.Format("License Expiration Date: {0}", user.MasterLicense.ExpirationDate));
-			logger.Info(this._className, "Configuration", "License Server: " + user.MasterLicense.Server);
-			logger.Info(this._className, "Configuration", "License Type: " + user.MasterLicense.LicenseType);
-			logger.Info(this._className, "Configuration", string.Format("License Max Connections: {0}", user.MasterLicense.NumConnections));
-			logger.Info(this._className, "Configuration", string.Format("License Max Users: {0}", user.MasterLicense.MaxUsers));
+			logger.Info(this._className, "Configuration", "License Owner Name: " + user.MasterLicense?.Owner);
+			logger.Info(this._className, "Configuration", string.Format("License Expiration Date: {0}", user.MasterLicense?.ExpirationDate));
+			logger.Info(this._className, "Configuration", "License Server: " + user.MasterLicense?.Server);
+			logger.Info(this._className, "Configuration", "License Type: " + user.MasterLicense?.LicenseType);
+			logger.Info(this._className, "Configuration", string.Format("License Max Connections: {0}", user.MasterLicense?.NumConnections));
+			logger.Info(this._className, "Configuration", string.Format("License Max Users: {0}", user.MasterLicense?.MaxUsers));
 
 			// Delete Old Portal and Service Logs
 			KSLoggerFileManager.GetInstance(logger).DeleteLogsForServiceAndPortal();

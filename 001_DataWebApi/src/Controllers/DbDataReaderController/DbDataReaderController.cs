@@ -15,7 +15,6 @@ using KSClientDAO.Services;
 using KSDAO;
 using System.Data;
 using System.Collections;
-using KSEnum.FormDesigner;
 using KSClientDAO.DbDataReaderHelper;
 using DatabaseSchemaReader.DataSchema;
 using DatabaseSchemaReader;

@@ -1,7 +1,5 @@
 using DataWebApi.KSAPIFilters;
-using KSContracts.Exceptions;
 using KSContracts;
-using MitaVel.Comparer;
 using MitaVel;
 using KSLogger;
 using KSScripting;

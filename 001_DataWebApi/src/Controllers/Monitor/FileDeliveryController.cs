@@ -1,5 +1,4 @@
 using DataWebApi.KSAPIFilters;
-using DataWebApi.Models;
 using KSContracts;
 using KSDAO;
 using KSEnum;

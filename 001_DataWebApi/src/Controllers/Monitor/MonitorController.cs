@@ -1,10 +1,7 @@
-using DataWebApi.ClientDAO;
 using DataWebApi.KSAPIFilters;
 using KSContracts;
 using KSDAO;
 using MitaVel;
-using GarbeTec.KSServiceLogger;
-using GarbeTec.KSServiceMessageQueue;
 using Newtonsoft.Json.Linq;
 using System;
 using log4net.Appender;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
 using System.Web.Http;
-using KSClientDAO.UserDefined;
 using KSContracts;
 using MitaVel;
 using KSLogger;

@@ -3,7 +3,6 @@ using MitaVel;
 using KSScripting;
 using WelraBex;
 using GarbeTec;
-using GarbeTec.Helpers;
 using Microsoft.Owin.Security;
 using Newtonsoft.Json.Linq;
 using System;

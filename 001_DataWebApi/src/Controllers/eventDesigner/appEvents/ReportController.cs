@@ -70,7 +70,7 @@ namespace DataWebApi.Controllers.EventDesigner.AppEvents
                 logger.EntryMessage(this.className, methodName);
                 
                 
-                reportService = _reportDAO.GetReportServerDetails();
+                reportService = _reportDAO.GetReportServerDetails(null);
             }
             catch (Exception e)
             {

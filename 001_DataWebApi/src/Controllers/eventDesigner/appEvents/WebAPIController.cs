@@ -115,7 +115,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
 
             try
             {
-                id = _dao.SaveUpdateWebAPIDetails(w, saveToDB: true);
+                id = _dao.SaveUpdateWebAPIDetails(w, isFromUI: true);
             }
             catch (Exception e)
             {

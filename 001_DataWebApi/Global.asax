@@ -1,0 +1,1 @@
+<%@ Application Inherits="DataWebApi.WebApiApplication" Language="C#" %>
