@@ -1,9 +1,18 @@
 // Stand-in for the ERP (Exact Synergy) server's WCF service proxies: the shared client base and the
-// query and fault types every entity service uses. No ERP server can be had here: a call is refused
-// the way WCF refuses a call to a server that does not answer.
+// query and fault types every entity service uses. The ERP itself is stubs/SynergyServer: a call goes
+// to the address the client was given (the server definition's URL plus the service path) as one
+// HTTP POST (see Wire.cs), and fails the way WCF fails: EndpointNotFoundException when nothing
+// answers there, MessageSecurityException when the ERP refuses the credentials, FaultException with
+// the EntityFault when the ERP refuses the call.
 using System;
+using System.IO;
+using System.Net;
 using System.ServiceModel;
 using System.ServiceModel.Description;
+using System.ServiceModel.Security;
+using System.Text;
+using Newtonsoft.Json;
+using WelraBex.StandIn;
 
 namespace WelraBex
 {
@@ -35,8 +44,8 @@ namespace WelraBex
     }
 
     /// <summary>
-    /// What the proxies share: client credentials, the endpoint address, Open/Close. A service
-    /// operation fails with EndpointNotFoundException, as a call to an unreachable server does.
+    /// What the proxies share: client credentials, the endpoint address, Open/Close, and the call to
+    /// the ERP at the endpoint address (Windows credentials, when set, are sent as Basic credentials).
     /// </summary>
     public abstract class ServiceClient
     {
@@ -71,11 +80,68 @@ namespace WelraBex
             _state = CommunicationState.Closed;
         }
 
-        protected T Call<T>(string operation)
+        protected WireResponse Call(string operation, WireRequest request)
         {
             if (_state != CommunicationState.Opened) Open();
-            throw new EndpointNotFoundException("There was no endpoint listening at " + Endpoint.Address.Uri +
-                " that could accept the message (" + Endpoint.Contract.Name + "." + operation + ").");
+            Uri address = Endpoint.Address.Uri;
+            string noEndpoint = "There was no endpoint listening at " + address + " that could accept the message (" + Endpoint.Contract.Name + "." + operation + ").";
+            request.Operation = operation;
+            HttpWebRequest http;
+            try
+            {
+                http = (HttpWebRequest)WebRequest.Create(address);
+            }
+            catch (NotSupportedException ex)
+            {
+                throw new ArgumentException("The provided URI scheme '" + address.Scheme + "' is invalid; expected 'http'.", "via", ex);
+            }
+            http.Method = "POST";
+            http.ContentType = "application/json; charset=utf-8";
+            http.Headers["SOAPAction"] = Endpoint.Contract.Namespace + Endpoint.Contract.Name + "/" + operation;
+            NetworkCredential credential = ClientCredentials.Windows.ClientCredential;
+            if (credential != null && !string.IsNullOrEmpty(credential.UserName))
+                http.Headers[HttpRequestHeader.Authorization] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(credential.UserName + ":" + credential.Password));
+            byte[] body = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(request, WireJson.Settings));
+            try
+            {
+                using (Stream stream = http.GetRequestStream())
+                    stream.Write(body, 0, body.Length);
+                using (var response = (HttpWebResponse)http.GetResponse())
+                    return Read(response);
+            }
+            catch (WebException ex)
+            {
+                if (ex.Status == WebExceptionStatus.Timeout) throw new TimeoutException("The request to " + address + " timed out.", ex);
+                var response = ex.Response as HttpWebResponse;
+                if (response == null) throw new EndpointNotFoundException(noEndpoint, ex);
+                using (response)
+                {
+                    if (response.StatusCode == HttpStatusCode.NotFound) throw new EndpointNotFoundException(noEndpoint, ex);
+                    if (response.StatusCode == HttpStatusCode.Unauthorized)
+                        throw new MessageSecurityException("The HTTP request is unauthorized with client authentication scheme 'Basic'.", ex);
+                    WireResponse fault = null;
+                    try { fault = Read(response); } catch (Exception) { }
+                    if (fault != null && fault.Fault != null)
+                        throw new FaultException<EntityFault>(new EntityFault { Message = fault.Fault }, new FaultReason(fault.Fault));
+                    throw new ProtocolException("The remote server returned an unexpected response: (" + (int)response.StatusCode + ") " + response.StatusDescription + ".", ex);
+                }
+            }
+        }
+
+        private static WireResponse Read(HttpWebResponse response)
+        {
+            using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
+                return JsonConvert.DeserializeObject<WireResponse>(reader.ReadToEnd(), WireJson.Settings);
+        }
+
+        /// <summary>A RetrieveSet's criteria as sent: entity, filter terms, batch size, session.</summary>
+        protected static WireRequest Criteria(RetrieveCriteria data)
+        {
+            var criteria = new WireCriteria { EntityName = data.EntityName, BatchSize = data.BatchSize, SessionId = data.SessionId, Filter = new System.Collections.Generic.List<WireFilter>() };
+            if (data.FilterQuery != null && data.FilterQuery.Properties != null)
+                foreach (Entities.QueryProperty term in data.FilterQuery.Properties)
+                    criteria.Filter.Add(new WireFilter { Name = term.PropertyName, Operation = term.Operation, Value = WireValue.From(term.PropertyValue) });
+            return new WireRequest { Criteria = criteria };
         }
     }
 }

@@ -1,7 +1,10 @@
 // Stand-in for the ERP server's WCF service proxies: the typed entity services WelraBex reads
 // (request fields, request types, document types, binaries) with the properties it reads, and the
-// data types the other service contracts name.
+// data types the other service contracts name. The ERP stand-in answers with generic entities; the
+// typed data is filled from them by property name (StandIn.TypedData).
 using System;
+using System.Linq;
+using WelraBex.StandIn;
 
 namespace WelraBex.RequestFieldReference
 {
@@ -31,7 +34,7 @@ namespace WelraBex.RequestFieldReference
     public class RequestFieldClient : ServiceClient
     {
         public RequestFieldClient() : base("RequestField") { }
-        public DataSet RetrieveSet(RetrieveCriteria data) { return Call<DataSet>("RetrieveSet"); }
+        public DataSet RetrieveSet(RetrieveCriteria data) { return new DataSet { Entities = Call("RetrieveSet", Criteria(data)).Entities.Select(TypedData.FromWire<RequestFieldData>).ToArray() }; }
     }
 }
 
@@ -54,7 +57,7 @@ namespace WelraBex.RequestTypeReference
     public class RequestTypeClient : ServiceClient
     {
         public RequestTypeClient() : base("RequestType") { }
-        public DataSet RetrieveSet(RetrieveCriteria data) { return Call<DataSet>("RetrieveSet"); }
+        public DataSet RetrieveSet(RetrieveCriteria data) { return new DataSet { Entities = Call("RetrieveSet", Criteria(data)).Entities.Select(TypedData.FromWire<RequestTypeData>).ToArray() }; }
     }
 }
 
@@ -97,7 +100,7 @@ namespace WelraBex.DocumentTypeReference
     public class DocumentTypeClient : ServiceClient
     {
         public DocumentTypeClient() : base("DocumentType") { }
-        public DataSet RetrieveSet(RetrieveCriteria data) { return Call<DataSet>("RetrieveSet"); }
+        public DataSet RetrieveSet(RetrieveCriteria data) { return new DataSet { Entities = Call("RetrieveSet", Criteria(data)).Entities.Select(TypedData.FromWire<DocumentTypeData>).ToArray() }; }
     }
 }
 
@@ -118,7 +121,7 @@ namespace WelraBex.EntityBinary
     public class BinaryClient : ServiceClient
     {
         public BinaryClient() : base("Binary") { }
-        public BinaryData Create(BinaryData data) { return Call<BinaryData>("Create"); }
+        public BinaryData Create(BinaryData data) { return TypedData.FromWire<BinaryData>(Call("Create", new WireRequest { Entity = TypedData.ToWire(data, "Binary") }).Entity); }
     }
 }
 
