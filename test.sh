@@ -8,5 +8,7 @@ if ! command -v mono >/dev/null 2>&1; then
 fi
 export MONO_IOMAP=all
 bash scripts/db-start.sh
+bash scripts/mail-start.sh
+bash scripts/ftp-start.sh
 dotnet build Backend.sln
 dotnet test tests/Backend.Tests/Backend.Tests.csproj --no-build

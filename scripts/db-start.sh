@@ -54,6 +54,8 @@ for db in ks_object ks_inbox ks_epak; do
     REBUILT=1
   fi
 done
+# The sample client database (database/client_sample.sql), rebuilt when that file changed.
+sample="sample $(sha256sum database/client_sample.sql | cut -c1-16)"; [ "$(psql_admin -At -c "SELECT shobj_description(oid, 'pg_database') FROM pg_database WHERE datname = 'ks_client'")" = "$sample" ] || { echo "db-start: building database ks_client"; psql_admin -c "DROP DATABASE IF EXISTS ks_client WITH (FORCE)" -c "CREATE DATABASE ks_client OWNER \"$PG_USER\" ENCODING 'UTF8' TEMPLATE template0"; PGPASSWORD=$PG_PASSWORD psql -h 127.0.0.1 -p "$PGPORT" -U "$PG_USER" -d ks_client -X -q -v ON_ERROR_STOP=1 -f database/client_sample.sql; psql_admin -c "COMMENT ON DATABASE ks_client IS '$sample'"; }
 
 # 3. The SQL Server stand-in
 OUT="$ROOT/stubs/TdsServer/bin/Release/net10.0/TdsServer.dll"

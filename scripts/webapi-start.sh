@@ -42,6 +42,8 @@ command -v mono >/dev/null 2>&1 || missing+=(mono-complete)
 command -v fastcgi-mono-server4 >/dev/null 2>&1 || missing+=(mono-fastcgi-server4)
 command -v nginx >/dev/null 2>&1 || [ -x /usr/sbin/nginx ] || missing+=(nginx)
 command -v curl >/dev/null 2>&1 || missing+=(curl)
+# The ODBC driver manager (DataSources lists its data sources) and its PostgreSQL driver.
+command -v odbcinst >/dev/null 2>&1 || missing+=(unixodbc odbc-postgresql)
 if [ ${#missing[@]} -gt 0 ]; then
   apt-get update
   DEBIAN_FRONTEND=noninteractive apt-get install -y "${missing[@]}"

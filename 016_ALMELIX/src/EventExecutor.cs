@@ -1151,8 +1151,8 @@ namespace ALMELIX
                 foreach (MitaVel.Dependency dep in appEvent.EventDefinition.Dependencies)
                 {
                     Event dependencyEvt = new Event();
-                    dependencyEvt.SectionID = dep.Section_id;
-                    dependencyEvt.Section = dep.Section;
+                    dependencyEvt.SectionID = dep.EventDefinition.Id;
+                    dependencyEvt.Section = (int)KSEnum.ObjectTypes.Event;
                     dependencyEvt.Priority = dep.EventDefinition.Priority;
                     dependencyEvt.Connection_Id = dep.EventDefinition.ConnectionID;
                     dependencyEvt.ScheduledType = dep.EventDefinition.ScheduleType;

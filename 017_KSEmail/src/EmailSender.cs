@@ -204,7 +204,7 @@ namespace KSEmail
                             return;
                     }
 
-                    if (emailObj.EmailSenderServer.MailType == TransportMailType.OAuth.ToString())
+                    if (emailObj.EmailSenderServer.MailType == TransportMailType.OAUTH2.ToString())
                     {
                         // Office 365 and Outlook hosts go through Graph instead of SMTP. The
                         // attachments MailBee already added are ignored here, because

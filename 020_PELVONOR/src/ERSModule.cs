@@ -1325,7 +1325,7 @@ namespace PELVONOR
 
                 // Removing "\r\n" turns the AppendLine output into one line, such as
                 // "a.pdf;b.pdf". A "\r\n" inside a file name is removed as well.
-                attachmentFiles = attachmentNames.ToString().Replace("\r\n", string.Empty);
+                attachmentFiles = attachmentNames.ToString().Replace(Environment.NewLine, string.Empty);
             }
             catch (Exception ex)
             {

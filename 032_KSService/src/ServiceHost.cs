@@ -15,7 +15,8 @@ namespace KSService
     /// <summary>
     /// The service: checks the database version, reports itself as module 1 (Scheduler), creates
     /// one instance of each module, and on each poll starts the modules asked for by
-    /// enableModule (unless paused) and puts due schedules up as pending events, as run-now does.
+    /// enableModule (unless paused) and puts due schedules up as pending events, as run-now does;
+    /// it asks for the response module every ERSTimer and has expiring OAuth2 tokens refreshed.
     /// </summary>
     public class ServiceHost
     {
@@ -27,6 +28,7 @@ namespace KSService
         private readonly UtilityDAO _utilityDao;
         private readonly ServiceDAO _serviceDao;
         private readonly SchedulerDAO _schedulerDao;
+        private readonly KSClientDAO.AccessTokenValidator _accessTokenValidator;
         private readonly CancellationTokenSource _stopping = new CancellationTokenSource();
         private readonly Dictionary<int, KSModule.KSModule> _modules = new Dictionary<int, KSModule.KSModule>();
         /// <summary>
@@ -34,6 +36,8 @@ namespace KSService
         /// first run time after that (one that has run, at its first run time after its last run).
         /// </summary>
         private DateTime _lastScheduleLook = DateTime.Now;
+        /// <summary>When the response module is next asked for (see Poll).</summary>
+        private DateTime _nextMailboxRead = DateTime.MinValue;
 
         public ServiceHost(IKSLogger logger, IKSLogger schedulerLogger)
         {
@@ -42,6 +46,7 @@ namespace KSService
             _utilityDao = new UtilityDAO(logger);
             _serviceDao = new ServiceDAO(logger);
             _schedulerDao = new SchedulerDAO(schedulerLogger);
+            _accessTokenValidator = new KSClientDAO.AccessTokenValidator(logger);
         }
 
         /// <summary>
@@ -124,6 +129,14 @@ namespace KSService
         public void Poll()
         {
             const string methodName = "Poll";
+            // Nothing else asks for the response module (ERS): it is asked for every ERSTimer
+            // milliseconds, the interval it reads a mailbox at unless the mailbox has its own.
+            if (DateTime.Now >= _nextMailboxRead)
+            {
+                int ersTimer;
+                _nextMailboxRead = DateTime.Now.AddMilliseconds(int.TryParse(System.Configuration.ConfigurationManager.AppSettings["ERSTimer"], out ersTimer) && ersTimer > 0 ? ersTimer : 60000);
+                _utilityDao.EnableModule((int)ModuleType.ERS);
+            }
             DispatchPlan plan = ServiceDispatch.Plan(_serviceDao.GetMessageDetail(), _modules.Keys);
             // Marked read before the start, so a request written during the run is not lost.
             plan.MarkRead.ForEach(id => _serviceDao.MarkModuleReadComplete(id));
@@ -142,6 +155,9 @@ namespace KSService
                 }
             }
             RunDueSchedules(DateTime.Now);
+            // Tokens of web APIs and OAuth2 mailboxes near expiry (90 seconds) are refreshed.
+            _accessTokenValidator.ValidateAccessTokens();
+            _accessTokenValidator.RefreshAccessTokenEmailOAuth2();
         }
 
         /// <summary>

@@ -168,10 +168,12 @@ namespace KSClientDAO.Services
         /// Gives each selected table the name of the matching current table (same table name, and
         /// same owner when both have one); a table whose alias was its name takes the new name as
         /// alias too. The columns written against a renamed table are re-prefixed with its alias
-        /// and re-quoted with the connection's alias characters.
+        /// and re-quoted with the connection's alias characters, and so are the sort columns,
+        /// filters and joins that name them (a join's tables take the new names too).
         /// </summary>
         internal static void RenameTables(Query query, List<TableDefintion> tables, ClientConnection connection)
         {
+            var renamedColumns = new Dictionary<string, string>();
             foreach (TableDefintion selected in query.SelectedTables)
             {
                 TableDefintion current = FindTable(selected.name, tables);
@@ -182,6 +184,11 @@ namespace KSClientDAO.Services
 
                 bool aliasIsName = string.IsNullOrEmpty(selected.alias) || selected.alias == selected.name;
                 string oldPrefix = aliasIsName ? selected.name : selected.alias;
+                foreach (TableJoin join in query.Links ?? new List<TableJoin>())
+                {
+                    if (join.TableName == selected.name) { join.TableName = current.name; if (aliasIsName && join.Table == oldPrefix) join.Table = current.name; }
+                    if (join.LinkedToTableName == selected.name) { join.LinkedToTableName = current.name; if (aliasIsName && join.LinkedToTable == oldPrefix) join.LinkedToTable = current.name; }
+                }
                 selected.name = current.name;
                 if (aliasIsName)
                 {
@@ -197,11 +204,27 @@ namespace KSClientDAO.Services
                     string oldName = column.Name;
                     string bareColumn = Unquote(oldName.Substring(oldPrefix.Length + 1));
                     column.Name = selected.alias + "." + connection.Alias_char_left + bareColumn + connection.Alias_char_right;
+                    renamedColumns[oldName] = column.Name;
                     if (column.Alias == oldName)
                     {
                         column.Alias = column.Name;
                     }
                 }
+            }
+
+            string renamed;
+            foreach (SortColumn sort in query.SortColumnList ?? new List<SortColumn>())
+            {
+                if (sort.Name != null && renamedColumns.TryGetValue(sort.Name, out renamed)) sort.Name = renamed;
+            }
+            foreach (FilterDefinition filter in (query.FilterList ?? new List<FilterDefinition>()).Concat(query.HavingFilters ?? new List<FilterDefinition>()))
+            {
+                if (filter.Column != null && renamedColumns.TryGetValue(filter.Column, out renamed)) filter.Column = renamed;
+            }
+            foreach (TableJoin join in query.Links ?? new List<TableJoin>())
+            {
+                if (join.Column != null && renamedColumns.TryGetValue(join.Column, out renamed)) join.Column = renamed;
+                if (join.LinkedToColumn != null && renamedColumns.TryGetValue(join.LinkedToColumn, out renamed)) join.LinkedToColumn = renamed;
             }
         }
 
