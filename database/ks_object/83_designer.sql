@@ -24,8 +24,8 @@
 --
 -- Users: applications and connections are listed as far as the user reaches them, and marked
 -- isSelected when listed for the selected user (ks_access_can / ks_access_selected of
--- 82_admin.sql); a user who creates one keeps reaching it (ks_access_grant). Charts of a query are report rows (getChartsByQueryId,
--- updateChartParametersById belong to the report definitions).
+-- 82_admin.sql); a user who creates one keeps reaching it (ks_access_grant). Charts of a query are
+-- report rows of type 1 (84_library.sql: getChartsByQueryId, updateChartParametersById).
 
 CREATE TABLE appslist (
     id              serial PRIMARY KEY,
@@ -448,13 +448,15 @@ RETURNS TABLE (result int) LANGUAGE sql AS $$
 $$;
 
 -- An event's values for the query's parameters (QueriesDAO.FillQueryParameters). link_type
--- arrives as the name of the enum member (SQL Server kept its first letter in a char(1)).
+-- arrives as the name of an EntityTypes member (the char of the enum goes over as its name, e.g.
+-- "KSSQLSERVERQUERY"): a name of the query type means 'Q', else its letter is taken.
 CREATE FUNCTION geteventparameters(event_id int DEFAULT NULL, trigger_id int DEFAULT NULL, link_type text DEFAULT 'Q')
 RETURNS TABLE (parameters text, parameter_names text, parameter_values text)
 LANGUAGE sql STABLE AS $$
     SELECT q.parameters, t.parameter_names, t.parameter_values
     FROM event_trigger t JOIN query q ON q.id = t.trigger_id
     WHERE t.event_id = geteventparameters.event_id AND t.trigger_id = geteventparameters.trigger_id
-      AND t.link_type = left(COALESCE(geteventparameters.link_type, 'Q'), 1)
+      AND t.link_type = CASE WHEN upper(COALESCE(geteventparameters.link_type, 'Q')) LIKE '%QUER%' THEN 'Q'
+                             ELSE left(geteventparameters.link_type, 1) END
     ORDER BY t.sequence, t.id
 $$;

@@ -141,10 +141,12 @@ RETURNS TABLE (id int, mapping text) LANGUAGE sql STABLE AS $$
 $$;
 
 -- The rows of an event's latest run: that run (out_sql) and what was written for the event since
--- it started.
+-- it started (everything written for the event when it has no run).
 CREATE FUNCTION engine_latest_run(eventid int)
 RETURNS TABLE (id int, created_dt timestamp) LANGUAGE sql STABLE AS $$
-    SELECT o.id, o.created_dt FROM out_sql o WHERE o.section_id = $1 ORDER BY o.id DESC LIMIT 1
+    SELECT coalesce(r.id, 0), coalesce(r.created_dt, '-infinity')
+    FROM (SELECT 1) one
+    LEFT JOIN LATERAL (SELECT o.id, o.created_dt FROM out_sql o WHERE o.section_id = $1 ORDER BY o.id DESC LIMIT 1) r ON true
 $$;
 
 -- Still being worked on: the run itself or a deliverable that is not complete and whose module
@@ -154,53 +156,33 @@ CREATE FUNCTION getpendingdeliverablescount(section_id int DEFAULT NULL,
                                             max_report int DEFAULT 1, max_web int DEFAULT 1,
                                             max_action int DEFAULT 1, max_sms int DEFAULT 1,
                                             INOUT "count" int DEFAULT NULL)
-LANGUAGE plpgsql STABLE AS $$
-DECLARE
-    run record;
-    n int := 0;
-    sid int := getpendingdeliverablescount.section_id;
-BEGIN
-    SELECT * INTO run FROM engine_latest_run(sid);
-    IF run.id IS NOT NULL THEN
-        SELECT (SELECT count(*) FROM out_sql o WHERE o.section_id = sid AND o.id >= run.id
-                   AND engine_run_pending(o.complete, o.attempts, max_event))
-             + (SELECT count(*) FROM out_email d WHERE d.section_id = sid AND d.created_dt >= run.created_dt
-                   AND engine_run_pending(d.complete, d.attempts, max_email))
-             + (SELECT count(*) FROM out_reports d WHERE d.section_id = sid AND d.created_dt >= run.created_dt
-                   AND engine_run_pending(d.complete, d.attempts, max_report))
-             + (SELECT count(*) FROM out_webcast d WHERE d.section_id = sid AND d.created_dt >= run.created_dt
-                   AND engine_run_pending(d.complete, d.attempts, max_web))
-             + (SELECT count(*) FROM out_action d WHERE d.section_id = sid AND d.created_dt >= run.created_dt
-                   AND engine_run_pending(d.complete, d.attempts, max_action))
-             + (SELECT count(*) FROM out_sms d WHERE d.section_id = sid AND d.created_dt >= run.created_dt
-                   AND engine_run_pending(d.complete, d.attempts, max_sms))
-        INTO n;
-    END IF;
-    "count" := n;
-END
+LANGUAGE sql STABLE AS $$
+    SELECT ((SELECT count(*) FROM out_sql o WHERE o.section_id = $1 AND o.id >= r.id
+                AND engine_run_pending(o.complete, o.attempts, $2))
+          + (SELECT count(*) FROM out_email d WHERE d.section_id = $1 AND d.created_dt >= r.created_dt
+                AND engine_run_pending(d.complete, d.attempts, $3))
+          + (SELECT count(*) FROM out_reports d WHERE d.section_id = $1 AND d.created_dt >= r.created_dt
+                AND engine_run_pending(d.complete, d.attempts, $4))
+          + (SELECT count(*) FROM out_webcast d WHERE d.section_id = $1 AND d.created_dt >= r.created_dt
+                AND engine_run_pending(d.complete, d.attempts, $5))
+          + (SELECT count(*) FROM out_action d WHERE d.section_id = $1 AND d.created_dt >= r.created_dt
+                AND engine_run_pending(d.complete, d.attempts, $6))
+          + (SELECT count(*) FROM out_sms d WHERE d.section_id = $1 AND d.created_dt >= r.created_dt
+                AND engine_run_pending(d.complete, d.attempts, $7)))::int
+    FROM engine_latest_run($1) r
 $$;
 
 -- Not complete at all (after the attempts are used up, an error): the run or any deliverable.
 CREATE FUNCTION getincompletedeliverablescount(sectionid int DEFAULT NULL, INOUT "count" int DEFAULT NULL)
-LANGUAGE plpgsql STABLE AS $$
-DECLARE
-    run record;
-    n int := 0;
-    sid int := getincompletedeliverablescount.sectionid;
-BEGIN
-    SELECT * INTO run FROM engine_latest_run(sid);
-    IF run.id IS NOT NULL THEN
-        SELECT (SELECT count(*) FROM out_sql o WHERE o.section_id = sid AND o.id >= run.id AND NOT o.complete)
-             + (SELECT count(*) FROM out_email d WHERE d.section_id = sid AND d.created_dt >= run.created_dt AND NOT d.complete)
-             + (SELECT count(*) FROM out_reports d WHERE d.section_id = sid AND d.created_dt >= run.created_dt AND NOT d.complete)
-             + (SELECT count(*) FROM out_webcast d WHERE d.section_id = sid AND d.created_dt >= run.created_dt AND NOT d.complete)
-             + (SELECT count(*) FROM out_action d WHERE d.section_id = sid AND d.created_dt >= run.created_dt AND NOT d.complete)
-             + (SELECT count(*) FROM out_sms d WHERE d.section_id = sid AND d.created_dt >= run.created_dt AND NOT d.complete)
-             + (SELECT count(*) FROM out_copy d WHERE d.section_id = sid AND d.created_dt >= run.created_dt AND NOT d.complete)
-        INTO n;
-    END IF;
-    "count" := n;
-END
+LANGUAGE sql STABLE AS $$
+    SELECT ((SELECT count(*) FROM out_sql o WHERE o.section_id = $1 AND o.id >= r.id AND NOT o.complete)
+          + (SELECT count(*) FROM out_email d WHERE d.section_id = $1 AND d.created_dt >= r.created_dt AND NOT d.complete)
+          + (SELECT count(*) FROM out_reports d WHERE d.section_id = $1 AND d.created_dt >= r.created_dt AND NOT d.complete)
+          + (SELECT count(*) FROM out_webcast d WHERE d.section_id = $1 AND d.created_dt >= r.created_dt AND NOT d.complete)
+          + (SELECT count(*) FROM out_action d WHERE d.section_id = $1 AND d.created_dt >= r.created_dt AND NOT d.complete)
+          + (SELECT count(*) FROM out_sms d WHERE d.section_id = $1 AND d.created_dt >= r.created_dt AND NOT d.complete)
+          + (SELECT count(*) FROM out_copy d WHERE d.section_id = $1 AND d.created_dt >= r.created_dt AND NOT d.complete))::int
+    FROM engine_latest_run($1) r
 $$;
 
 -- ---------------------------------------------------------------------------------------------

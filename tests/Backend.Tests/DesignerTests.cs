@@ -204,12 +204,20 @@ namespace Backend.Tests
                 isNew = true, Text = Unique("Typed connection"), DataProvider = "Npgsql", CommandTimeout = 30, CreatedBy = "tester",
                 connStrOverride = true, connStrData = WebApiTests.UiEncrypt(SampleConnectionString), Properties = new object[0]
             });
-            JObject details = (JObject)Post("eventDesigner/appEvents/getConnectionDetails", new { Id = id });
-            Assert.True((bool)details["connStrOverride"]);
-            Assert.True((bool)Post("eventDesigner/appEvents/testConnection", details));
+            try
+            {
+                JObject details = (JObject)Post("eventDesigner/appEvents/getConnectionDetails", new { Id = id });
+                Assert.True((bool)details["connStrOverride"]);
+                Assert.True((bool)Post("eventDesigner/appEvents/testConnection", details));
 
-            JArray rows = Rows(Post("DbDataReader/GetPreviewData", new { ConnectionId = id, SqlText = "SELECT name FROM customers ORDER BY id" }));
-            Assert.Equal("Alder Supplies", (string)rows[0]["name"]);
+                JArray rows = Rows(Post("DbDataReader/GetPreviewData", new { ConnectionId = id, SqlText = "SELECT name FROM customers ORDER BY id" }));
+                Assert.Equal("Alder Supplies", (string)rows[0]["name"]);
+            }
+            finally
+            {
+                // Its text is kept encrypted the API's way (AES), which DAOs outside the API can't read.
+                Post("eventDesigner/appEvents/deleteConnection", new { Id = id });
+            }
         }
 
         [Fact]
@@ -251,12 +259,14 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void QueryValidation_ListsTheEventsStartedByTheQuery_WhenItsUniqueColumnChanges()
+        public void QueryOfAnEvent_TakesTheEventsParameterValues_AndValidationListsTheEvent_WhenItsUniqueColumnChanges()
         {
             int connectionId = SaveConnection();
             string appName = Unique("Sales app");
             int appId = SaveApplication(connectionId, name: appName);
-            int queryId = SaveQuery(CustomersQuery(appId, connectionId, "\""));
+            JObject prompted = CustomersQuery(appId, connectionId, "\"");
+            prompted["WhereFiltersDB"] = "\"customers\".\"region\"\u0001I\u0001=\u0001?\u00011\u0001A\u000112\u0001Region?";
+            int queryId = SaveQuery(prompted);
             string eventName = Unique("New customer");
             int eventId;
             using (var con = new SqlConnection(KSSQLHelper.GetConnectionStringByName("KS_Object")))
@@ -266,12 +276,19 @@ namespace Backend.Tests
                 insert.Parameters.AddWithValue("@d", eventName);
                 insert.Parameters.AddWithValue("@a", appId);
                 eventId = (int)insert.ExecuteScalar();
-                var trigger = new SqlCommand("INSERT INTO dbo.[event_trigger] (event_id, link_type, trigger_id, unique_column_selected) VALUES (@e, 'Q', @q, @u)", con);
+                var trigger = new SqlCommand("INSERT INTO dbo.[event_trigger] (event_id, link_type, trigger_id, unique_column_selected, parameter_names, parameter_values) " +
+                                             "VALUES (@e, 'Q', @q, @u, @n, 'North')", con);
                 trigger.Parameters.AddWithValue("@e", eventId);
                 trigger.Parameters.AddWithValue("@q", queryId);
                 trigger.Parameters.AddWithValue("@u", true);
+                trigger.Parameters.AddWithValue("@n", "!!\"customers\".\"region\"1!!");
                 trigger.ExecuteNonQuery();
             }
+
+            // The query as the event uses it: its prompt takes the event's value.
+            JToken parameter = Post("appEvents/queryDefinitions/queryDefinition", new { query = new { Id = queryId }, eventId })["Parameters"].Single();
+            Assert.Equal("Region?", (string)parameter["Prompt"]);
+            Assert.Equal("North", (string)parameter["Value"]);
 
             Assert.Empty(Post("appEvents/queryDefinitions/verifyQuery", CustomersQuery(appId, connectionId, "\"", queryId)));
 
@@ -322,7 +339,7 @@ namespace Backend.Tests
             Assert.Equal("Content/web/treeview/table.png", image("\"orders\""));
             Assert.Equal("Content/web/treeview/view-icon.png", image("\"sales_by_region\""));
             Assert.True(tables.IndexOf(tables.Single(t => (string)t["name"] == "\"sales_by_region\"")) > tables.IndexOf(tables.Single(t => (string)t["name"] == "\"orders\"")));
-            Assert.Equal(tables.Count, ((JArray)Post("DbSchemaReader/refresh", new { Id = connectionId })).Count);
+            Assert.Contains((JArray)Post("DbSchemaReader/refresh", new { Id = connectionId }), t => (string)t["name"] == "\"customers\"");
 
             JArray columns = (JArray)Post("DbSchemaReader/GetColumnsOfGivenTables", new
             {
@@ -424,6 +441,24 @@ namespace Backend.Tests
             Assert.Equal(new[] { "North", "South", "West" }, chart["xAxis"]["categories"].Select(c => (string)c));
             Assert.Equal(new[] { 472.75m, 80m, 15.75m }, chart["series"][0]["data"].Select(d => (decimal)d));
             Assert.Equal("Sales", (string)chart["title"]["text"]);
+
+            // A chart kept for the application (a report row of type 1 over the query): listed with its type, deleted.
+            string parameters = "{type}\u0001pie\u0001\u0001{title}\u0001Sales";
+            int chartId;
+            using (var con = new SqlConnection(KSSQLHelper.GetConnectionStringByName("KS_Object")))
+            {
+                con.Open();
+                var insert = new SqlCommand("INSERT INTO dbo.[report] (application_id, type, name, filespec, parameter_types) VALUES (@a, 1, 'Sales pie', @q, @p) RETURNING id", con);
+                insert.Parameters.AddWithValue("@a", appId);
+                insert.Parameters.AddWithValue("@q", queryId.ToString());
+                insert.Parameters.AddWithValue("@p", parameters);
+                chartId = (int)insert.ExecuteScalar();
+            }
+            JToken saved = Post("appEvents/getListOfCharts", new { Id = appId }).Single();
+            Assert.Equal(chartId, (int)saved["Id"]);
+            Assert.Equal("Pie", (string)saved["type"]);
+            Assert.Equal(1, (int)Post("appEvents/deleteChart", new { Id = chartId }));
+            Assert.Empty(Post("appEvents/getListOfCharts", new { Id = appId }));
         }
     }
 

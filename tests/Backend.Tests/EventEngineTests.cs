@@ -28,7 +28,7 @@ namespace Backend.Tests
     /// as TriggerExecutor calls it, then EventExecutor's deliverables and the module's EnableModules.
     /// </summary>
     [Collection("WebApi")]
-    public class EventEngineTests
+    public class EventEngineTests : IDisposable
     {
         private const int UsersTop = 3; // the subscriber tree's Users node
         private const string ClientDb = "Server=127.0.0.1;Port=5432;Database=ks_client;User Id=ks;Password=ks";
@@ -36,6 +36,7 @@ namespace Backend.Tests
         private readonly string _token;
         private readonly int _userId;
         private readonly IKSLogger logger = KSLoggerFactory.getInstance().getKSLogger("DB");
+        private readonly List<string> _tables = new List<string>();
 
         public EventEngineTests(WebApiFixture api)
         {
@@ -43,6 +44,12 @@ namespace Backend.Tests
             JObject token = new WebApiTests(api).SignIn();
             _token = (string)token["access_token"];
             _userId = (int)token["Id"];
+        }
+
+        public void Dispose()
+        {
+            foreach (string table in _tables)
+                Client("DROP TABLE IF EXISTS " + table);
         }
 
         private JToken Post(string route, object body)
@@ -76,9 +83,10 @@ namespace Backend.Tests
         }
 
         /// <summary>A table of tickets (id, title, state) in ks_client with the given rows.</summary>
-        private static string TicketTable(params string[] rows)
+        private string TicketTable(params string[] rows)
         {
             string table = "tickets_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            _tables.Add(table);
             Client("CREATE TABLE " + table + " (id int PRIMARY KEY, title text NOT NULL, state text NOT NULL)");
             foreach (string row in rows)
                 Client("INSERT INTO " + table + " VALUES (" + row + ")");
@@ -209,6 +217,12 @@ namespace Backend.Tests
             return (ALMELIXModule)ALMELIXModule.getInstance((int)KSEnum.ModuleType.DB, new KSModule.LicenseValidator(logger));
         }
 
+        private static void MarkRead(params KSEnum.ModuleType[] modules)
+        {
+            foreach (var module in modules)
+                new ServiceDAO(null).MarkModuleReadComplete((int)module);
+        }
+
         private static bool StartRequested(int module)
         {
             return new ServiceDAO(null).GetMessageDetail().Any(m => m.Server_ID == module && !m.Read);
@@ -220,7 +234,8 @@ namespace Backend.Tests
         public void QueryTrigger_NewRowsBecomePackagesWithEmailAndSms_EnablesTheirModules_UnchangedRowsTriggerNothing()
         {
             string table = TicketTable("1, 'Printer jam', 'open'", "2, 'No VPN', 'open'");
-            int eventId = DefineEvent(table, false, 0, Email("New ticket {Ticket}"), Sms("Ticket {Ticket} {Title}"));
+            string tag = Unique("New ticket");
+            int eventId = DefineEvent(table, false, 0, Email(tag + " {Ticket}"), Sms(tag + " {Ticket} {Title}"));
 
             Event run = PendingRun(eventId);
             EventExecutionContext first = RunTrigger(run);
@@ -232,17 +247,18 @@ namespace Backend.Tests
             Assert.Equal(2, first.Packages.Count);
             DateTime from = DateTime.Today.AddDays(-1), to = DateTime.Today.AddDays(1);
             var packages = new KSEventDAO(null).GetTriggeredApplicationEvents(_userId, from, to).Where(p => p.AppEventPackage.SectionID == eventId).ToList();
-            Assert.Equal(new[] { "New ticket 1", "New ticket 2" }, packages.Select(p => p.AppEventPackage.Subject).OrderBy(s => s));
-            var emails = new EmailDAO(null).GetPendingEmails(_userId, from, to).Where(m => first.Packages.Any(p => m.Subject == p.Subject)).ToList();
+            Assert.Equal(new[] { tag + " 1", tag + " 2" }, packages.Select(p => p.AppEventPackage.Subject).OrderBy(s => s));
+            var emails = new EmailDAO(null).GetPendingEmails(_userId, from, to).Where(m => m.Subject.StartsWith(tag)).ToList();
             Assert.Equal(2, emails.Count);
             Assert.All(emails, m => Assert.Equal("ann@example.invalid", m.Address));
             Assert.Contains(emails, m => m.MessageText.Contains("Ticket 2: No VPN"));
-            var sms = new SMSDAO(null).GetMonitorSMS(_userId, "pending", from, to).Where(s => first.Packages.Select(p => p.SMS_Message).Contains(s.SMSMessage)).ToList();
+            var sms = new SMSDAO(null).GetMonitorSMS(_userId, "pending", from, to).Where(s => s.SMSMessage.StartsWith(tag)).ToList();
             Assert.Equal(new[] { "+15550100", "+15550100" }, sms.Select(s => s.Number));
             Assert.Equal("+15550199", sms[0].SenderNumber);
-            Assert.Contains(sms, s => s.SMSMessage == "Ticket 1 Printer jam");
+            Assert.Contains(sms, s => s.SMSMessage == tag + " 1 Printer jam");
 
             // The module records the check and asks the e-mail and SMS modules to start.
+            MarkRead(KSEnum.ModuleType.Email, KSEnum.ModuleType.SMS);
             Module().EnableModules(first, eventId);
             Assert.True(StartRequested((int)KSEnum.ModuleType.Email));
             Assert.True(StartRequested((int)KSEnum.ModuleType.SMS));
@@ -316,8 +332,10 @@ namespace Backend.Tests
             Assert.Equal(3, queued.Priority);
             Assert.Contains(new KSEventDAO(null).GetCheckedApplicationEvents(_userId, DateTime.Today.AddDays(-1), DateTime.Today.AddDays(1)), e => e.ID == run.ID);
 
+            MarkRead(KSEnum.ModuleType.DB, KSEnum.ModuleType.Email);
             Module().EnableModules(executor.ExecContext, eventId);
             Assert.True(StartRequested((int)KSEnum.ModuleType.DB));
+            Assert.False(StartRequested((int)KSEnum.ModuleType.Email));
         }
     }
 }
