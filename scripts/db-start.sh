@@ -41,14 +41,18 @@ SQL
 REBUILT=0
 for db in ks_object ks_inbox ks_epak; do
   files=("database/common.sql" $(ls database/$db/*.sql | sort))
-  hash=$(cat "${files[@]}" | sha256sum | cut -c1-16)
+  # ks_epak's tables take ks_object's columns when it is built (ks_epak/30_epak.sql): rebuilt with it.
+  hash=$(cat "${files[@]}" $([ "$db" = ks_epak ] && ls database/ks_object/*.sql | sort) | sha256sum | cut -c1-16)
   current=$(psql_admin -At -c "SELECT shobj_description(oid, 'pg_database') FROM pg_database WHERE datname = '$db'")
   if [ "$current" != "schema $hash" ]; then
     echo "db-start: building database $db"
     psql_admin -c "DROP DATABASE IF EXISTS $db WITH (FORCE)"
     psql_admin -c "CREATE DATABASE $db OWNER \"$PG_USER\" ENCODING 'UTF8' TEMPLATE template0"
+    # postgres_fdw (PostgreSQL's contrib): the event-pak procedures reach one database from the other.
+    psql_admin -d "$db" -c "CREATE EXTENSION postgres_fdw" -c "GRANT USAGE ON FOREIGN DATA WRAPPER postgres_fdw TO \"$PG_USER\""
     for f in "${files[@]}"; do
-      PGPASSWORD=$PG_PASSWORD psql -h 127.0.0.1 -p "$PGPORT" -U "$PG_USER" -d "$db" -X -q -v ON_ERROR_STOP=1 -f "$f"
+      PGPASSWORD=$PG_PASSWORD psql -h 127.0.0.1 -p "$PGPORT" -U "$PG_USER" -d "$db" -X -q -v ON_ERROR_STOP=1 \
+        -v pgport="$PGPORT" -v pgpassword="$PG_PASSWORD" -f "$f"
     done
     psql_admin -c "COMMENT ON DATABASE $db IS 'schema $hash'"
     REBUILT=1

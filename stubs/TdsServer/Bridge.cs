@@ -309,7 +309,7 @@ namespace TdsServer
             }
         }
 
-        private static void WriteSet(TokenWriter w, ResultSet set, byte doneToken)
+        public static void WriteSet(TokenWriter w, ResultSet set, byte doneToken)
         {
             w.ColMetadata(set.Columns);
             foreach (var row in set.Rows) w.Row(set.Columns, row);

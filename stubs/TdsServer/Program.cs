@@ -32,7 +32,9 @@
 //   connection's transaction. MARS (SMP) runs several sessions on one connection, sharing it.
 // - Text commands (SQL batch, or sp_executesql with parameters): translated minimally from T-SQL
 //   ([x] -> "x" lower-cased, `dbo.` dropped, WITH(NOLOCK) dropped, @p -> $n, GETDATE() ->
-//   LOCALTIMESTAMP) and run on PostgreSQL. Bulk load (INSERT BULK) is answered with an error.
+//   LOCALTIMESTAMP) and run on PostgreSQL.
+// - Bulk copy (SqlBulkCopy): its metadata batch, `insert bulk` and the bulk-load rows (Bulk.cs)
+//   -> the destination table's columns, then one INSERT of the rows into it.
 //
 // Usage: TdsServer [--host 127.0.0.1] [--port 1433] [--pg "Host=127.0.0.1;Username=ks;Password=ks"]
 //        [--verbose]. Environment: TDS_PORT, TDS_PG.

@@ -166,10 +166,12 @@ namespace TdsServer
                 case 0x01:
                 case 0x03:
                 case 0x0E:
+                case 0x07:
                     try
                     {
                         if (type == 0x01) Batch(w, msg);
                         else if (type == 0x03) Rpc(w, msg);
+                        else if (type == 0x07) Bulk.Load(_pg, w, msg, _bulkTable);
                         else TransactionManager(w, msg);
                     }
                     catch (Exception ex) when (!(ex is IOException))
@@ -183,7 +185,7 @@ namespace TdsServer
                     }
                     break;
                 default:
-                    w.Error(50000, 16, $"The stand-in server does not handle TDS message type 0x{type:X2} (bulk load is not supported).", null);
+                    w.Error(50000, 16, $"The stand-in server does not handle TDS message type 0x{type:X2}.", null);
                     w.Done(TokenWriter.DONE, TokenWriter.ERROR, 0, 0);
                     break;
             }
@@ -262,6 +264,7 @@ namespace TdsServer
         }
 
         private int _packetSizeAfterLogin;
+        private string _bulkTable; // the table named by the last `insert bulk`
 
         private void Batch(TokenWriter w, byte[] msg)
         {
@@ -269,6 +272,7 @@ namespace TdsServer
             r.SkipAllHeaders();
             string sql = r.Unicode((msg.Length - r.Pos) / 2);
             Program.Log($"[{_spid}] batch: {sql}");
+            if (Bulk.TryBatch(_pg, w, sql, ref _bulkTable)) return;
             Bridge.Batch(_pg, w, sql, null, null);
         }
 
