@@ -41,6 +41,17 @@ namespace KSService
             sigterm.IsBackground = true;
             sigterm.Start();
 
+            try
+            {
+                ServiceHost.LoadEncryption(logger);
+            }
+            catch (Exception ex)
+            {
+                logger.Error(_className, methodName, "The encryption keys cannot be read: the service does not run", ex);
+                KSLogLevelWatcher.getInstance().stop();
+                return 1;
+            }
+
             var host = new ServiceHost(logger, KSLoggerFactory.getInstance().getKSLogger(LoggerConstants.KSSched_LOGGER));
             if (!host.Start())
             {

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Configuration;
 using System.IO;
 using System.Threading;
 using KSContracts;
@@ -66,6 +68,25 @@ namespace KSService
                 Tuple.Create<ModuleType, Func<int, ILicenseValidator, KSModule.KSModule>>(ModuleType.Report, KSReport.KSReportModule.getInstance),
                 Tuple.Create<ModuleType, Func<int, ILicenseValidator, KSModule.KSModule>>(ModuleType.ERS, PELVONOR.ERSModule.getInstance),
             };
+
+        /// <summary>
+        /// The installation's keys and encryption type put into the app settings, as the Web API's
+        /// start-up does (Startup.LoadEncryption), so that credentials saved through the portal can be
+        /// read: KSCrypt reads them once, so this runs before anything decrypts.
+        /// </summary>
+        public static void LoadEncryption(IKSLogger logger)
+        {
+            // A program's app settings can't be written (Mono reads a new copy each time): one shared,
+            // writable collection instead, as for the Web API.
+            MonoAspNetAppSettings.SharedAppSettings.Initialize();
+            var keys = new EncryptionKeys(logger);
+            NameValueCollection settings = ConfigurationManager.AppSettings;
+            settings["UiKey"] = keys.UIKey;
+            settings["UserKey"] = keys.UserKey;
+            settings["PassKey"] = keys.PassKey;
+            settings["OAuthKey"] = keys.OAuthKey;
+            settings["EncryptionType"] = new ModuleDAO(logger).GetAppSettingByKey("EncryptionType");
+        }
 
         /// <summary>
         /// Start-up. False when the service must not run (the database is unreachable or of

@@ -454,58 +454,6 @@ RETURNS TABLE (id int) LANGUAGE sql AS $$
     SELECT ins.id FROM ins UNION ALL SELECT upd.id FROM upd
 $$;
 
-CREATE FUNCTION saveupdatecopyfiledetails(isnew int DEFAULT 1, id int DEFAULT NULL,
-                                          complete boolean DEFAULT false, status int DEFAULT 0,
-                                          description text DEFAULT NULL, target_section int DEFAULT NULL,
-                                          target_id int DEFAULT NULL, section int DEFAULT NULL,
-                                          section_id int DEFAULT NULL, package_id int DEFAULT NULL,
-                                          location text DEFAULT NULL, copy_reports boolean DEFAULT false,
-                                          copy_files boolean DEFAULT false, copy_webcast boolean DEFAULT false,
-                                          webcaster_id int DEFAULT NULL, overwrite boolean DEFAULT false,
-                                          copy_type text DEFAULT NULL, changed_user text DEFAULT NULL,
-                                          created_user text DEFAULT NULL, changed_version text DEFAULT NULL,
-                                          created_version text DEFAULT NULL, created_dt timestamp DEFAULT NULL)
-RETURNS TABLE (id int) LANGUAGE sql AS $$
-    WITH ins AS (
-        INSERT INTO out_copy (complete, status, description, target_section, target_id, section, section_id,
-                              package_id, location, copy_reports, copy_files, copy_webcast, webcaster_id,
-                              overwrite, copy_type, created_user, created_dt, created_version, changed_user,
-                              changed_dt, changed_version)
-        SELECT coalesce(saveupdatecopyfiledetails.complete, false), coalesce(saveupdatecopyfiledetails.status, 0),
-               saveupdatecopyfiledetails.description, saveupdatecopyfiledetails.target_section,
-               saveupdatecopyfiledetails.target_id, saveupdatecopyfiledetails.section,
-               saveupdatecopyfiledetails.section_id, saveupdatecopyfiledetails.package_id,
-               saveupdatecopyfiledetails.location, coalesce(saveupdatecopyfiledetails.copy_reports, false),
-               coalesce(saveupdatecopyfiledetails.copy_files, false),
-               coalesce(saveupdatecopyfiledetails.copy_webcast, false), saveupdatecopyfiledetails.webcaster_id,
-               coalesce(saveupdatecopyfiledetails.overwrite, false), saveupdatecopyfiledetails.copy_type,
-               saveupdatecopyfiledetails.created_user, coalesce(saveupdatecopyfiledetails.created_dt, LOCALTIMESTAMP),
-               saveupdatecopyfiledetails.created_version, saveupdatecopyfiledetails.changed_user,
-               coalesce(saveupdatecopyfiledetails.created_dt, LOCALTIMESTAMP), saveupdatecopyfiledetails.changed_version
-        WHERE coalesce(saveupdatecopyfiledetails.isnew, 1) <> 0
-        RETURNING out_copy.id
-    ), upd AS (
-        UPDATE out_copy o
-        SET complete = coalesce(saveupdatecopyfiledetails.complete, false),
-            status = coalesce(saveupdatecopyfiledetails.status, 0),
-            description = saveupdatecopyfiledetails.description,
-            target_section = saveupdatecopyfiledetails.target_section,
-            target_id = saveupdatecopyfiledetails.target_id, section = saveupdatecopyfiledetails.section,
-            section_id = saveupdatecopyfiledetails.section_id, package_id = saveupdatecopyfiledetails.package_id,
-            location = saveupdatecopyfiledetails.location,
-            copy_reports = coalesce(saveupdatecopyfiledetails.copy_reports, false),
-            copy_files = coalesce(saveupdatecopyfiledetails.copy_files, false),
-            copy_webcast = coalesce(saveupdatecopyfiledetails.copy_webcast, false),
-            webcaster_id = saveupdatecopyfiledetails.webcaster_id,
-            overwrite = coalesce(saveupdatecopyfiledetails.overwrite, false),
-            copy_type = saveupdatecopyfiledetails.copy_type, changed_user = saveupdatecopyfiledetails.changed_user,
-            changed_dt = LOCALTIMESTAMP, changed_version = saveupdatecopyfiledetails.changed_version
-        WHERE coalesce(saveupdatecopyfiledetails.isnew, 1) = 0 AND o.id = saveupdatecopyfiledetails.id
-        RETURNING o.id
-    )
-    SELECT ins.id FROM ins UNION ALL SELECT upd.id FROM upd
-$$;
-
 -- KSDBDAO.CreateOutReport (AddWithValue: the names as written there, lower-cased).
 CREATE FUNCTION createoutreport(complete boolean DEFAULT false, status int DEFAULT 0,
                                 description text DEFAULT NULL, section int DEFAULT NULL,

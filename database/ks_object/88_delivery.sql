@@ -3,7 +3,7 @@
 -- 028 KSWebcast, 025 KSReport and 014 VelriNix (file copy) fetch, count and read while sending.
 -- Their status updates (updateSMSStatus, updateWebcastStatus, updateReportStatus,
 -- updateCopyFileDetails), createAttachment and saveUpdatePackage are in 85_monitor.sql /
--- 87_synergy.sql; saveUpdateCopyFileDetails is redefined at the end of this file.
+-- 87_synergy.sql; saveUpdateCopyFileDetails is at the end of this file.
 --
 -- Pending for a module: NOT complete and fewer attempts than the module's limit (the maxAttempts
 -- it sends: the setting <Module>MaxAttempts, 1 when unset). A failed row (status <> 0) with
@@ -243,11 +243,11 @@ RETURNS TABLE (count int) LANGUAGE sql STABLE AS $$
     WHERE NOT c.complete AND c.attempts < coalesce(countpendingcopyfiles.maxattempts, 1)
 $$;
 
--- CopyDAO.SaveUpdateCopyFileDetails as in 85_monitor.sql, but a copy without an id (0 or less) is
+-- CopyDAO.SaveUpdateCopyFileDetails (out_copy, 85_monitor.sql): a copy without an id (0 or less) is
 -- added whatever isNew says: WebcastPublisher.createOutCopy queues the FTP/SFTP upload of a
 -- published page with a new CopyFile, whose IsNew it leaves false and Id 0, and casts the
 -- procedure's scalar to int (no row would make that throw and the upload would never be queued).
-CREATE OR REPLACE FUNCTION saveupdatecopyfiledetails(isnew int DEFAULT 1, id int DEFAULT NULL,
+CREATE FUNCTION saveupdatecopyfiledetails(isnew int DEFAULT 1, id int DEFAULT NULL,
                                           complete boolean DEFAULT false, status int DEFAULT 0,
                                           description text DEFAULT NULL, target_section int DEFAULT NULL,
                                           target_id int DEFAULT NULL, section int DEFAULT NULL,

@@ -6,7 +6,8 @@
 // it, so such values were lost on other routes (e.g. KSCrypt, first used on another route after a
 // restart, found no keys). Before the application starts, this hands every appSettings request to one
 // shared, writable collection built from Web.config's <appSettings>; all other sections still come
-// from Mono's web configuration.
+// from Mono's web configuration. The service host (032) and the tests call Initialize too: a program's
+// appSettings under Mono are read-only and read anew each time, and they keep the keys there as well.
 using System;
 using System.Collections.Specialized;
 using System.Configuration;

@@ -215,7 +215,7 @@ namespace Backend.Tests
         private static void ReadMailboxes()
         {
             Directory.CreateDirectory(ConfigurationManager.AppSettings["ERSAttachmentPath"]);
-            ERSModule.getInstance((int)ModuleType.ERS, new KSModule.LicenseValidator(null)).invokeOperation(CancellationToken.None);
+            ERSModule.getInstance((int)ModuleType.ERS, new KSModule.LicenseValidator(KSLogger.KSLoggerFactory.getInstance().getKSLogger("ERS"))).invokeOperation(CancellationToken.None);
         }
 
         private static ImapClient Imap()
