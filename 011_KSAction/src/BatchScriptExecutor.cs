@@ -74,12 +74,13 @@ namespace KSAction
                     }
                 }
                 // With UseShellExecute the program is resolved relative to WorkingDirectory, the
-                // directory part of RunProgramName.
+                // directory part of RunProgramName. Mono resolves it against the current
+                // directory instead, so the whole name is given.
                 process.StartInfo = new ProcessStartInfo()
                 {
                     UseShellExecute = true,
                     WorkingDirectory = Path.GetDirectoryName(this._executeBatchScript.RunProgramName),
-                    FileName = fileName,
+                    FileName = this._executeBatchScript.RunProgramName,
                     CreateNoWindow = true
                 };
                 if (!string.IsNullOrEmpty(runCommand))

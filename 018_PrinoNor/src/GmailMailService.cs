@@ -92,7 +92,7 @@ namespace PrinoNor
             string _methodName = "GetAccessTokenJsonByRefresh";
             _logger.EntryMessage(_className, _methodName);
             var client = new HttpClient();
-            var tokenRequest = new HttpRequestMessage(HttpMethod.Post, "https://oauth2.googleapis.com/token");
+            var tokenRequest = new HttpRequestMessage(HttpMethod.Post, clientCredential.TokenUrl);
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             var body = new System.Collections.Generic.List<KeyValuePair<string, string>>();
             body.Add(new KeyValuePair<string, string>("client_id", clientCredential.ClientId));
@@ -100,7 +100,18 @@ namespace PrinoNor
             body.Add(new System.Collections.Generic.KeyValuePair<string, string>("refresh_token", refreshToken));
             body.Add(new System.Collections.Generic.KeyValuePair<string, string>("grant_type", "refresh_token"));
             tokenRequest.Content = new FormUrlEncodedContent(body);
-            HttpResponseMessage tokenResponse = await client.SendAsync(tokenRequest);
+            HttpResponseMessage tokenResponse;
+            try
+            {
+                tokenResponse = await client.SendAsync(tokenRequest);
+            }
+            catch (Exception ex)
+            {
+                // An unreachable token server is answered as an empty response (the refresh's callers
+                // don't wait for it, so an exception would end the process).
+                _logger.Error(_className, _methodName, ex);
+                return string.Empty;
+            }
             return await tokenResponse.Content.ReadAsStringAsync();
         }
 

@@ -135,7 +135,18 @@ namespace PrinoNor
             body.Add(new System.Collections.Generic.KeyValuePair<string, string>("refresh_token", refreshToken));
             body.Add(new System.Collections.Generic.KeyValuePair<string, string>("grant_type", "refresh_token"));
             tokenRequest.Content = new FormUrlEncodedContent(body);
-            HttpResponseMessage tokenResponse = await client.SendAsync(tokenRequest);
+            HttpResponseMessage tokenResponse;
+            try
+            {
+                tokenResponse = await client.SendAsync(tokenRequest);
+            }
+            catch (Exception ex)
+            {
+                // An unreachable token server is answered as an empty response (the refresh's callers
+                // don't wait for it, so an exception would end the process).
+                _logger.Error(_className, _methodName, ex);
+                return string.Empty;
+            }
             return await tokenResponse.Content.ReadAsStringAsync();
         }
 

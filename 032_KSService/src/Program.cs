@@ -43,11 +43,11 @@ namespace KSService
 
             try
             {
-                ServiceHost.LoadEncryption(logger);
+                ServiceHost.LoadSettings(logger);
             }
             catch (Exception ex)
             {
-                logger.Error(_className, methodName, "The encryption keys cannot be read: the service does not run", ex);
+                logger.Error(_className, methodName, "The encryption keys and settings cannot be read: the service does not run", ex);
                 KSLogLevelWatcher.getInstance().stop();
                 return 1;
             }

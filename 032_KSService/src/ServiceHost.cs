@@ -70,11 +70,12 @@ namespace KSService
             };
 
         /// <summary>
-        /// The installation's keys and encryption type put into the app settings, as the Web API's
-        /// start-up does (Startup.LoadEncryption), so that credentials saved through the portal can be
-        /// read: KSCrypt reads them once, so this runs before anything decrypts.
+        /// The installation's keys and encryption type, and the mailbox authorization settings (type
+        /// OAuth2), put into the app settings as the Web API's start-up does (LoadEncryption,
+        /// LoadOAuthKeys), so that credentials saved through the portal can be read and mailbox tokens
+        /// refreshed: KSCrypt reads the keys once, so this runs before anything decrypts.
         /// </summary>
-        public static void LoadEncryption(IKSLogger logger)
+        public static void LoadSettings(IKSLogger logger)
         {
             // A program's app settings can't be written (Mono reads a new copy each time): one shared,
             // writable collection instead, as for the Web API.
@@ -85,7 +86,12 @@ namespace KSService
             settings["UserKey"] = keys.UserKey;
             settings["PassKey"] = keys.PassKey;
             settings["OAuthKey"] = keys.OAuthKey;
-            settings["EncryptionType"] = new ModuleDAO(logger).GetAppSettingByKey("EncryptionType");
+            var settingDao = new ModuleDAO(logger);
+            settings["EncryptionType"] = settingDao.GetAppSettingByKey("EncryptionType");
+            foreach (Status s in settingDao.GetAppSettingParams("OAuth2"))
+            {
+                settings[s.Name] = s.Current;
+            }
         }
 
         /// <summary>

@@ -37,7 +37,7 @@ ALTER TABLE inbox
     ADD COLUMN IF NOT EXISTS message             text,
     ADD COLUMN IF NOT EXISTS html_message        text,
     ADD COLUMN IF NOT EXISTS attachment_count    int NOT NULL DEFAULT 0,
-    ADD COLUMN IF NOT EXISTS attachment_start    int NOT NULL DEFAULT 0,
+    ADD COLUMN IF NOT EXISTS attachment_start    int DEFAULT 0, -- set only for a message with attachments
     ADD COLUMN IF NOT EXISTS attachment_files    text,
     ADD COLUMN IF NOT EXISTS attachment_names    text,
     ADD COLUMN IF NOT EXISTS inet_priority       varchar(32),

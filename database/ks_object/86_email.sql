@@ -70,7 +70,10 @@ $$;
 
 -- Every account with what the sender (server, port, TLS, login) and the response module
 -- (mailbox, reading options, tokens, change tracking) need. An account without an SMTP port has
--- SMTP's port 25: the sender's reader converts the port of every account to a number.
+-- SMTP's port 25: the sender's reader converts the port of every account to a number. The portal
+-- stores a server account (SMTP sending, POP3/IMAP reading) as 'Global' and an OAuth2 account
+-- (Office 365, Gmail) as 'Default' (AdminDAO); the response module's reader names the first POP3
+-- (EmailDAO reads the mailbox port only then).
 CREATE FUNCTION getlistofemailtransports()
 RETURNS TABLE (id int, description text, mail_type text, loginname text, password text,
                smtpservername text, smtpservertype int, smtpport text, smtpfromname text, authmethod text,
@@ -81,7 +84,8 @@ RETURNS TABLE (id int, description text, mail_type text, loginname text, passwor
                client_id text, history text, last_delta_request timestamp, needs_recovery boolean,
                oauth2_message_format text)
 LANGUAGE sql STABLE AS $$
-    SELECT e.id, e.description::text, e.mail_type::text, e.loginname, e.password, e.smtpservername,
+    SELECT e.id, e.description::text, CASE WHEN e.mail_type = 'Global' THEN 'POP3' ELSE e.mail_type::text END,
+           e.loginname, e.password, e.smtpservername,
            e.smtpservertype, coalesce(nullif(trim(e.smtpport), ''), '25')::text, e.smtpfromname,
            e.authmethod, e.popservername, e.popport::text, e.popchar, e.popcycle, e.poppost, e.popdelete,
            e.popload, e.popkeep, e.poptable, e.poprefuseatt, e.istlsenabled, e.popconnection_id, e.active,
@@ -116,7 +120,7 @@ RETURNS TABLE (count int) LANGUAGE sql STABLE AS $$
     SELECT count(*)::int FROM email e WHERE e.active AND e.popload
 $$;
 
--- The OAuth2 accounts whose tokens the validator keeps fresh.
+-- The OAuth2 accounts whose tokens the validator keeps fresh (the portal's 'Default' accounts).
 CREATE FUNCTION getemailoauth2list()
 RETURNS TABLE (id int, description text, loginname text, smtpservername text, client_id text,
                client_secret text, tenant_id text, access_token text, refresh_token text,
@@ -124,7 +128,7 @@ RETURNS TABLE (id int, description text, loginname text, smtpservername text, cl
 LANGUAGE sql STABLE AS $$
     SELECT e.id, e.description::text, e.loginname, e.smtpservername, e.client_id, e.client_secret,
            e.tenant_id, e.access_token, e.refresh_token, e.expires_on
-    FROM email e WHERE upper(e.mail_type) = 'OAUTH2' AND e.active ORDER BY e.id
+    FROM email e WHERE upper(e.mail_type) IN ('OAUTH2', 'DEFAULT') AND e.active ORDER BY e.id
 $$;
 
 -- Office 365 / Gmail change tracking of an account.

@@ -31,6 +31,9 @@ namespace MonoAspNetAppSettings
             FieldInfo current = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
             var inner = current?.GetValue(null) as IInternalConfigSystem;
             if (change == null || inner == null || inner is SharedAppSettingsConfigSystem) return;
+            // System.Web puts its own system in at its first use (a program's HttpUtility call, as
+            // RestSharp makes), dropping this one: let it do so now, under a program's own system.
+            typeof(System.Web.Configuration.WebConfigurationManager).GetMethod("Init", BindingFlags.NonPublic | BindingFlags.Static)?.Invoke(null, null);
             change.Invoke(null, new object[] { new SharedAppSettingsConfigSystem(inner) });
         }
 

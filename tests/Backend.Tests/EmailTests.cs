@@ -239,12 +239,18 @@ namespace Backend.Tests
             body.Attachments.Add("signed-" + tag + ".txt", System.Text.Encoding.UTF8.GetBytes("signed"));
             reply.Body = body.ToMessageBody();
             RetireMailboxes();
+            // A reply without attachments as well.
+            var plain = new MimeMessage();
+            plain.From.Add(new MailboxAddress("Buyer", "buyer@example.test"));
+            plain.Subject = "Re: plain " + tag;
+            plain.Body = new TextPart("plain") { Text = "ok" };
             using (ImapClient imap = Imap())
             {
                 imap.Inbox.Append(reply);
+                imap.Inbox.Append(plain);
                 imap.Disconnect(true);
             }
-            int account = Mailbox(tag, "POP3", null, ImapPort);
+            int account = Mailbox(tag, "Global", null, ImapPort);
 
             ReadMailboxes();
 
@@ -266,6 +272,7 @@ namespace Backend.Tests
                     Assert.False(row.Read());
                 }
             }
+            Assert.Equal(0, (int)Scalar("KS_Inbox", "SELECT attachment_count FROM inbox WHERE subject = @p0", "Re: plain " + tag));
             var monitor = new KSEmailResponseDAO(null);
             Assert.Contains(monitor.GetEmailResponses("checked", DateTime.Today, DateTime.Today, "1"), r => r.EmailAccountDescription == "ERS test " + tag && r.Messages >= 1);
             Assert.Contains(monitor.GetEmailResponses("received", DateTime.Today, DateTime.Today, "1"), r => r.Subject == subject);
@@ -277,7 +284,7 @@ namespace Backend.Tests
                 Assert.Empty(imap.Inbox.Search(MailKit.Search.SearchQuery.SubjectContains(tag)));
                 IMailFolder trash = imap.GetFolder("Trash");
                 trash.Open(FolderAccess.ReadOnly);
-                Assert.Single(trash.Search(MailKit.Search.SearchQuery.SubjectContains(tag)));
+                Assert.Equal(2, trash.Search(MailKit.Search.SearchQuery.SubjectContains(tag)).Count);
                 imap.Disconnect(true);
             }
         }
@@ -287,7 +294,7 @@ namespace Backend.Tests
         {
             string tag = Tag();
             RetireMailboxes();
-            Mailbox(tag + " IMAP", "POP3", null, ClosedPort());
+            Mailbox(tag + " IMAP", "Global", null, ClosedPort());
             // An SMTP account of an Office 365 mailbox is read through Microsoft Graph.
             Mailbox(tag + " Office 365", "SMTP", 1, ImapPort);
 
@@ -301,6 +308,63 @@ namespace Backend.Tests
             Assert.Equal(new AggregateException().HResult, graphCheck.Error);
             Assert.Equal("Code: generalException\nMessage: An error occurred sending the request.", graphCheck.ErrorMessage);
             Assert.Equal(0, (long)Scalar("KS_Inbox", "SELECT count(*) FROM inbox WHERE email_account LIKE @p0", "ERS test " + tag + "%"));
+        }
+
+        /// <summary>An Office 365 mailbox whose token is due; its row (access token, refresh token,
+        /// valid) once the service's refresh (AccessTokenValidator, not awaited) has written it.</summary>
+        private static Tuple<string, string, bool> RefreshToken(string tag, string tokenUrl)
+        {
+            int id = (int)Scalar("KS_Object", "INSERT INTO email (description, mail_type, loginname, smtpservername, client_id, client_secret, tenant_id, access_token, refresh_token, expires_on, is_credential_valid, active) " +
+                "VALUES (@p0, 'Default', 'alerts@example.test', 'smtp.office365.com', @p1, @p2, @p3, 'old', 'refresh-1', @p4, true, true) RETURNING id",
+                "Token test " + tag, KSCrypt.EncryptEmailPassword("client-1"), KSCrypt.EncryptEmailPassword("secret-1"), KSCrypt.EncryptEmailPassword("tenant-1"), DateTime.UtcNow.AddMinutes(-1));
+            ConfigurationManager.AppSettings["OFFICE365AccessTokenURL"] = tokenUrl;
+            new KSClientDAO.AccessTokenValidator(KSLogger.KSLoggerFactory.getInstance().getKSLogger("Email")).RefreshAccessTokenEmailOAuth2();
+            for (int i = 0; i < 100; i++)
+            {
+                using (var con = new SqlConnection(ConfigurationManager.ConnectionStrings["KS_Object"].ConnectionString))
+                {
+                    con.Open();
+                    using (var row = new SqlCommand("SELECT access_token, refresh_token, is_credential_valid FROM email WHERE id = " + id, con).ExecuteReader())
+                    {
+                        row.Read();
+                        if (row.GetString(0) != "old" || !row.GetBoolean(2)) return Tuple.Create(row.GetString(0), row.GetString(1), row.GetBoolean(2));
+                    }
+                }
+                Thread.Sleep(100);
+            }
+            return null;
+        }
+
+        [Fact]
+        public void DueMailboxToken_IsRefreshedAtTheTokenServer_AndAnUnreachableServerMarksTheAccountInvalid()
+        {
+            int port = ClosedPort();
+            var server = new HttpListener();
+            server.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            server.Start();
+            string request = null;
+            // Every due account of the database asks; this one's request is kept.
+            new Thread(() =>
+            {
+                while (server.IsListening)
+                {
+                    HttpListenerContext context;
+                    try { context = server.GetContext(); } catch (HttpListenerException) { return; }
+                    string body = new StreamReader(context.Request.InputStream).ReadToEnd();
+                    if (body.Contains("refresh-1")) request = body;
+                    byte[] answer = System.Text.Encoding.UTF8.GetBytes("{\"access_token\":\"new\",\"refresh_token\":\"refresh-2\",\"expires_in\":3600}");
+                    context.Response.OutputStream.Write(answer, 0, answer.Length);
+                    context.Response.Close();
+                }
+            }) { IsBackground = true }.Start();
+
+            Assert.Equal(Tuple.Create("new", "refresh-2", true), RefreshToken(Tag(), "http://127.0.0.1:" + port + "/token"));
+            server.Stop();
+            Assert.Contains("refresh_token=refresh-1", request);
+            Assert.Contains("grant_type=refresh_token", request);
+
+            // Nothing answers: the tokens are kept and the account is no longer valid.
+            Assert.Equal(Tuple.Create("old", "refresh-1", false), RefreshToken(Tag(), "http://127.0.0.1:" + ClosedPort() + "/token"));
         }
     }
 }

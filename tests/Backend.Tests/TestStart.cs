@@ -17,7 +17,7 @@ namespace Backend.Tests
         public TestStart(IMessageSink messageSink) : base(messageSink)
         {
             new WebApiFixture();
-            KSService.ServiceHost.LoadEncryption(KSLoggerFactory.getInstance().getKSLogger("Test"));
+            KSService.ServiceHost.LoadSettings(KSLoggerFactory.getInstance().getKSLogger("Test"));
         }
     }
 }
