@@ -72,8 +72,8 @@ $$;
 -- (mailbox, reading options, tokens, change tracking) need. An account without an SMTP port has
 -- SMTP's port 25: the sender's reader converts the port of every account to a number. The portal
 -- stores a server account (SMTP sending, POP3/IMAP reading) as 'Global' and an OAuth2 account
--- (Office 365, Gmail) as 'Default' (AdminDAO); the response module's reader names the first POP3
--- (EmailDAO reads the mailbox port only then).
+-- (Office 365, Gmail) as 'Default' (AdminDAO); the readers name the first POP3 (EmailDAO reads the
+-- mailbox port only then) and the second OAUTH2 (EmailSender sends it through Graph or OAuth2 SMTP).
 CREATE FUNCTION getlistofemailtransports()
 RETURNS TABLE (id int, description text, mail_type text, loginname text, password text,
                smtpservername text, smtpservertype int, smtpport text, smtpfromname text, authmethod text,
@@ -84,7 +84,7 @@ RETURNS TABLE (id int, description text, mail_type text, loginname text, passwor
                client_id text, history text, last_delta_request timestamp, needs_recovery boolean,
                oauth2_message_format text)
 LANGUAGE sql STABLE AS $$
-    SELECT e.id, e.description::text, CASE WHEN e.mail_type = 'Global' THEN 'POP3' ELSE e.mail_type::text END,
+    SELECT e.id, e.description::text, CASE e.mail_type WHEN 'Global' THEN 'POP3' WHEN 'Default' THEN 'OAUTH2' ELSE e.mail_type::text END,
            e.loginname, e.password, e.smtpservername,
            e.smtpservertype, coalesce(nullif(trim(e.smtpport), ''), '25')::text, e.smtpfromname,
            e.authmethod, e.popservername, e.popport::text, e.popchar, e.popcycle, e.poppost, e.popdelete,

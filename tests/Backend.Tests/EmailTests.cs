@@ -137,7 +137,7 @@ namespace Backend.Tests
         public void PendingEmail_WithTheEventsFile_ReachesTheSmtpSink_AndShowsAsSent()
         {
             string tag = Tag();
-            int account = SendingAccount(tag, "SMTP", "127.0.0.1", SmtpPort);
+            int account = SendingAccount(tag, "Global", "127.0.0.1", SmtpPort);
             int eventId = (int)Scalar("KS_Object", "INSERT INTO event (description) VALUES (@p0) RETURNING id", "Order shipped " + tag);
             string file = Path.Combine(Path.GetTempPath(), "orders-" + tag + ".csv");
             File.WriteAllText(file, "order,amount\n42,99.50\n");
@@ -172,12 +172,12 @@ namespace Backend.Tests
         {
             string tag = Tag();
             int eventId = (int)Scalar("KS_Object", "INSERT INTO event (description) VALUES (@p0) RETURNING id", "Order shipped " + tag);
-            // Nothing listens on the server's port; the event names no account; Office 365 goes
-            // through Microsoft Graph, which is not reachable from here (the account is inactive,
+            // Nothing listens on the server's port; the event names no account; Office 365 (an OAuth2
+            // account: the portal's Default) goes through Microsoft Graph, which is not reachable from here (the account is inactive,
             // which sending does not look at, so the service's token refresh leaves it alone).
-            int refused = PendingEmail(eventId, SendingAccount(tag, "SMTP", "127.0.0.1", ClosedPort()), "Refused " + tag, files: false);
+            int refused = PendingEmail(eventId, SendingAccount(tag, "Global", "127.0.0.1", ClosedPort()), "Refused " + tag, files: false);
             int noAccount = PendingEmail(eventId, -1, "No account " + tag, files: false);
-            int office365 = PendingEmail(eventId, SendingAccount(tag, "OAUTH2", "smtp.office365.com", 587, active: false), "Office 365 " + tag, files: false);
+            int office365 = PendingEmail(eventId, SendingAccount(tag, "Default", "smtp.office365.com", 587, active: false), "Office 365 " + tag, files: false);
 
             Send(refused, noAccount, office365);
 
