@@ -128,14 +128,14 @@ namespace PELVONOR
                             // logged and the loop moves on to the next.
                             try
                             {
-                                // An SMTP-type transport with an OFFICE365 or GOOGLE server type
+                                // An OAuth2 transport with an OFFICE365 or GOOGLE server type
                                 // uses the token-based provider. Every other transport is read
                                 // over IMAP.
-                                if (mailTransport.MailType == KSEnum.TransportMailType.SMTP.ToString() && mailTransport.SMTPServerType == PELVONORMailType.OFFICE365)
+                                if (mailTransport.MailType == KSEnum.TransportMailType.OAUTH2.ToString() && mailTransport.SMTPServerType == PELVONORMailType.OFFICE365)
                                 {
                                     RetrieveAndProcessEmailOutlookOAuth2(mailTransport);
                                 }
-                                else if (mailTransport.MailType == KSEnum.TransportMailType.SMTP.ToString() && mailTransport.SMTPServerType == PELVONORMailType.GOOGLE)
+                                else if (mailTransport.MailType == KSEnum.TransportMailType.OAUTH2.ToString() && mailTransport.SMTPServerType == PELVONORMailType.GOOGLE)
                                 {
                                     RetrieveAndProcessEmailGmailOAuth2(mailTransport);
                                 }
@@ -280,7 +280,7 @@ namespace PELVONOR
                          {
                              // On a tick, OFFICE365 accounts use the token path and every other
                              // account goes through IMAP.
-                             if (mailTransport.MailType == KSEnum.TransportMailType.SMTP.ToString() && mailTransport.SMTPServerType == PELVONORMailType.OFFICE365)
+                             if (mailTransport.MailType == KSEnum.TransportMailType.OAUTH2.ToString() && mailTransport.SMTPServerType == PELVONORMailType.OFFICE365)
                              {
                                  RetrieveAndProcessEmailOutlookOAuth2(mailTransport);
                              }

@@ -295,8 +295,8 @@ namespace Backend.Tests
             string tag = Tag();
             RetireMailboxes();
             Mailbox(tag + " IMAP", "Global", null, ClosedPort());
-            // An SMTP account of an Office 365 mailbox is read through Microsoft Graph.
-            Mailbox(tag + " Office 365", "SMTP", 1, ImapPort);
+            // An Office 365 mailbox (an OAuth2 account: the portal's Default) is read through Microsoft Graph.
+            Mailbox(tag + " Office 365", "Default", 1, ImapPort);
 
             ReadMailboxes();
 
