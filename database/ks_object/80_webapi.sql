@@ -62,11 +62,14 @@ CREATE TABLE webapi_authorization (
 -- (UtilityDAO.GetOEMConfiguration: app setting first, then getParamSetting);
 -- TreatAllEmailsAsPlainText must be a boolean text (Convert.ToBoolean). The portal's log settings
 -- name the folder of 001_DataWebApi/log4net.config, which start-up prunes to the newest files.
+-- SynergyModule is a Portal setting: start-up copies those into the app settings, where
+-- login/getOEMConfiguration reads it; the engine reads it through GetOEMConfiguration.
 -- Not shipped: EncryptionKeys and EncryptionType (created by the first start), licences.
 INSERT INTO param (type, code, codevalue, description, created_user, created_version) VALUES
     ('OEM', 'CompanyName', 'KS', 'Company name shown by the portal', 'install', '2018.10.0'),
     ('OEM', 'ProductName', 'KS Portal', 'Product name shown by the portal', 'install', '2018.10.0'),
     ('OEM', 'TreatAllEmailsAsPlainText', 'false', 'Send every e-mail as plain text', 'install', '2018.10.0'),
+    ('Portal', 'SynergyModule', '1', 'ERP (Synergy) actions: 1 = on', 'install', '2018.10.0'),
     ('Portal', 'LogFilePathPortal', '/var/log/ks/portal/KSPortal.log', 'Portal log file', 'install', '2018.10.0'),
     ('Portal', 'LogMaxSizeRollBackupsPortal', '10', 'Portal log files kept', 'install', '2018.10.0'),
     ('Portal', 'LogRollingStylePortal', 'Size', 'Portal log rolling style', 'install', '2018.10.0')

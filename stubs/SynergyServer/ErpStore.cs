@@ -46,10 +46,15 @@ namespace SynergyServer
             return value.Value;
         }
 
+        /// <summary>
+        /// No credentials stand for the caller's Windows logon, which a WCF client configured without
+        /// a user sends (Windows transport security) and a domain ERP accepts; this stand-in has no
+        /// domain to check it against. Credentials that are sent must match a user.
+        /// </summary>
         public bool Accepts(string user, string password)
         {
             string stored;
-            return _users.Count == 0 || (user != null && _users.TryGetValue(user, out stored) && stored == password);
+            return _users.Count == 0 || user == null || (_users.TryGetValue(user, out stored) && stored == password);
         }
 
         /// <summary>The entity's name as the ERP spells it; a fault when it has no such entity.</summary>

@@ -5,9 +5,11 @@
 // answers there, MessageSecurityException when the ERP refuses the credentials, FaultException with
 // the EntityFault when the ERP refuses the call.
 using System;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using System.ServiceModel;
+using System.ServiceModel.Configuration;
 using System.ServiceModel.Description;
 using System.ServiceModel.Security;
 using System.Text;
@@ -44,7 +46,8 @@ namespace WelraBex
     }
 
     /// <summary>
-    /// What the proxies share: client credentials, the endpoint address, Open/Close, and the call to
+    /// What the proxies share: client credentials, the endpoint address (from the configuration when
+    /// the client's contract has an entry there), Open/Close, and the call to
     /// the ERP at the endpoint address (Windows credentials, when set, are sent as Basic credentials).
     /// </summary>
     public abstract class ServiceClient
@@ -62,6 +65,13 @@ namespace WelraBex
             ClientCredentials = new ClientCredentials();
             ChannelFactory = new ClientChannelFactory(ClientCredentials);
             Endpoint = new ServiceEndpoint(new ContractDescription(contractName, "http://www.exactsoftware.com/services/entities/"));
+            // As a WCF client made without an address: the configuration's client endpoint for the
+            // contract (its ConfigurationName: the reference's namespace and the contract's name).
+            string configurationName = GetType().Namespace.Substring(GetType().Namespace.IndexOf('.') + 1) + "." + contractName;
+            var section = ConfigurationManager.GetSection("system.serviceModel/client") as ClientSection;
+            if (section != null)
+                foreach (ChannelEndpointElement entry in section.Endpoints)
+                    if (entry.Contract == configurationName) Endpoint.Address = new EndpointAddress(entry.Address);
         }
 
         public ClientCredentials ClientCredentials { get; private set; }

@@ -186,12 +186,18 @@ namespace Backend.Tests
                 generators.Add(new OutActionGenerator { DeliverableType = definition.RunBasicScriptDeliverable.DeliverableType, BasicScripts = definition.RunBasicScriptDeliverable.RunBasicScripts });
             foreach (WebAPIDeliverable webApi in definition.WebAPIDeliverables ?? new WebAPIDeliverable[0])
                 generators.Add(new OutActionGenerator { DeliverableType = webApi.DeliverableType, WebAPIDeliv = webApi });
-            foreach (OutActionGenerator generator in generators)
-            {
-                generator.AppEvent = run;
-                generator.ExecutionContext = context;
-                generator.GenerateDeliverable(null);
-            }
+            if (definition.SynergyWorkFlowDeliverable != null)
+                generators.Add(new OutActionGenerator { DeliverableType = definition.SynergyWorkFlowDeliverable.DeliverableType, SynRequests = definition.SynergyWorkFlowDeliverable.MappingInfoList });
+            // Row by row, as the engine's packages of a non-aggregate event are (all under the last package here).
+            for (int row = 0; row < context.ResponseDataset.Tables[0].Rows.Count; row++)
+                foreach (OutActionGenerator generator in generators)
+                {
+                    context.ResultDataSetIndex = row;
+                    context.ResultDataSetEndIndex = row + 1;
+                    generator.AppEvent = run;
+                    generator.ExecutionContext = context;
+                    generator.GenerateDeliverable(null);
+                }
             List<MitaVel.KSAction> actions = new ActionDAO(logger).GetListOfActions(1).Where(a => a.Package_ID == context.CurrentPackage.Id).ToList();
             Assert.NotEmpty(actions);
             Type executorType = typeof(KSAction.IActionExecutor).Assembly.GetType("KSAction.AppActionsExecutor");
@@ -336,6 +342,30 @@ namespace Backend.Tests
                 row["WebApiParameters"][0]["value"] = "8";
                 Post("monitor/updateMonitorRow", new { objectType = new { monitorType = (int)KSEntity.MonitorTypes.ACTION }, user = new { id = _userId, username = "admin" }, monitorRow = row });
                 Assert.Equal("8", (string)Monitored("Pending", action.Id)["WebApiParameters"][0]["value"]);
+            }
+        }
+
+        [Fact]
+        public void SynergyWorkflow_CreatesOneErpRequestPerRow()
+        {
+            Client("INSERT INTO " + _table + " VALUES (8, 'Screen flickers', 'open')");
+            using (var erp = new ErpFixture())
+            {
+                string server = Unique("ERP");
+                Assert.Equal(1, (int)Post("synergy/saveSynergyServer", new { isNew = true, userId = 1, Description = server, Url = erp.Url.TrimEnd('/'), Username = "erpuser", Password = WebApiTests.UiEncrypt("erp-secret"), Active = true, CreatedBy = "admin" }));
+                int serverId = (int)Post("synergy/getSynergyServerList", new { id = 1 }).Single(s => (string)s["Description"] == server)["Id"];
+                string xml = "<Request><rSynType description=\"Leave request\">100</rSynType><rSynDescription>Ticket {Ticket}: {Title}</rSynDescription><rSynEmployeeID>1001</rSynEmployeeID></Request>";
+
+                // The OEM setting SynergyModule (1, shipped with the installation) lets the engine write the actions.
+                List<MitaVel.KSAction> actions = RunActions(DefineEvent(new
+                {
+                    DeliverableType = (int)DeliverableTypes.SynWorkFlow, deliverableOrder = 1, SynergyServerId = serverId,
+                    MappingInfoList = new[] { new { isNew = true, MappingInfo = new { Name = "Name", Fields = new[] { new { Name = "rSynType", Description = "100" } } }, SynParam = new { SynXML = xml } } }
+                }));
+
+                Assert.Equal(2, actions.Count(a => a.TypeDescription == "Synergy Workflow"));
+                Assert.Equal(new[] { "Ticket 7: Printer jam", "Ticket 8: Screen flickers" },
+                    erp.Server.Store.Records("Request").Select(r => (string)r["Description"]).OrderBy(d => d));
             }
         }
 

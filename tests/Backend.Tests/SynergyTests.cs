@@ -146,9 +146,18 @@ namespace Backend.Tests
             Assert.Equal(new[] { "Holiday", "Sick", "Other" }, fields[3]["SelectionValues"].Select(v => (string)v));
             Assert.Equal("1001", (string)fields[4]["Default"]);
             Assert.True((bool)fields[4]["Mandatory"]);
+        }
 
-            // The request types without a server: no endpoint is configured for that service.
-            Assert.Contains("no endpoint address", Send("createRequest", null, HttpStatusCode.NotFound));
+        [Fact]
+        public void CreateRequest_ListsTheVisibleRequestTypesOfTheConfiguredErp()
+        {
+            // Web.config's client endpoint for the request-type service: the ERP at this machine's default port.
+            using (var erp = new ErpServer(null))
+            {
+                erp.Start(8091);
+                JToken types = Post("createRequest", null);
+                Assert.Equal(new[] { "100 - Leave request", "200 - Purchase request" }, types.Select(t => (string)t["CompleteDescription"]));
+            }
         }
 
         [Fact]
