@@ -881,18 +881,21 @@ CREATE FUNCTION createupdatelicense(isnew boolean DEFAULT NULL, "user" text DEFA
         numconnection int DEFAULT NULL, maxusers int DEFAULT NULL, level text DEFAULT NULL)
 RETURNS TABLE (result int) LANGUAGE plpgsql AS $$
 #variable_conflict use_column
-DECLARE lid int;
+DECLARE
+    lid int;
+    -- The level arrives as a name of KSLicense.LicenseLevels; KS is the master level's too.
+    lvl text := CASE WHEN upper(createupdatelicense.level) = 'KS' THEN 'M' ELSE upper(left(createupdatelicense.level, 1)) END;
 BEGIN
     IF coalesce(createupdatelicense.isnew, false) THEN
         INSERT INTO license (liccode, licowner, lictype, liclevel, expirationdate, maxusers, numconnections,
                              ksversion, server)
         VALUES (createupdatelicense.licensecode, createupdatelicense.owner, createupdatelicense.licensetype,
-                left(createupdatelicense.level, 1), createupdatelicense.expirationdate, createupdatelicense.maxusers,
+                lvl, createupdatelicense.expirationdate, createupdatelicense.maxusers,
                 createupdatelicense.numconnection, createupdatelicense.version, createupdatelicense.servername)
         RETURNING license.licid INTO lid;
     ELSE
         UPDATE license SET liccode = createupdatelicense.licensecode, licowner = createupdatelicense.owner,
-            lictype = createupdatelicense.licensetype, liclevel = left(createupdatelicense.level, 1),
+            lictype = createupdatelicense.licensetype, liclevel = lvl,
             expirationdate = createupdatelicense.expirationdate, maxusers = createupdatelicense.maxusers,
             numconnections = createupdatelicense.numconnection, ksversion = createupdatelicense.version,
             server = createupdatelicense.servername

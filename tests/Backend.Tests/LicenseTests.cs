@@ -1,5 +1,9 @@
 using System;
+using System.Linq;
+using System.Data.SqlClient;
+using KSDAO;
 using KSLicenseUtility;
+using KSLogger;
 using MitaVel;
 using Xunit;
 
@@ -9,6 +13,7 @@ namespace Backend.Tests
     /// The licence rules of KSLicenseValidator. No licence code is made here: only refusals and
     /// the rules that don't need a valid code are checked.
     /// </summary>
+    [Collection("WebApi")]
     public class LicenseTests
     {
         private static KSLicense License(string type, DateTime expires)
@@ -45,6 +50,34 @@ namespace Backend.Tests
 
             Assert.True(KSLicenseValidator.IsEntitlementAllowed(expired, Entitlement(EntitlementsEnum.LOGIN)));
             Assert.False(KSLicenseValidator.IsEntitlementAllowed(expired, Entitlement(EntitlementsEnum.Service_Generate_Actions)));
+        }
+
+        [Fact]
+        public void SavedLicence_IsReadBackAtItsLevel()
+        {
+            // Not a valid licence (no code is made here), removed again; alone, as the Web API's tests
+            // that expect no licence run (collection "WebApi").
+            var dao = new LicenseDAO(KSLoggerFactory.getInstance().getKSLogger("Service"));
+            foreach (KSLicense.LicenseLevels level in new[] { KSLicense.LicenseLevels.MASTER, KSLicense.LicenseLevels.APPLICATION })
+            {
+                KSLicense license = License("CORE", DateTime.Today.AddDays(30));
+                license.LicenseLevel = level;
+                int id = dao.CreateUpdateLicense(license);
+                try
+                {
+                    Assert.Equal(level, dao.GetLicenses().Single(l => l.Id == id).LicenseLevel);
+                }
+                finally
+                {
+                    using (var con = new SqlConnection(KSSQLHelper.GetConnectionStringByName("KS_Object")))
+                    {
+                        con.Open();
+                        var delete = new SqlCommand("DELETE FROM dbo.[license] WHERE licid = @id", con);
+                        delete.Parameters.AddWithValue("@id", id);
+                        delete.ExecuteNonQuery();
+                    }
+                }
+            }
         }
 
         [Fact]
