@@ -198,8 +198,8 @@ END
 $$;
 
 -- Deletes a folder or an application (type 'folder' / 'application'; any node when not given)
--- with everything under it; the queries of the applications deleted go with them. The count is
--- the tree nodes deleted.
+-- with everything under it; the applications' queries, events, reports, charts, Basic scripts and
+-- web API definitions go with them. The count is the tree nodes deleted.
 CREATE FUNCTION deleteapporfolder(apporfolderid int DEFAULT NULL, type text DEFAULT NULL)
 RETURNS TABLE (rowcount int) LANGUAGE plpgsql AS $$
 DECLARE
@@ -219,6 +219,11 @@ BEGIN
         RETURN QUERY SELECT 0;
         RETURN;
     END IF;
+    -- What the applications hold, removed as the single deletes remove it.
+    PERFORM deleteevent(e.id) FROM event e WHERE e.application_id = ANY (ids);
+    PERFORM deletereport(r.id) FROM report r WHERE r.application_id = ANY (ids);
+    PERFORM deletebasicscript(s.id) FROM script s WHERE s.application_id = ANY (ids);
+    PERFORM deletewebapi(w.id) FROM webapi w WHERE w.application_id = ANY (ids);
     DELETE FROM query q WHERE q.application_id = ANY (ids);
     DELETE FROM appslist a WHERE a.id = ANY (ids);
     RETURN QUERY SELECT cardinality(ids);

@@ -172,6 +172,46 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void DeletedFolder_TakesItsApplicationsEventsChartsAndReports_AnotherApplicationKeepsItsOwn()
+        {
+            int connectionId = SaveConnection();
+            int folderId = (int)Post("eventDesigner/appEvents/saveFolder", new { isNew = true, Description = Unique("Folder"), Owner_id = 0, CreatedBy = "tester" });
+            int goneId = SaveApplication(connectionId, folderId), keptId = SaveApplication(connectionId);
+            int scheduleId = (int)Post("appEvents/saveSchedule", new
+            {
+                IsNew = true, Id = 0, Text = Unique("Daily"), Active = true, Frequency = Schedule.FREQUENCY_DAILY, Daily_Time = new DateTime(2024, 1, 1, 7, 30, 0),
+                Days_7 = "1111111", Months_12 = "111111111111", First_date = new DateTime(2024, 1, 1), CreatedBy = "tester"
+            });
+            foreach (int appId in new[] { goneId, keptId })
+            {
+                Post("appEvents/saveEvent", new { isNew = true, Id = 0, Text = Unique("Daily"), Priority = 3, active = true, CreatedBy = "tester", Application = new { Id = appId }, EventSchedule = new { Id = scheduleId, ScheduleType = 0 }, deliverables = new object[0] });
+                Post("appEvents/saveReport", new { isNew = true, Id = 0, name = Unique("Customers"), reportType = 0, fileSpec = "/nonexistent/customers.rpt", application = new { Id = appId }, CreatedBy = "tester" });
+                using (var con = new SqlConnection(KSSQLHelper.GetConnectionStringByName("KS_Object")))
+                {
+                    con.Open();
+                    var chart = new SqlCommand("INSERT INTO dbo.[report] (application_id, type, name, parameter_types) VALUES (@a, 1, 'Pie', '{type}\u0001pie')", con);
+                    chart.Parameters.AddWithValue("@a", appId);
+                    chart.ExecuteNonQuery();
+                }
+            }
+            int keptEvent = (int)Post("appEvents/eventsList", new { Id = keptId }).Single()["Id"];
+            int goneEvent = (int)Post("appEvents/eventsList", new { Id = goneId }).Single()["Id"];
+
+            Post("eventDesigner/appEvents/deleteAppOrFolder", new { Id = folderId, Type = (int)KSEntity.EntityTypes.Folder });
+
+            foreach (string list in new[] { "appEvents/eventsList", "appEvents/getListOfCharts", "appEvents/getListOfReports" })
+            {
+                Assert.Empty(Post(list, new { Id = goneId }));
+                Assert.Single(Post(list, new { Id = keptId }));
+            }
+            // The service schedules the kept application's event only.
+            var dao = new SchedulerDAO(null);
+            List<Schedule> scheduled = dao.GetScheduleDetails(0, dao.GetHolidayDetails(), DateTime.Now, null);
+            Assert.Contains(scheduled, e => e.SectionId == keptEvent);
+            Assert.DoesNotContain(scheduled, e => e.SectionId == goneEvent);
+        }
+
+        [Fact]
         public void Connection_IsSavedListedTestedAndDeleted_AWrongOneFailsItsTest()
         {
             string name = Unique("Sample client");
