@@ -3,8 +3,10 @@
 -- status code, renewed at each check with that outcome) and the messages read (inbox, written by
 -- ERSDAO.InsertEmailResponseToInbox with the columns ERSModule fills from the inbox's schema).
 -- The lists (type): 'checked' = checks without error, 'error' = checks with an error code,
--- 'received' = the messages. Dates filter the check's / message's created_dt; userId does not
--- filter yet.
+-- 'received' = the messages. Dates filter the check's / message's created_dt; a user (userId;
+-- none, "-1", "0": all) sees the mailboxes the user may reach, as KS_Object's e-mail account lists
+-- give them (ks_access_can of ks_object/82_admin.sql): its tables admin and admin_access are
+-- schema ko here, through postgres_fdw (as ks_epak reaches ks_object).
 
 CREATE TABLE inbox_status (
     id               serial PRIMARY KEY,
@@ -86,6 +88,22 @@ BEGIN
 END
 $$;
 
+SELECT current_user AS pguser \gset
+CREATE SERVER ks_object FOREIGN DATA WRAPPER postgres_fdw OPTIONS (host '127.0.0.1', port :'pgport', dbname 'ks_object');
+CREATE USER MAPPING FOR CURRENT_USER SERVER ks_object OPTIONS (user :'pguser', password :'pgpassword');
+CREATE SCHEMA ko;
+IMPORT FOREIGN SCHEMA public LIMIT TO (admin, admin_access) FROM SERVER ks_object INTO ko;
+
+-- The mailboxes the user may see: NULL for all (no user, or all accounts), else those listed.
+CREATE FUNCTION inbox_user_accounts(userid text)
+RETURNS int[] LANGUAGE sql STABLE AS $$
+    SELECT CASE WHEN coalesce(nullif(inbox_user_accounts.userid, '')::int, 0) <= 0
+                  OR coalesce((SELECT a.allaccounts FROM ko.admin a WHERE a.id = inbox_user_accounts.userid::int), false)
+                THEN NULL
+                ELSE ARRAY(SELECT x.object_id FROM ko.admin_access x
+                           WHERE x.user_id = inbox_user_accounts.userid::int AND x.kind = 'email') END
+$$;
+
 CREATE FUNCTION getemailresponse(type text DEFAULT NULL, startdate timestamp DEFAULT NULL,
                                  enddate timestamp DEFAULT NULL, userid text DEFAULT NULL)
 RETURNS TABLE ("ID" int, "EmailAccountDescription" text, "EmailType" varchar, "Error" int,
@@ -93,23 +111,27 @@ RETURNS TABLE ("ID" int, "EmailAccountDescription" text, "EmailType" varchar, "E
                "FromPath" text, "Subject" text, "MessageText" text, "Attachments" text,
                "Received" timestamp, "Posted" boolean, "TimePosted" timestamp)
 LANGUAGE sql STABLE AS $$
+    WITH seen AS (SELECT inbox_user_accounts(getemailresponse.userid) AS ids)
     SELECT s.id, s.email_account, s.mail_type, s.status, s.description, s.message_count, s.created_dt,
            NULL::text, NULL::text, NULL::text, NULL::text, NULL::text, NULL::timestamp, NULL::boolean,
            NULL::timestamp
-    FROM inbox_status s
+    FROM inbox_status s, seen
     WHERE ((lower(getemailresponse.type) = 'checked' AND s.status = 0)
            OR (lower(getemailresponse.type) = 'error' AND s.status <> 0))
       AND (getemailresponse.startdate IS NULL OR s.created_dt >= getemailresponse.startdate)
       AND (getemailresponse.enddate IS NULL OR s.created_dt < date_trunc('day', getemailresponse.enddate) + interval '1 day')
+      AND (seen.ids IS NULL OR s.email_account_id = ANY (seen.ids))
     UNION ALL
-    SELECT i.id, i.email_account, NULL::varchar, NULL::int, NULL::text, NULL::int, NULL::timestamp,
+    SELECT i.id, i.email_account, (SELECT s.mail_type FROM inbox_status s WHERE s.email_account_id = i.email_account_id
+                                   ORDER BY s.created_dt DESC LIMIT 1), NULL::int, NULL::text, NULL::int, NULL::timestamp,
            i.to_names, coalesce(i.from_path, i.from_root), i.subject,
            coalesce(nullif(i.message, ''), i.html_message), i.attachment_names,
            coalesce(i.received_dt, i.received), i.posted, i.posted_dt
-    FROM inbox i
+    FROM inbox i, seen
     WHERE lower(getemailresponse.type) = 'received'
       AND (getemailresponse.startdate IS NULL OR i.created_dt >= getemailresponse.startdate)
       AND (getemailresponse.enddate IS NULL OR i.created_dt < date_trunc('day', getemailresponse.enddate) + interval '1 day')
+      AND (seen.ids IS NULL OR i.email_account_id = ANY (seen.ids))
     ORDER BY 7 DESC NULLS LAST, 13 DESC NULLS LAST, 1 DESC
 $$;
 

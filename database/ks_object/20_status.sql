@@ -1,21 +1,22 @@
 -- Module status procedures (UtilityDAO, ServiceDAO): the service's and modules' status rows and
 -- the requests to start a module.
 
--- One row per server id, inserted the first time a module reports.
+-- One row per server id, inserted the first time a module reports; server is the module's name
+-- (the changing user each module reports: KSModule's name, "Scheduler" for the service host).
 CREATE FUNCTION updatestatus(changed_version text DEFAULT NULL, "current" text DEFAULT NULL,
                              computername text DEFAULT NULL, username text DEFAULT NULL,
                              osversion text DEFAULT NULL, osplatform text DEFAULT NULL,
                              description text DEFAULT NULL, changed_dt timestamp DEFAULT NULL,
                              changeduser text DEFAULT NULL, serverid int DEFAULT NULL)
 RETURNS void LANGUAGE sql AS $$
-    INSERT INTO status AS s (serverid, "current", description, computername, username, osversion,
+    INSERT INTO status AS s (serverid, server, "current", description, computername, username, osversion,
                              osplatform, changed_user, changed_dt, changed_version)
-    VALUES (updatestatus.serverid, updatestatus."current", updatestatus.description,
+    VALUES (updatestatus.serverid, updatestatus.changeduser, updatestatus."current", updatestatus.description,
             updatestatus.computername, updatestatus.username, updatestatus.osversion,
             updatestatus.osplatform, updatestatus.changeduser,
             coalesce(updatestatus.changed_dt, LOCALTIMESTAMP), updatestatus.changed_version)
     ON CONFLICT (serverid) DO UPDATE
-        SET "current" = EXCLUDED."current", description = EXCLUDED.description,
+        SET server = EXCLUDED.server, "current" = EXCLUDED."current", description = EXCLUDED.description,
             computername = EXCLUDED.computername, username = EXCLUDED.username,
             osversion = EXCLUDED.osversion, osplatform = EXCLUDED.osplatform,
             changed_user = EXCLUDED.changed_user, changed_dt = EXCLUDED.changed_dt,

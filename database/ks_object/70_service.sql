@@ -87,7 +87,8 @@ $$;
 
 -- One row per active event with an active schedule; the code computes the next run from
 -- last_run_date, the newest pending run written for the event. number_of_events limits the rows
--- (0: all). userid ("-1": all users) does not filter yet.
+-- (0: all); a user sees the events of the applications the user may see, as in the monitor's
+-- lists ("-1", "0": all users). plpgsql: the applications and last_checked come with later files.
 CREATE FUNCTION getscheduledetails(number_of_events int DEFAULT 0, userid text DEFAULT '-1')
 RETURNS TABLE (id int, section_id int, section int, event_description text,
                frequency_description text, application_name text, "Last_dt" timestamp,
@@ -98,18 +99,23 @@ RETURNS TABLE (id int, section_id int, section int, event_description text,
                "JobStreamId" int, "JobStreamName" text, "LastCheckedDate" timestamp, "MAPPING" text,
                "ApplicationID" int, created_version varchar, "Freq" varchar, changed_dt timestamp,
                last_run_date timestamp)
-LANGUAGE sql STABLE AS $$
-    SELECT s.id, e.id, 500, e.description, s.frequency::text, NULL::text, NULL::timestamp,
+LANGUAGE plpgsql STABLE AS $$
+#variable_conflict use_column
+BEGIN
+    RETURN QUERY
+    SELECT s.id, e.id, 500, e.description, s.frequency::text, a.description::text, NULL::timestamp,
            s.days, s.months, s.first_dt, s.start_time, s.end_time, e.holidays, s.minutes,
            s.week_day, s.month_day, s.annual_day, s.annual_dt, s.daily_time, e.schedule_type,
-           e.connection_id, e.priority, e.reuse, e.id, 0, NULL::text, NULL::timestamp, NULL::text,
+           e.connection_id, e.priority, e.reuse, e.id, 0, NULL::text, e.last_checked, NULL::text,
            e.application_id, s.created_version, s.frequency, s.changed_dt,
            (SELECT max(o.created_dt) FROM out_sql o WHERE o.section = 500 AND o.section_id = e.id)
     FROM event e
     JOIN schedule s ON s.id = e.schedule_id
-    WHERE e.active AND s.active
+    LEFT JOIN appslist a ON a.id = e.application_id
+    WHERE e.active AND s.active AND monitor_user_sees(nullif(getscheduledetails.userid, '')::int, e.application_id)
     ORDER BY e.priority, e.id
-    LIMIT CASE WHEN getscheduledetails.number_of_events > 0 THEN getscheduledetails.number_of_events END
+    LIMIT CASE WHEN getscheduledetails.number_of_events > 0 THEN getscheduledetails.number_of_events END;
+END
 $$;
 
 -- A pending run of an event; ExecuteNonQuery's count (1) is what InsertEventDetails returns.

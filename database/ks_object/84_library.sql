@@ -728,7 +728,10 @@ $$;
 -- ---------------------------------------------------------------------------------------------
 -- What a triggered event produced: one row per deliverable of the package (the out_* rows of
 -- 85_monitor.sql). Item is the table's name; the other columns carry what the deliverable list
--- shows for that kind (address, webcast name, report, SQL, file, program, web API).
+-- shows for that kind (address, webcast name, report, SQL, file, program, web API). An e-mail,
+-- webcast or copy that carries the package's reports or files has one row per such attachment
+-- (attachment, 87_synergy.sql); haveFileAttached: it carries files and the event has its own
+-- (getAttachmentForEventDeliverables lists them).
 
 CREATE FUNCTION getdeliverableinformation(packageid int DEFAULT NULL)
 RETURNS TABLE ("Item" text, "outMailID" int, "outMailComplete" boolean, "outMailStatus" int, "UserID" int,
@@ -742,33 +745,35 @@ BEGIN
     RETURN QUERY
     SELECT x.item, x.id, x.complete, x.status, x.target_id, x.changed_dt, x.report, x.address, x.webname,
            x.files, x.c6, x.c7, x.cc,
-           COALESCE(u.name, c.description)::text, u.company::text, x.section_id, NULL::int, false, x.webapi,
-           NULL::text
+           COALESCE(u.name, c.description)::text, u.company::text, x.section_id, a.package_id,
+           x.with_files AND EXISTS (SELECT 1 FROM event_file f WHERE f.section = 500 AND f.section_id = x.section_id),
+           x.webapi, a.filename
     FROM (
         SELECT 'out_email'::text AS item, o.id, o.complete, o.status, o.target_section, o.target_id, o.changed_dt,
                NULL::text AS report, o.address, NULL::text AS webname, NULL::text AS files, NULL::text AS c6,
-               NULL::text AS c7, o.address_cc AS cc, o.section_id, NULL::text AS webapi
+               NULL::text AS c7, o.address_cc AS cc, o.section_id, NULL::text AS webapi,
+               o.email_files AS with_files, o.email_reports AS with_reports
         FROM out_email o WHERE o.package_id = getdeliverableinformation.packageid
         UNION ALL
         SELECT 'out_sms', o.id, o.complete, o.status, o.target_section, o.target_id, o.changed_dt, NULL, o.number,
-               NULL, NULL, NULL, NULL, NULL, o.section_id, NULL
+               NULL, NULL, NULL, NULL, NULL, o.section_id, NULL, false, false
         FROM out_sms o WHERE o.package_id = getdeliverableinformation.packageid
         UNION ALL
         SELECT 'out_webcast', o.id, o.complete, o.status, o.target_section, o.target_id, o.changed_dt, NULL, NULL,
-               o.webname, NULL, NULL, NULL, NULL, o.section_id, NULL
+               o.webname, NULL, NULL, NULL, NULL, o.section_id, NULL, o.webcast_files, o.webcast_reports
         FROM out_webcast o WHERE o.package_id = getdeliverableinformation.packageid
         UNION ALL
         SELECT 'out_copy', o.id, o.complete, o.status, o.target_section, o.target_id, o.changed_dt, NULL, o.location,
-               NULL, NULL, NULL, NULL, NULL, o.section_id, NULL
+               NULL, NULL, NULL, NULL, NULL, o.section_id, NULL, o.copy_files, o.copy_reports
         FROM out_copy o WHERE o.package_id = getdeliverableinformation.packageid
         UNION ALL
         SELECT 'out_reports', o.id, o.complete, o.status, NULL::int, NULL::int, o.changed_dt, r.name, o.printfilename,
-               NULL, o.report_id::text, NULL, NULL, NULL, o.section_id, NULL
+               NULL, o.report_id::text, NULL, NULL, NULL, o.section_id, NULL, false, false
         FROM out_reports o LEFT JOIN report r ON r.id = o.report_id
         WHERE o.package_id = getdeliverableinformation.packageid
         UNION ALL
         SELECT 'out_action', o.id, o.complete, o.status, NULL::int, NULL::int, o.changed_dt, NULL, NULL, NULL, NULL,
-               o.submitsql, o.createfilespec, o.runprogram, o.section_id, w.description
+               o.submitsql, o.createfilespec, o.runprogram, o.section_id, w.description, false, false
         FROM out_action o
         LEFT JOIN deliverable d ON d.id = o.webapideliverable_id
         LEFT JOIN webapi w ON w.id = d.target_id
@@ -776,6 +781,15 @@ BEGIN
     ) x
     LEFT JOIN "user" u ON x.target_section = 3000 AND u.id = x.target_id
     LEFT JOIN computer c ON x.target_section = 2000 AND c.id = x.target_id
-    ORDER BY x.item, x.id;
+    LEFT JOIN attachment a ON a.package_id = getdeliverableinformation.packageid
+        AND CASE WHEN a.report_id <> 0 THEN x.with_reports ELSE x.with_files AND a.webcaster_id = 0 END
+    ORDER BY x.item, x.id, a.id;
 END
+$$;
+
+-- The event's own files (DeliverableDAO.GetAttachmentForEventDeliverables; sectionId: the event).
+CREATE FUNCTION getattachmentforeventdeliverables(sectionid int DEFAULT NULL)
+RETURNS TABLE (filename text) LANGUAGE sql STABLE AS $$
+    SELECT f.filename FROM event_file f
+    WHERE f.section = 500 AND f.section_id = getattachmentforeventdeliverables.sectionid ORDER BY f.id
 $$;

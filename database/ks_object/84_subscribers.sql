@@ -546,14 +546,18 @@ END
 $$;
 
 -- Job streams: the mappings that are not a subscriber mapping ('S'); mapping lists the events'
--- ids in their order ("12, 7, 30"). appsWithNoEditPermission is 0 (no per-user rights).
+-- ids in their order ("12, 7, 30"). appsWithNoEditPermission: the applications of those events
+-- that the user in session may not reach.
 CREATE FUNCTION getlistofjobstreams(userinsessionid int DEFAULT NULL)
 RETURNS TABLE (id int, description text, active boolean, sqlobject_id int, mapping text, notes text,
                created_user varchar, changed_user varchar, created_dt timestamp, changed_dt timestamp,
                created_version varchar, changed_version varchar, mapping_type text, "appsWithNoEditPermission" int)
 LANGUAGE sql STABLE AS $$
     SELECT s.id, s.description, s.active, s.sqlobject_id, s.mapping, s.notes, s.created_user, s.changed_user,
-           s.created_dt, s.changed_dt, s.created_version, s.changed_version, s.mapping_type, 0
+           s.created_dt, s.changed_dt, s.created_version, s.changed_version, s.mapping_type,
+           (SELECT count(DISTINCT e.application_id)::int FROM event e
+            WHERE e.id::text = ANY (string_to_array(replace(s.mapping, ' ', ''), ','))
+              AND NOT ks_access_can(getlistofjobstreams.userinsessionid, 'application', e.application_id))
     FROM submapping s WHERE s.mapping_type IS DISTINCT FROM 'S'
       AND NOT EXISTS (SELECT 1 FROM subscriber_group g WHERE g.mapping_id = s.id)
     ORDER BY lower(s.description), s.id

@@ -120,7 +120,8 @@ RETURNS TABLE (count int) LANGUAGE sql STABLE AS $$
     SELECT count(*)::int FROM email e WHERE e.active AND e.popload
 $$;
 
--- The OAuth2 accounts whose tokens the validator keeps fresh (the portal's 'Default' accounts).
+-- The OAuth2 accounts whose tokens the validator keeps fresh (the portal's 'Default' accounts):
+-- active, not marked invalid by an earlier refresh, with a refresh token.
 CREATE FUNCTION getemailoauth2list()
 RETURNS TABLE (id int, description text, loginname text, smtpservername text, client_id text,
                client_secret text, tenant_id text, access_token text, refresh_token text,
@@ -128,7 +129,8 @@ RETURNS TABLE (id int, description text, loginname text, smtpservername text, cl
 LANGUAGE sql STABLE AS $$
     SELECT e.id, e.description::text, e.loginname, e.smtpservername, e.client_id, e.client_secret,
            e.tenant_id, e.access_token, e.refresh_token, e.expires_on
-    FROM email e WHERE upper(e.mail_type) IN ('OAUTH2', 'DEFAULT') AND e.active ORDER BY e.id
+    FROM email e WHERE upper(e.mail_type) IN ('OAUTH2', 'DEFAULT') AND e.active AND e.is_credential_valid
+                       AND coalesce(e.refresh_token, '') <> '' ORDER BY e.id
 $$;
 
 -- Office 365 / Gmail change tracking of an account.

@@ -336,14 +336,16 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void ModuleStatus_IsListedAndPausedFromTheWebApi()
+        public void ModuleStatus_IsListedWithItsModuleName_AndPausedFromTheWebApi()
         {
             const int serverId = 90;
-            new UtilityDAO(null).UpdateStatus(new Status { ServerId = serverId, Current = "Running", ComputerName = "host", ModifiedBy = "service" });
+            // As a module writes its status: the changing user is the module's name.
+            new UtilityDAO(null).UpdateStatus(new Status { ServerId = serverId, Current = "Running", ComputerName = "host", ModifiedBy = "Copy" });
             try
             {
                 Func<JToken> module = () => Ok("moduleStatus/getModuleStatus", get: true).Single(s => (int)s["serverId"] == serverId);
                 Assert.Equal("Running", (string)module()["status"]);
+                Assert.Equal("Copy", (string)module()["module"]);
                 Assert.Equal("Y", (string)module()["moduleDisableStatus"]);
                 Assert.Equal(1, (int)Ok("moduleStatus/updateStatusModuleStatus", new { serverId, moduleDisableStatus = "Y", ModifiedBy = "admin" }));
                 Assert.Equal("N", (string)module()["moduleDisableStatus"]);

@@ -367,20 +367,23 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void Deliverables_OfATriggeredEventsPackage_AreListed()
+        public void Deliverables_OfATriggeredEventsPackage_AreListedWithTheirFiles()
         {
             int appId = SaveApplication();
             int groupId = SaveGroup(UsersTop, 3000, Unique("Readers"));
             int userId = SaveUser(groupId, "Bob Reader", "bob@example.invalid");
-            int id = SaveEvent(NewEvent(appId, Unique("Delivered")), appId);
+            var files = new { DeliverableType = (int)DeliverableTypes.File, deliverableOrder = 2, files = new[] { new { fileName = "/tmp/terms.pdf", isNew = true } } };
+            int id = SaveEvent(NewEvent(appId, Unique("Delivered"), files), appId);
 
-            // What the DB module writes for a triggered event: its package and an e-mail to the user.
+            // What the DB module writes for a triggered event: its package with an attached file and
+            // an e-mail to the user that carries the files.
             var package = new Package { isNew = true, Section = 500, SectionID = id, Application = new KS_Application { Id = appId }, Event = "Delivered", Subject = "s", CreatedBy = "DB", ModifiedBy = "DB" };
             new PackageDAO(null).SaveUpdatePackage(package);
+            new KSDBDAO(null).CreateAttachment(new Attachment { Section = 500, Section_ID = id, Package_ID = package.Id, FileName = "/tmp/orders.csv", CreateDate = DateTime.Now, ModifiedDate = DateTime.Now, CreatedBy = "DB", ModifiedBy = "DB" });
             int mailId = new EmailDAO(null).SaveUpdateEmail(new Email
             {
                 IsNew = true, Section = 500, Section_Id = id, Package_Id = package.Id, Target_Section = 3000, Target_Id = userId,
-                Address = "bob@example.invalid", CreatedBy = "DB", ModifiedBy = "DB", CreateDate = DateTime.Now
+                Address = "bob@example.invalid", Email_File = true, CreatedBy = "DB", ModifiedBy = "DB", CreateDate = DateTime.Now
             });
 
             JToken item = Post("appEvents/deliverables/getDeliverables", new { PackageID = package.Id }).Single();
@@ -388,6 +391,9 @@ namespace Backend.Tests
             Assert.Equal(mailId, (int)item["Id"]);
             Assert.Equal("bob@example.invalid", (string)item["reportSize"]); // the address column of the list
             Assert.Equal("Bob Reader", (string)item["CreatedBy"]);            // the subscriber's name
+            Assert.True((bool)item["haveAttachedFile"]);
+            Assert.Equal(package.Id, (int)item["attachmentPackageId"]);
+            Assert.Equal(new[] { "/tmp/terms.pdf", "/tmp/orders.csv" }, item["attachmentFileName"].Select(f => (string)f)); // the event's, the package's
         }
 
         // ---- Basic scripts, reports, web APIs ------------------------------------------------------
@@ -634,6 +640,13 @@ namespace Backend.Tests
             Assert.Equal(name, (string)listed["Description"]);
             Assert.Equal(second + ", " + first, (string)listed["Mapping"]);
             Assert.True((bool)listed["CanBeEdited"]);
+            // A user who may not reach the events' application may not edit the stream.
+            int restricted = (int)Post("admin/saveKSUser", new
+            {
+                Id = -1, isNew = true, username = Unique("streamer").Replace(" ", ""), password = WebApiTests.UiEncrypt("secret-1"), role = new { Id = 1 },
+                active = true, CreatedBy = "tester", allRoles = true, allAccounts = true, allApplications = false, allSubscribers = true, allConnections = true
+            });
+            Assert.False((bool)Post("jobStream/getJobStreams", restricted.ToString()).Single(j => (int)j["ID"] == id)["CanBeEdited"]);
 
             Assert.Equal(1, (int)Post("jobStream/deleteJobStreamData", id.ToString()));
             Assert.DoesNotContain(Post("jobStream/getJobStreams", _userId.ToString()), j => (int)j["ID"] == id);

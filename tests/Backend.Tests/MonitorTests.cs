@@ -368,6 +368,23 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void EmailResponses_OfAMailbox_AreListedOnlyToUsersWhoMayReachIt()
+        {
+            int account = new Random().Next(100000, 900000), reader, other;
+            int checkedId = new ERSDAO(null).UpsertERSInboxStatus(0, "", "Private mailbox", account, "IMAP", 1, DateTime.Now, "2018.10.0");
+            using (SqlConnection con = Open())
+            {
+                Func<int> user = () => (int)new SqlCommand("INSERT INTO admin (username, allaccounts) VALUES ('" + Guid.NewGuid() + "', false) RETURNING id", con).ExecuteScalar();
+                reader = user();
+                other = user();
+                new SqlCommand("INSERT INTO admin_access (user_id, kind, object_id) VALUES (" + reader + ", 'email', " + account + ")", con).ExecuteNonQuery();
+            }
+            Func<int, JObject> listed = user => Row(JArray.Parse(Send(HttpMethod.Get, "emailResponse/getEmailResponses?startDate=" + Today + "&endDate=" + Today + "&type=checked", null, user.ToString())), checkedId);
+            Assert.NotNull(listed(reader));
+            Assert.Null(listed(other));
+        }
+
+        [Fact]
         public void Scheduler_ListsSchedulesInNextRunOrder_SkippingHolidays()
         {
             DateTime tomorrow = DateTime.Today.AddDays(1), after = DateTime.Today.AddDays(2);
@@ -400,6 +417,25 @@ namespace Backend.Tests
             {
                 new HolidayDAO(null).DeleteHolidayData(holiday);
             }
+        }
+
+        [Fact]
+        public void Scheduler_ShowsTheApplicationAndLastCheck_OnlyToUsersWhoMaySeeTheApplication()
+        {
+            int eventId, restricted;
+            using (SqlConnection con = Open())
+            {
+                Func<string, int> scalar = sql => (int)new SqlCommand(sql, con).ExecuteScalar();
+                int application = scalar("INSERT INTO appslist (icode, description) VALUES ('0', 'Scheduled app') RETURNING id");
+                restricted = scalar("INSERT INTO admin (username, allapplications) VALUES ('" + Guid.NewGuid() + "', false) RETURNING id");
+                eventId = scalar("INSERT INTO event (description, application_id, last_checked, schedule_id) VALUES ('checked daily', " + application + ", '2030-01-02 03:04', " +
+                                 scalar("INSERT INTO schedule (description, frequency, daily_time, days, months) VALUES ('at six', 'Daily', '1900-01-01 06:00', '1111111', '111111111111') RETURNING id") + ") RETURNING id");
+            }
+            Func<int, JObject> listed = user => JArray.Parse(Send(HttpMethod.Get, "sheduler/getSchedulerDetails", null, user.ToString())).Cast<JObject>().SingleOrDefault(s => (int)F(s, "SectionId") == eventId);
+            JObject row = listed(1);
+            Assert.Equal("Scheduled app", (string)F(row, "ApplicationName"));
+            Assert.Equal(new DateTime(2030, 1, 2, 3, 4, 0), (DateTime)F(row, "LastCheckedDate"));
+            Assert.Null(listed(restricted));
         }
     }
 }
