@@ -105,7 +105,7 @@ namespace DataWebApi.App_Start
 			// To generate the tokens from WebApi / Setting up the token endpoint.
 			OAuthAuthorizationServerOptions oAuthServerOptions = new OAuthAuthorizationServerOptions
 			{
-				AllowInsecureHttp = true,
+				AllowInsecureHttp = Convert.ToBoolean(ConfigurationManager.AppSettings["allowInsecureHttp"]),
 				TokenEndpointPath = new PathString("/token"),
 				AccessTokenExpireTimeSpan = TimeSpan.FromMinutes(Convert.ToDouble(accessTokenTime)),
 				Provider = AuthorizationServerProvider,
