@@ -124,6 +124,7 @@ namespace DataWebApi
                     response.StatusCode = 403;
                     response.ReasonPhrase = _reasonPhrase;
                 }, context.Response);
+                context.RequestCompleted();
             }
 
             return Task.FromResult<object>(null);

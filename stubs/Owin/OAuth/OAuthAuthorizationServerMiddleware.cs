@@ -98,6 +98,8 @@ namespace Microsoft.Owin.Security.OAuth
 
             var tokenEndpointContext = new OAuthTokenEndpointContext(context, _options, granted, new ReadableStringCollection(form));
             await provider.TokenEndpoint(tokenEndpointContext);
+            if (tokenEndpointContext.IsRequestCompleted)
+                return;
 
             var accessTicket = new AuthenticationTicket(tokenEndpointContext.Identity, tokenEndpointContext.Properties);
             string accessToken = TicketProtector.AccessToken.Protect(accessTicket);

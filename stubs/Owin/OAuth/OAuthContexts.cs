@@ -175,5 +175,13 @@ namespace Microsoft.Owin.Security.OAuth
 
         /// <summary>Written into the token response after the standard values; starts with the ticket's properties.</summary>
         public IDictionary<string, object> AdditionalResponseParameters { get; private set; }
+
+        /// <summary>True once the provider has answered the request itself: no token is written.</summary>
+        public bool IsRequestCompleted { get; private set; }
+
+        public void RequestCompleted()
+        {
+            IsRequestCompleted = true;
+        }
     }
 }
