@@ -61,6 +61,10 @@ namespace DataWebApi.Controllers.Admin
         [HttpPost]
         public IHttpActionResult getWebConfigByKey([FromUri] string paramKey)
         {
+            if (paramKey != null && paramKey.IndexOf("secret", StringComparison.OrdinalIgnoreCase) >= 0)
+            {
+                return StatusCode(HttpStatusCode.Forbidden);
+            }
             return Ok(ConfigurationManager.AppSettings[paramKey]);
         }
 
@@ -496,28 +500,31 @@ namespace DataWebApi.Controllers.Admin
         {
             string method = "GetEmailBySessionState";
             EmailTransport email = new EmailTransport();
+            var cancellationToken = new CancellationTokenSource();
             try
             {
                 logger.EntryMessage(className, method);
                 List<CancellationTokenSource> listCancellation = new List<CancellationTokenSource>();
-                var cancellationToken = new CancellationTokenSource();
 
-                if (cancellationKeyValue.TryGetValue(sessionState, out listCancellation))
+                lock (cancellationKeyValue)
                 {
-
-                    foreach (var item in listCancellation)
+                    if (cancellationKeyValue.TryGetValue(sessionState, out listCancellation))
                     {
-                        //cancels another's thread
-                        item.Cancel();
-                    }
-                }
-                else
-                {
-                    listCancellation = new List<CancellationTokenSource>();
-                    cancellationKeyValue.Add(sessionState, listCancellation);
-                }
 
-                listCancellation.Add(cancellationToken);
+                        foreach (var item in listCancellation)
+                        {
+                            //cancels another's thread
+                            item.Cancel();
+                        }
+                    }
+                    else
+                    {
+                        listCancellation = new List<CancellationTokenSource>();
+                        cancellationKeyValue.Add(sessionState, listCancellation);
+                    }
+
+                    listCancellation.Add(cancellationToken);
+                }
 
                 email = RunFunction(email, sessionState, cancellationToken);
 
@@ -544,6 +551,18 @@ namespace DataWebApi.Controllers.Admin
 
             finally
             {
+                lock (cancellationKeyValue)
+                {
+                    List<CancellationTokenSource> sessionList;
+                    if (sessionState != null && cancellationKeyValue.TryGetValue(sessionState, out sessionList))
+                    {
+                        sessionList.Remove(cancellationToken);
+                        if (sessionList.Count == 0)
+                        {
+                            cancellationKeyValue.Remove(sessionState);
+                        }
+                    }
+                }
                 logger.ExitMessage(className, method);
             }
             return Ok(email);
@@ -1083,7 +1102,7 @@ namespace DataWebApi.Controllers.Admin
             client.DefaultRequestHeaders.Accept.Clear();
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
             var httpResponse = client.PostAsync("OAuth2/godaddy/token", content).Result;
 
@@ -1126,7 +1145,7 @@ namespace DataWebApi.Controllers.Admin
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
             client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             EmailTransport email = new EmailTransport();
             try
             {
