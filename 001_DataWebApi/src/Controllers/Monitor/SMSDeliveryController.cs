@@ -41,7 +41,7 @@ namespace DataWebApi.Controllers.Monitor
             catch (Exception error)
             {
                 logger.Error(className, methodName, error.ToString());
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(error.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(error.Message) });
             }
             finally
             {
@@ -66,7 +66,7 @@ namespace DataWebApi.Controllers.Monitor
             catch (Exception error)
             {
                 logger.Error(className, methodName, error.ToString());
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(error.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(error.Message) });
             }
             finally
             {
@@ -91,7 +91,7 @@ namespace DataWebApi.Controllers.Monitor
             catch (Exception error)
             {
                 logger.Error(className, methodName, error.ToString());
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(error.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(error.Message) });
             }
             finally
             {
@@ -116,7 +116,7 @@ namespace DataWebApi.Controllers.Monitor
             catch (Exception error)
             {
                 logger.Error(className, methodName, error.ToString());
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(error.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(error.Message) });
             }
             finally
             {
