@@ -44,7 +44,7 @@ namespace DataWebApi.Controllers.EventDesigner.Subscribers
             catch (Exception ex)
             {
                 logger.Error(this._className, meth, ex);
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(ex.Message) });
             }
             finally
             {
@@ -68,7 +68,7 @@ namespace DataWebApi.Controllers.EventDesigner.Subscribers
             catch (Exception ex)
             {
                 logger.Error(this._className, meth, ex);
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(ex.Message) });
             }
             finally
             {
@@ -94,7 +94,7 @@ namespace DataWebApi.Controllers.EventDesigner.Subscribers
             catch (Exception ex)
             {
                 logger.Error(this._className, meth, ex);
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(ex.Message) });
             }
             finally
             {
@@ -118,7 +118,7 @@ namespace DataWebApi.Controllers.EventDesigner.Subscribers
             catch (Exception ex)
             {
                 logger.Error(this._className, meth, ex);
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(ex.Message) });
             }
             finally
             {
@@ -142,7 +142,7 @@ namespace DataWebApi.Controllers.EventDesigner.Subscribers
             catch (Exception ex)
             {
                 logger.Error(this._className, meth, ex);
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(ex.Message) });
             }
             finally
             {
@@ -166,7 +166,7 @@ namespace DataWebApi.Controllers.EventDesigner.Subscribers
             catch (Exception ex)
             {
                 logger.Error(this._className, meth, ex);
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(ex.Message) });
             }
             finally
             {
@@ -190,7 +190,7 @@ namespace DataWebApi.Controllers.EventDesigner.Subscribers
             catch (Exception ex)
             {
                 logger.Error(this._className, meth, ex);
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(ex.Message) });
             }
             finally
             {
@@ -213,7 +213,7 @@ namespace DataWebApi.Controllers.EventDesigner.Subscribers
             catch (Exception ex)
             {
                 logger.Error(this._className, meth, ex);
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(ex.Message) });
             }
             finally
             {
@@ -237,7 +237,7 @@ namespace DataWebApi.Controllers.EventDesigner.Subscribers
             catch (Exception ex)
             {
                 logger.Error(this._className, meth, ex);
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(ex.Message) });
             }
             finally
             {
@@ -260,7 +260,7 @@ namespace DataWebApi.Controllers.EventDesigner.Subscribers
             catch (Exception ex)
             {
                 logger.Error(this._className, meth, ex);
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(ex.Message) });
             }
             finally
             {
@@ -286,7 +286,7 @@ namespace DataWebApi.Controllers.EventDesigner.Subscribers
             catch (Exception ex)
             {
                 logger.Error(this._className, meth, ex);
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(ex.Message) });
             }
             finally
             {
@@ -311,7 +311,7 @@ namespace DataWebApi.Controllers.EventDesigner.Subscribers
             catch (Exception ex)
             {
                 logger.Error(this._className, meth, ex);
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(ex.Message) });
             }
             finally
             {
@@ -336,7 +336,7 @@ namespace DataWebApi.Controllers.EventDesigner.Subscribers
             catch (Exception ex)
             {
                 logger.Error(this._className, meth, ex);
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(ex.Message) });
             }
             finally
             {
@@ -365,7 +365,7 @@ namespace DataWebApi.Controllers.EventDesigner.Subscribers
             catch (Exception ex)
             {   
                 logger.Error(this._className, meth, ex);
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(ex.Message) });
             }
             finally
             {
@@ -395,7 +395,7 @@ namespace DataWebApi.Controllers.EventDesigner.Subscribers
             catch (Exception ex)
             {   
                 logger.Error(this._className, meth, ex);
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(ex.Message) });
             }
             finally
             {
@@ -426,7 +426,7 @@ namespace DataWebApi.Controllers.EventDesigner.Subscribers
             catch (Exception ex)
             {   
                 logger.Error(this._className, meth, ex);
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(ex.Message) });
             }
             finally
             {
@@ -450,7 +450,7 @@ namespace DataWebApi.Controllers.EventDesigner.Subscribers
             catch (Exception ex)
             {   
                 logger.Error(this._className, meth, ex);
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(ex.Message) });
             }
             finally
             {
@@ -474,7 +474,7 @@ namespace DataWebApi.Controllers.EventDesigner.Subscribers
             catch (Exception ex)
             {   
                 logger.Error(this._className, meth, ex);
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(ex.Message) });
             }
             finally
             {
@@ -501,7 +501,7 @@ namespace DataWebApi.Controllers.EventDesigner.Subscribers
             catch (Exception ex)
             {
                 logger.Error(this._className, meth, ex);
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(ex.Message) });
             }
             finally
             {
