@@ -54,7 +54,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
                 //Return an error code to the client
                 var httpResponse = new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(String.Format(ex.ToString()))
+                    Content = new StringContent(ex.Message)
                 };
 
 
@@ -93,7 +93,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
                 //Return an error code to the client
                 var httpResponse = new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(String.Format(ex.ToString()))
+                    Content = new StringContent(ex.Message)
                 };
 
 
@@ -128,7 +128,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
                 //Return an error code to the client
                 var httpResponse = new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(String.Format(ex.ToString()))
+                    Content = new StringContent(ex.Message)
                 };
 
 
@@ -164,7 +164,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
                 //Return an error code to the client
                 var httpResponse = new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(String.Format(ex.ToString()))
+                    Content = new StringContent(ex.Message)
                 };
 
 
@@ -204,7 +204,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
                 //Return an error code to the client
                 var httpResponse = new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(String.Format(ex.ToString()))
+                    Content = new StringContent(ex.Message)
                 };
 
 
@@ -245,7 +245,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
                 //Return an error code to the client
                 var httpResponse = new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(String.Format(ex.ToString()))
+                    Content = new StringContent(ex.Message)
                 };
 
 
@@ -279,7 +279,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
                 //Return an error code to the client
                 var httpResponse = new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(String.Format(ex.ToString()))
+                    Content = new StringContent(ex.Message)
                 };
 
                 throw new HttpResponseException(httpResponse);
@@ -314,7 +314,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
                 //Return an error code to the client
                 var httpResponse = new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(String.Format(ex.ToString()))
+                    Content = new StringContent(ex.Message)
                 };
 
 
@@ -353,7 +353,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
                 //Return an error code to the client
                 var httpResponse = new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(String.Format(ex.ToString()))
+                    Content = new StringContent(ex.Message)
                 };
 
 
@@ -391,7 +391,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
                 //Return an error code to the client
                 var httpResponse = new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(String.Format(ex.ToString()))
+                    Content = new StringContent(ex.Message)
                 };
 
 
@@ -429,7 +429,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
                 //Return an error code to the client
                 var httpResponse = new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(String.Format(ex.ToString()))
+                    Content = new StringContent(ex.Message)
                 };
 
 
@@ -466,7 +466,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
                 //Return an error code to the client
                 var httpResponse = new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(String.Format(ex.ToString()))
+                    Content = new StringContent(ex.Message)
                 };
 
 
@@ -507,7 +507,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
                 //Return an error code to the client
                 var httpResponse = new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(String.Format(ex.ToString()))
+                    Content = new StringContent(ex.Message)
                 };
 
 
@@ -571,7 +571,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
                 //Return an error code to the client
                 var httpResponse = new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(String.Format(ex.ToString()))
+                    Content = new StringContent(ex.Message)
                 };
 
 
@@ -613,7 +613,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
                 //Return an error code to the client
                 var httpResponse = new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(String.Format(ex.ToString()))
+                    Content = new StringContent(ex.Message)
                 };
 
 
@@ -656,7 +656,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
                 //Return an error code to the client
                 var httpResponse = new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(String.Format(ex.ToString()))
+                    Content = new StringContent(ex.Message)
                 };
 
 
