@@ -48,7 +48,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
             catch (Exception e)
             {
                 logger.Error(className, mName, e.ToString());
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(String.Format(e.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(e.Message) });
             }
 
             logger.ExitMessage(className, mName);
