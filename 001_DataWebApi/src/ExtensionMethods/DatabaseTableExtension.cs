@@ -15,7 +15,7 @@ namespace DataWebApi.ExtensionMethods{
         {
             string name = null;
             
-            if(dt.SchemaOwner.Any() && withSchemaOwner)
+            if(!string.IsNullOrEmpty(dt.SchemaOwner) && withSchemaOwner)
             {
               name = dt.SchemaOwner + "." + dt.Name;
             }
