@@ -14,7 +14,7 @@ namespace DataWebApi.KSApiHandlers
         {
             var response = new HttpResponseMessage(HttpStatusCode.InternalServerError)
             {
-                Content = new StringContent(context.Exception.ToString()),
+                Content = new StringContent(context.Exception.GetType().FullName + ": " + context.Exception.Message),
                 ReasonPhrase = "Unhandled Exception from Exception Handler"
             };
 
