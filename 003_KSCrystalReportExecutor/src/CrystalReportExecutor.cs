@@ -1267,6 +1267,7 @@ namespace KSCrystalReportExecutor
         {
             string methodName = "ProcessSubReports";
             _logger.EntryMessage(_className, methodName);
+            ClientConnection mainConnection = report.ReportConnection;
             foreach (ReportDocument rpt in subrpts)
             {
                 if (rpt.IsSubreport)
@@ -1274,11 +1275,12 @@ namespace KSCrystalReportExecutor
                     string subReportName = rpt.Name;
                     this._logger.Info(this._className, methodName, "Processing SubReport" + subReportName);
                     // With KeepReportConnection, the report's connection is replaced by the
-                    // subreport's own connection when one is stored. The replacement is not
-                    // restored afterwards, so later subreports without their own connection, and
-                    // the caller, see the last one assigned.
+                    // subreport's own connection when one is stored. The main connection is put
+                    // back before each subreport, so later subreports without their own
+                    // connection use it; the caller sees the last one assigned.
                     if (report.ReportDetails.KeepReportConnection)
                     {
+                        report.ReportConnection = mainConnection;
                         report.ReportConnection = FindClientConnectionByReportName(report, rpt.Name);
                         // Subreports are already loaded as part of the main document, so
                         // isSubreport=true skips Load.
@@ -1471,13 +1473,13 @@ namespace KSCrystalReportExecutor
                             // cleared and the report is processed again, which leads to integrated
                             // security. The retry runs at most once, because the cleared
                             // credentials fail this test. The stored credentials on the shared
-                            // connection are lost for the rest of the run. Passing false reloads
-                            // the main FileSpec into crRpt even when crRpt is a subreport.
+                            // connection are lost for the rest of the run. The subreport flag is
+                            // passed on, so a subreport is not reloaded with the main FileSpec.
                             if (!string.IsNullOrEmpty(report.ReportConnection.Username) && !string.IsNullOrEmpty(report.ReportConnection.Password))
                             {
                                 report.ReportConnection.Username = string.Empty;
                                 report.ReportConnection.Password = string.Empty;
-                                this.processReport(report, crRpt, strLastDSN, false);
+                                this.processReport(report, crRpt, strLastDSN, isSubreport);
                             }
                         }
                     }
