@@ -65,8 +65,15 @@ namespace BelveRel
         /// <param name="email"></param>
         public async void SaveAccessToken(EmailTransport email)
         {
-            var accessTokenObject = await this.GetAccessTokenObject(email);
-            this.SaveAccessTokenInDatabase(email, accessTokenObject);
+            try
+            {
+                var accessTokenObject = await this.GetAccessTokenObject(email);
+                this.SaveAccessTokenInDatabase(email, accessTokenObject);
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(_className, "SaveAccessToken", ex);
+            }
         }
 
         /// <summary>
@@ -103,9 +110,16 @@ namespace BelveRel
         /// <param name="clientCredentials"></param>
         public async void SaveAccessTokenWithAuthorizationCode(EmailTransport email, OAuth2.ClientCredentials clientCredentials)
         {
-            var accessTokenObject = await GetAccessTokenByAuthorizationCode(email, clientCredentials);
+            try
+            {
+                var accessTokenObject = await GetAccessTokenByAuthorizationCode(email, clientCredentials);
 
-            this.SaveAccessTokenInDatabase(email, accessTokenObject);
+                this.SaveAccessTokenInDatabase(email, accessTokenObject);
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(_className, "SaveAccessTokenWithAuthorizationCode", ex);
+            }
         }
 
         /// <summary>
@@ -115,9 +129,16 @@ namespace BelveRel
         /// <param name="clientCredentials"></param>
         public async void SaveAccessTokenWithAuthorizationCodeGmail(EmailTransport email, OAuth2.ClientCredentials clientCredentials)
         {
-            var accessTokenObject = await GetAccessTokenByAuthorizationCodeGmail(email, clientCredentials);
+            try
+            {
+                var accessTokenObject = await GetAccessTokenByAuthorizationCodeGmail(email, clientCredentials);
 
-            this.SaveAccessTokenInDatabase(email, accessTokenObject);
+                this.SaveAccessTokenInDatabase(email, accessTokenObject);
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(_className, "SaveAccessTokenWithAuthorizationCodeGmail", ex);
+            }
         }
 
         /// <summary>
