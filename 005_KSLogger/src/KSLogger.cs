@@ -61,9 +61,9 @@ namespace KSLogger
 
 		public string GetLogLevel ()
 		{
-			// The cast needs log4net's hierarchy repository. Level is this logger's own level; it
-			// is null when the level is only inherited.
-			return ((Logger)this.logger.Logger).Level.ToString();
+			// The cast needs log4net's hierarchy repository. EffectiveLevel is this logger's own level,
+			// or the level inherited from its parents when none is set.
+			return ((Logger)this.logger.Logger).EffectiveLevel.ToString();
 		}
 
         public void Error(string __className, string methodName, string message)
