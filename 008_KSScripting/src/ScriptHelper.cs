@@ -121,15 +121,16 @@ namespace KSScripting
                             }
                             else if (!editedText.StartsWith("global ") && !editedText.StartsWith("sub ") &&
                                 !editedText.StartsWith("function ") && !editedText.StartsWith("dim ") &&
+                                !editedText.StartsWith("private sub ") && !editedText.StartsWith("private function ") &&
                                 !editedText.StartsWith("public ") && !editedText.StartsWith("declare ") &&
                                 !editedText.StartsWith("'"))
                             {
-                                // "End" lines are dropped except those containing "if", because
-                                // End Sub/Function lines from the source would close the generated
+                                // A bare End and End Sub/Function lines are dropped, because End
+                                // Sub/Function lines from the source would close the generated
                                 // MainScript early.
                                 if (editedText.StartsWith("end"))
                                 {
-                                    if (editedText.Contains("if"))
+                                    if (editedText != "end" && !editedText.StartsWith("end sub") && !editedText.StartsWith("end function"))
                                     {
                                         _scriptMain.AppendLine("   " + currentLine);
                                     }
@@ -159,9 +160,15 @@ namespace KSScripting
                                     }
                                 }
                             }
-                            else if (editedText.StartsWith("function ") || editedText.StartsWith("sub "))
+                            else if (editedText.StartsWith("function ") || editedText.StartsWith("sub ") ||
+                                editedText.StartsWith("public function ") || editedText.StartsWith("public sub ") ||
+                                editedText.StartsWith("private function ") || editedText.StartsWith("private sub "))
                             {
                                 AppendFunction(stream, currentLine);
+                            }
+                            else if (editedText.StartsWith("dim ") || editedText.StartsWith("public "))
+                            {
+                                _scriptBase.AppendLine(currentLine);
                             }
                         }
                     }
