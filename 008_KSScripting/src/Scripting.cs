@@ -300,7 +300,7 @@ namespace KSScripting
 
             DataRow NewRow = DT.NewRow();
 
-            if (!string.IsNullOrEmpty(uniqueColumnValue))
+            if (!string.IsNullOrEmpty(uniqueColumnValue) && DT.Columns.Contains(UNIQUE_COLUMN_NAME))
             {
                 NewRow[UNIQUE_COLUMN_NAME] = uniqueColumnValue.Trim();
             }
