@@ -7,7 +7,7 @@ namespace GarbeTec
     public class Constants
     {
         // regex check if the location string have parameter and value
-        public const string REGEX_LOCATION_SEPARATOR = @"[@s-ftp://]";
+        public const string REGEX_LOCATION_SEPARATOR = @"@|sftp://|ftp://";
 
         // constants that used for ksreserved/ksreservedquoted
         public const char LOCATION_SEPARATOR1 = '@';
