@@ -60,6 +60,10 @@ namespace GarbeTec
             {
                 int startVariable = fileName.IndexOf("{") + 1;
                 int endVariable = fileName.IndexOf("}", startVariable);
+                if (endVariable < 0)
+                {
+                    return fileName;
+                }
                 string stringVariable = fileName.Substring(startVariable, endVariable - startVariable);
                 variable = DateCalculation.TranslateDateVariable(stringVariable);
 
