@@ -12,15 +12,17 @@ namespace GarbeTec
             if (emailMessage.Contains(openStyle))
             {
                 int indexOpenStyle = emailMessage.IndexOf(openStyle) + openStyle.Length;
-                int indexCloseStyle = emailMessage.IndexOf(("</style>"), indexOpenStyle);
+                int indexCloseStyle = emailMessage.IndexOf(("</style>"), indexOpenStyle, StringComparison.OrdinalIgnoreCase);
 
-                outputStyle = (emailMessage.Substring(indexOpenStyle, indexCloseStyle - indexOpenStyle));
+                if (indexCloseStyle >= 0)
+                    outputStyle = (emailMessage.Substring(indexOpenStyle, indexCloseStyle - indexOpenStyle));
             }
             else if (Regex.IsMatch(emailMessage, "(^|\\W)<style(\\W|$)", RegexOptions.IgnoreCase))
             {
                 string pattern = "(^|\\W)<style(\\W|$)";
                 int position = 0;
-                int indexFrom = Regex.Match(emailMessage, pattern, RegexOptions.IgnoreCase).Index;
+                Match styleMatch = Regex.Match(emailMessage, pattern, RegexOptions.IgnoreCase);
+                int indexFrom = styleMatch.Index + styleMatch.Groups[1].Length;
                 for (int i = indexFrom; i < emailMessage.Length; i++)
                 {
                     if (emailMessage[i].ToString() == ">")
@@ -30,8 +32,9 @@ namespace GarbeTec
                     }
                 }
 
-                int indexCloseStyle = emailMessage.IndexOf(("</style>"), position);
-                outputStyle = (emailMessage.Substring(position, indexCloseStyle - position));
+                int indexCloseStyle = emailMessage.IndexOf(("</style>"), position, StringComparison.OrdinalIgnoreCase);
+                if (indexCloseStyle >= 0)
+                    outputStyle = (emailMessage.Substring(position, indexCloseStyle - position));
             }
 
             return outputStyle;
