@@ -480,14 +480,17 @@ namespace GarbeTec
 			xmlContent.Declaration = xmlDec;
 			StringBuilder stringBuilder = new StringBuilder();
 			System.Xml.XmlWriterSettings xmlWSettings = new System.Xml.XmlWriterSettings();
-			xmlWSettings.Encoding = System.Text.Encoding.UTF8;
+			xmlWSettings.Encoding = new System.Text.UTF8Encoding(false);
 			xmlWSettings.ConformanceLevel = System.Xml.ConformanceLevel.Document;
 			xmlWSettings.Indent = true;
-			using (XmlWriter xmlWriter = XmlWriter.Create(stringBuilder, xmlWSettings))
+			using (System.IO.MemoryStream memoryStream = new System.IO.MemoryStream())
 			{
-				xmlContent.Save(xmlWriter);
+				using (XmlWriter xmlWriter = XmlWriter.Create(memoryStream, xmlWSettings))
+				{
+					xmlContent.Save(xmlWriter);
+				}
+				return System.Text.Encoding.UTF8.GetString(memoryStream.ToArray());
 			}
-			return stringBuilder.ToString();
 
 		}
 
