@@ -145,7 +145,7 @@ namespace GarbeTec
         /// This value is the exact text that has to appear in a template. Code that matches on it
         /// must use the string exactly as declared here.
         /// </summary>
-        public const string Next_Wednesday_Date_YYYY_MM_DD = "%Next Wednesday Date YYYY/MM-DD%";
+        public const string Next_Wednesday_Date_YYYY_MM_DD = "%Next Wednesday Date YYYY/MM/DD%";
         public const string Next_Wednesday_Date_MM_DD_YYYY = "%Next Wednesday Date MM/DD/YYYY%";
         public const string Next_Thursday_Date = "%Next Thursday Date%";
         public const string Next_Thursday_Date_Time = "%Next Thursday Date Time%";
