@@ -255,10 +255,10 @@ namespace WelraBex.Services
                     {
                         // Id is filled only when the code property is named "id" in any case;
                         // otherwise it is -1.
-                        entity.Id = string.Equals(code.Name, "id", StringComparison.CurrentCultureIgnoreCase) ? (int)code.Value : -1;
+                        entity.Id = code != null && string.Equals(code.Name, "id", StringComparison.CurrentCultureIgnoreCase) ? (int)code.Value : -1;
                         // For example, code 12, description "Sales" and another description
                         // "North" give "12 - Sales - North".
-                        completeDesc = code.Value.ToString() + " - ";
+                        completeDesc = code != null ? code.Value.ToString() + " - " : string.Empty;
                     }
 
                     entity.Description = descriptionValue;
