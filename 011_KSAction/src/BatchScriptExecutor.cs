@@ -88,13 +88,23 @@ namespace KSAction
                     process.StartInfo.Arguments = runCommand;
                 }
                 process.Start();
-                // Read right after Start, so most programs are still running; both branches mark
-                // the task complete and the exit code is not checked.
+                // Read right after Start, so most programs are still running; a still-running
+                // program is marked complete.
                 if (process.HasExited)
                 {
                     int exitCode = process.ExitCode;
-                    ksActionTask.IsComplete = true;
-                    this._logger.Debug(this._className, methodName, "Batch Executed successfully");
+                    if (exitCode != 0)
+                    {
+                        ksActionTask.IsComplete = false;
+                        ksActionTask.IsErrorOut = true;
+                        ksActionTask.ErrorMessage = "Batch exited with code " + exitCode;
+                        this._logger.Debug(this._className, methodName, ksActionTask.ErrorMessage);
+                    }
+                    else
+                    {
+                        ksActionTask.IsComplete = true;
+                        this._logger.Debug(this._className, methodName, "Batch Executed successfully");
+                    }
                 }
                 else
                 {
