@@ -11,8 +11,7 @@ namespace KSAction
     internal class CreateFileExecutor : IActionExecutor
     {
         /// <summary>
-        /// Comparison is exact, so ".EXE" is allowed and ".com " with its trailing space never
-        /// matches Path.GetExtension output.
+        /// Comparison ignores case, and entries match Path.GetExtension output.
         /// </summary>
         private static readonly string[] _invalidExtensions = new string[13]
         {
@@ -28,7 +27,7 @@ namespace KSAction
       ".vbx",
       ".vxd",
       ".ini",
-      ".com "
+      ".com"
         };
         private string _filePath = string.Empty;
         private string _className;
@@ -72,7 +71,7 @@ namespace KSAction
                 ksActionTask.ErrorMessage = "Create file must have type (extension) specified.";
                 return ksActionTask;
             }
-            if (((IEnumerable<string>)_invalidExtensions).Contains<string>(extension))
+            if (((IEnumerable<string>)_invalidExtensions).Contains<string>(extension, StringComparer.OrdinalIgnoreCase))
             {
                 string str = "Unable to create output file of type *" + extension;
                 this._logger.Debug(this._className, methodName, str);
