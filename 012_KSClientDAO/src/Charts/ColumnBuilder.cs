@@ -43,8 +43,8 @@ namespace KSClientDAO.Charts
                     // category text in column 0. Further columns are ignored, and an empty result
                     // gives an empty chart.
                     object serieValue = schemaTable.Rows[i][1];
-                    // A DBNull or non-string category makes this cast throw.
-                    string category = (string)schemaTable.Rows[i][0];
+                    // A DBNull category becomes empty text; other types are converted to text.
+                    string category = Convert.ToString(schemaTable.Rows[i][0]);
 
                     datapoints.Add(serieValue);
                     categories.Add(category);
