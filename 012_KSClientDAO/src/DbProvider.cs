@@ -251,6 +251,7 @@ namespace KSClientDAO
 
                 string Sql = "select * from " + tableName + " where 1 = 0";
                 ExecuteCommand(connectionString, _clientConn, Sql);
+                retVal = true;
 
             }
             catch (Exception ex)
@@ -283,6 +284,7 @@ namespace KSClientDAO
 
                 foreach (DataRow row in table.Rows)
                 {
+                    cmd.Parameters.Clear();
                     foreach (DataColumn column in table.Columns)
                     {
 
@@ -291,8 +293,8 @@ namespace KSClientDAO
                         dbParam.Value = row[column];
                         cmd.Parameters.Add(dbParam);
                     }
+                    retVal += cmd.ExecuteNonQuery();
                 }
-                retVal = cmd.ExecuteNonQuery();
             }
             catch (Exception e)
             {
