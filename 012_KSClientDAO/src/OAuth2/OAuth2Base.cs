@@ -54,11 +54,9 @@ namespace KSClientDAO.OAuth2
             // prefix such as "elements[0].access_token".
             if (tokens.Find(x => x.Text == $"access_token") != null)
             {
-                var access_token = ParseWebApiResponse(response, "access_token", true);
-                // ParseWebApiResponse yields "access_token: <value>\r\n", so index 1 of the split
-                // on ':' is the value with its leading space and trailing CRLF still attached. A
-                // value that itself holds ':' is cut at that colon.
-                AccessToken = access_token.ToString().Split(':')[1];
+                // The value is read straight from the parsed object to keep it whole, without
+                // padding or line break.
+                AccessToken = obj["access_token"].ToString();
 
                 if (IsServiceRunning)
                     response = AccessToken;
