@@ -135,7 +135,6 @@ namespace KSClientDAO.OAuth2.Services
             restRequest.AddQueryParameter("prompt", "login");
             restRequest.AddQueryParameter("code_challenge", PKCEChallenges.CodeChallenge);
             restRequest.AddQueryParameter("code_challenge_method", PKCEChallenges.CodeChallengeMethod);
-            restRequest.AddQueryParameter("code_verifier", PKCEChallenges.CodeVerifier);
             var uri = client.BuildUri(restRequest).ToString();
 
             _logger.Info(_className, callerName, "Authorization Code Request: " + uri);
