@@ -151,7 +151,7 @@ namespace KSClientDAO
                     OdbcCommand cmd = new OdbcCommand("INSERT INTO " + emailTransport.PopTable + "(" + columnNames + ") VALUES (" + columnValues + ")", conn);
                     foreach (InboxColumnMapping c in emailTransport.InboxColMapping)
                     {
-                        string initialValue = inboxTableType.Rows[0][c.DatabaseColumn].ToString().Replace("'", "");
+                        string initialValue = inboxTableType.Rows[0][c.DatabaseColumn].ToString();
                         cmd.Parameters.AddWithValue(c.DatabaseColumn, initialValue);
                     }
                     conn.Open();
