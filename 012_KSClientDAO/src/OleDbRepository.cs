@@ -140,7 +140,7 @@ namespace KSClientDAO
                     OleDbCommand cmd = new OleDbCommand("INSERT INTO " + emailTransport.PopTable + "(" + columnNames + ") VALUES (" + columnValues + ")", conn);
                     foreach (InboxColumnMapping c in emailTransport.InboxColMapping)
                     {
-                        string initialValue = inboxTableType.Rows[0][c.DatabaseColumn].ToString().Replace("'", "");
+                        string initialValue = inboxTableType.Rows[0][c.DatabaseColumn].ToString();
                         cmd.Parameters.AddWithValue(c.DatabaseColumn, initialValue);
                     }
                     conn.Open();
