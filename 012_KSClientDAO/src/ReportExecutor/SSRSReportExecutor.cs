@@ -336,9 +336,15 @@ namespace KSClientDAO.ReportExecutor
             try
             {
                 reportParams = ReadReportParametersFromDB(report);
-                // The array elements are null at this point; iterating and reading parameter.Name
-                // throws, which is caught below, logged and rethrown.
+                // Each element takes its name and label from the stored parameter at the same
+                // position; any failure is caught below, logged and rethrown.
                 parameters = new ReportExecution2005.ParameterValue[reportParams.Count];
+                for (int i = 0; i < reportParams.Count; i++)
+                {
+                    parameters[i] = new ReportExecution2005.ParameterValue();
+                    parameters[i].Name = reportParams[i].Name;
+                    parameters[i].Label = reportParams[i].Prompt;
+                }
                 
                 if (parameters.Count() > 0)
                 {
@@ -410,8 +416,8 @@ namespace KSClientDAO.ReportExecutor
                     }
                 }
 
-                // If writing fails it is logged inside ExportRequiredReport and not rethrown, so
-                // RenderReport still completes normally.
+                // If writing fails it is logged inside ExportRequiredReport and rethrown, so
+                // RenderReport fails too.
                 ExportRequiredReport(report.PrintFileName, result);
             }
             catch (Exception e)
@@ -448,6 +454,7 @@ namespace KSClientDAO.ReportExecutor
             catch (Exception e)
             {
                 _logger.Error(_className, methodName, e);
+                throw e;
             }
             _logger.ExitMessage(_className, methodName);
             
