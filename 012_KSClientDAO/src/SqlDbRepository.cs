@@ -126,28 +126,29 @@ namespace KSClientDAO
                 string col = string.Join(",", inboxTableType.Columns.Cast<DataColumn>().Select(c => quoter.QuoteIdentifier(c.ColumnName)));
                 // Parameter names use the column ordinal, e.g. a third column becomes "@p2".
                 string val = string.Join(",", inboxTableType.Columns.Cast<DataColumn>().Select(c => string.Format("@p{0}", c.Ordinal)));
-                // The table is always prefixed with "dbo.", so a PopTable that already contains a
-                // schema yields a three part name.
-                string sqlInsert = $"INSERT INTO dbo.{QuoteName(emailTransport.PopTable)}({col}) VALUES ({val})";
+                // The table is prefixed with "dbo." only when PopTable does not already contain a
+                // schema.
+                string sqlInsert = $"INSERT INTO {(emailTransport.PopTable.Contains(".") ? "" : "dbo.")}{QuoteName(emailTransport.PopTable)}({col}) VALUES ({val})";
 
                 using (conn = new SqlConnection(connection))
                 {
                     using (SqlCommand command = new SqlCommand(sqlInsert, conn))
                     {
                         conn.Open();
-                        // Parameters are added for every row under the same names, so a second row
-                        // adds duplicate names; in effect a single row per call is assumed.
+                        // Parameters are reset for every row and the insert runs once per row.
                         foreach (DataRow r in inboxTableType.Rows)
                         {
+                            command.Parameters.Clear();
                             foreach (DataColumn c in inboxTableType.Columns)
                             {
                                 command.Parameters.AddWithValue("@p" + c.Ordinal, r[c]);
                             }
+
+                            // One execution inserts one row, so the return is the sum over all
+                            // rows.
+                            insertreturn += command.ExecuteNonQuery();
                         }
 
-                        // One execution inserts one row, so the return is the count for that
-                        // single insert.
-                        insertreturn = command.ExecuteNonQuery();
                         conn.Close();
                     }
                 }
