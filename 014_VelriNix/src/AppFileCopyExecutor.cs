@@ -222,10 +222,10 @@ namespace VelriNix
             
             logger.EntryMessage(_className, methodName);
 
-            // The attachment result is kept only until the next copy below. When Copy_Files is
-            // set, the last file copied decides the final status and can hide an earlier
-            // attachment failure.
-            bool valid = CopyWebcastOrReportFiles(file, fileAttachmentPath, comma);
+            // The attachment result is kept apart from the copies below, so a failed attachment
+            // still marks the file as failed when Copy_Files is set.
+            bool attachmentsValid = CopyWebcastOrReportFiles(file, fileAttachmentPath, semicolon);
+            bool valid = attachmentsValid;
 
             if (file.Copy_Files)
             {
@@ -272,7 +272,7 @@ namespace VelriNix
                 }
             }
 
-            this.SetFileStatus(file, valid);
+            this.SetFileStatus(file, valid && attachmentsValid);
             this.UpdateStatus(file);
 
             logger.ExitMessage(_className, methodName);
@@ -291,18 +291,17 @@ namespace VelriNix
                 List<Attachment> attachList = _emailDao.GetPackageAttachments(file.Package_Id);
                 if (file.Copy_Webcast)
                 {
-                    // The list is filtered in place. When both flags are set, the report filter
-                    // below runs on the already-reduced webcast list, which has no Report_ID other
-                    // than 0, so it comes out empty.
-                    attachList.RemoveAll(attach => attach.Report_ID != 0 || file.WebcasterId != attach.WebcasterId);
-                    valid = ProcessAttachmentList(attachList, file, fileAttachmentPath, separator);
+                    // A copy of the list is filtered, so the report filter below still sees the
+                    // full list of attachments.
+                    List<Attachment> webcastList = new List<Attachment>(attachList);
+                    webcastList.RemoveAll(attach => attach.Report_ID != 0 || file.WebcasterId != attach.WebcasterId);
+                    valid = ProcessAttachmentList(webcastList, file, fileAttachmentPath, separator);
                 }
                 if (file.Copy_Reports)
                 {
                     attachList.RemoveAll(attach => attach.Report_ID == 0);
-                    // With both flags set, the empty list makes ProcessAttachmentList return
-                    // false, and that replaces the webcast result.
-                    valid = ProcessAttachmentList(attachList, file, fileAttachmentPath, separator);
+                    // With both flags set, the report result is combined with the webcast result.
+                    valid = ProcessAttachmentList(attachList, file, fileAttachmentPath, separator) && valid;
                 }
             }
 
@@ -319,6 +318,7 @@ namespace VelriNix
             // An empty or null list returns false, so a copy whose package has no matching
             // attachments is treated as failed.
             bool valid = false;
+            bool anyFailed = false;
             if (attachList != null && attachList.Count > 0)
             {
                 foreach (var attach in attachList)
@@ -333,7 +333,7 @@ namespace VelriNix
                             foreach (var partfile in parts)
                             {
                                 // Here the split is on the separator passed in by the caller,
-                                // which is a comma from SendFile, together with \x01.
+                                // which is a semicolon from SendFile, together with \x01.
                                 valid = SendFileToPath(partfile, file, fileAttachmentPath);
                                 if (!valid)
                                 {
@@ -344,15 +344,16 @@ namespace VelriNix
                         }
                         else
                         {
-                            // valid is overwritten on each entry, so only the last entry's result
-                            // reaches the caller.
+                            // valid holds this entry's result; any failed entry is remembered
+                            // and reaches the caller.
                             valid = SendFileToPath(attach.FileName, file, fileAttachmentPath);
                         }
+                        anyFailed |= !valid;
                     }
                 }
             }
 
-            return valid;
+            return valid && !anyFailed;
         }
 
         private bool SendFileToPath(string path, CopyFile file, string fileAttachmentPath)
