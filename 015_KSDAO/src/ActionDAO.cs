@@ -278,7 +278,7 @@ namespace KSDAO
                             if (rowAction.TypeDescription == "Web Api") {
                                 if (rowAction.TargetId > 0) {
                                     // The overload with a connection is called, but it still opens
-                                    // a new connection of its own and never closes it. The con
+                                    // a new connection of its own and closes it when done. The con
                                     // passed in here is not the one it uses.
                                     rowAction.WebAPI = GetWebApiDeliverable(rowAction.TargetId, rowAction.Id, con);
                                     rowAction.WebApiUri = readString(reader, "Uri");
@@ -598,6 +598,7 @@ namespace KSDAO
                 _logger.Error(_className, methodName, ex);
                 throw ex;
             } finally {
+                KSSQLHelper.CloseSQLConnection(con);
                 _logger.ExitMessage(_className, methodName);
             }
             return returnObject;
@@ -694,6 +695,7 @@ namespace KSDAO
                 _logger.Error(_className, methodName, e);
                 throw e;
             } finally {
+                KSSQLHelper.CloseSQLConnection(con);
                 _logger.ExitMessage(_className, methodName);
             }
             return returnList;
