@@ -275,9 +275,9 @@ namespace KSDAO
         public int UpdateCopyFileStatus(CopyFile file)
         {
             string methodName = "UpdateCopyFileStatus";
-            // Starts at 0, not -1, so a caller cannot tell a logged failure from an update that
+            // Starts at -1, not 0, so a caller can tell a logged failure from an update that
             // matched no row.
-            int affectedRows = 0;
+            int affectedRows = -1;
             SqlConnection conn = null;
 
             try
