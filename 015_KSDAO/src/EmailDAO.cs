@@ -734,9 +734,10 @@ namespace KSDAO
                             eTransport.LoginName = readString(sqlReader, "loginname", "");
                             eTransport.Password = readString(sqlReader, "password", "");
                             eTransport.SMTPServerName = readString(sqlReader, "smtpservername", "");
-                            // A blank smtpport throws here for any account, which ends the loop
-                            // and leaves only the earlier accounts in the list.
-                            eTransport.SMTPPort = Convert.ToInt32(readString(sqlReader, "smtpport", ""));
+                            // A blank smtpport leaves the default SMTPPort for that account.
+                            string smtpPort = readString(sqlReader, "smtpport", "");
+                            if (!string.IsNullOrWhiteSpace(smtpPort))
+                                eTransport.SMTPPort = Convert.ToInt32(smtpPort);
                             eTransport.SMTPFromName = readString(sqlReader, "smtpfromname", "");
                             eTransport.PopServerName = readString(sqlReader, "popservername", "");
                             eTransport.PopPort = readString(sqlReader, "popport", "");
