@@ -342,9 +342,9 @@ namespace KSDAO
                                 Column2 = row.Field<string>("value")
                             };
 
-                            // This AES branch has no legacy check and no prefix removal, unlike
-                            // GetElementList.
-                            if (UseAesForDataDecryption)
+                            // This AES branch has no prefix removal, unlike GetElementList. Legacy
+                            // values go to the V9 branch.
+                            if (UseAesForDataDecryption && !UseLegacyV9EncryptionAlgorithm(connProp.Column2))
                             {
                                 var decryptedValue = connProp.Column1.IndexOf("user", StringComparison.OrdinalIgnoreCase) >= 0 ? AESCryption.DecryptStringAES(connProp.Column2, EncryptionKeys.UserKeyBytes256, EncryptionKeys.Iv256) : AESCryption.DecryptStringAES(connProp.Column2, EncryptionKeys.PwdKeyBytes256, EncryptionKeys.Iv256);
                                 connProp.Column2 = decryptedValue;
@@ -508,13 +508,11 @@ namespace KSDAO
                 {
                     try
                     {
-                        // The check is on the table name here, while the encrypt calls check the
-                        // column name. For "[user]" this runs DecryptUser on password columns too.
-                        if (tableName.IndexOf("user", StringComparison.OrdinalIgnoreCase) < 0)
+                        // The check is on the column name here, as in the encrypt calls.
+                        if (columnName.IndexOf("user", StringComparison.OrdinalIgnoreCase) < 0)
                         {
-                            // Callers pass bracketed names such as "[email]", so this comparison
-                            // with "email" does not match those names.
-                            if (tableName == "email")
+                            // Callers pass bracketed names such as "[email]".
+                            if (tableName == "[email]")
                             {
                                 var encrypt = KSCrypt.DecryptEmailPassword(columnValue);
                             }
@@ -535,13 +533,13 @@ namespace KSDAO
                         // If the trial decrypt throws, the value is treated as plain text and
                         // encrypted.
                         _logger.Info(_className, methodName, "A value of the column " + columnName + " for the table: " + tableName + " was encrypted.");
-                        return columnName.IndexOf("user", StringComparison.OrdinalIgnoreCase) >= 0 ? KSCrypt.EncryptUser(columnValue, false) : ((tableName == "email") ? KSCrypt.EncryptEmailPassword(columnValue) : KSCrypt.EncryptPassword(columnValue, false));
+                        return columnName.IndexOf("user", StringComparison.OrdinalIgnoreCase) >= 0 ? KSCrypt.EncryptUser(columnValue, false) : ((tableName == "[email]") ? KSCrypt.EncryptEmailPassword(columnValue) : KSCrypt.EncryptPassword(columnValue, false));
                     }
                 }
                 else
                 {
                     _logger.Info(_className, methodName, "A value of the column " + columnName + " for the table: " + tableName + " was encrypted.");
-                    result = columnName.IndexOf("user", StringComparison.OrdinalIgnoreCase) >= 0 ? KSCrypt.EncryptUser(columnValue, false) : ((tableName == "email") ? KSCrypt.EncryptEmailPassword(columnValue) : KSCrypt.EncryptPassword(columnValue, false));
+                    result = columnName.IndexOf("user", StringComparison.OrdinalIgnoreCase) >= 0 ? KSCrypt.EncryptUser(columnValue, false) : ((tableName == "[email]") ? KSCrypt.EncryptEmailPassword(columnValue) : KSCrypt.EncryptPassword(columnValue, false));
                 }
             }
 
