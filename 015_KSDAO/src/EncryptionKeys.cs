@@ -123,7 +123,7 @@ namespace KSDAO
         }
 
         /// <summary>
-        /// Returns an empty string if key generation throws, and logs the error without rethrowing.
+        /// Logs the error and rethrows if key generation throws.
         /// </summary>
         private string GenerateKey()
         {
@@ -139,6 +139,7 @@ namespace KSDAO
             catch (Exception ex)
             {
                 _logger.Error(_className, "GenerateKey", ex);
+                throw;
             }
 
             return keyString;
