@@ -67,6 +67,7 @@ namespace KSDAO
             catch (Exception ex)
             {
                 this._logger.Error(this._className, methodName, ex);
+                throw;
             }
             finally
             {
