@@ -501,8 +501,8 @@ namespace KSDAO
         /// <summary>
         /// Migrates the given applications into a newly created event package within one
         /// transaction. The package row is created first because every later step needs its new id.
-        /// Synergy XML is rewritten next. Then, for each application, the application is moved and
-        /// the package's report and script files are written out. Default values are updated last.
+        /// Synergy XML is rewritten next. Then each application is moved, after which the
+        /// package's report and script files are written out once. Default values are updated last.
         /// Everything up to Commit succeeds or rolls back as a unit.
         /// </summary>
         public void MigrateEPakDatabase(List<KSEventPakApplication> eventPakApplication)
@@ -528,10 +528,9 @@ namespace KSDAO
                 foreach (KSEventPakApplication eventPak in eventPakApplication)
                 {
                     TransferApplication(GSTRdbConnection,transaction, newEpakId, eventPak.DestinationAppOrFolder.Id, eventPak.Application.Id, eventPak.Application.Description, eventPak.IsInToFolder, defaultApplicationName);
-                    // This runs once per application with the same package id, so the package's
-                    // files are fetched and copied again on every iteration.
-                    TransferFilesOfReportsAndScriptFromKSEpakToKSObject(GSTRdbConnection,transaction, newEpakId);
                 }
+                // The package's files are fetched and copied once, after all applications moved.
+                TransferFilesOfReportsAndScriptFromKSEpakToKSObject(GSTRdbConnection,transaction, newEpakId);
                 TransferUpdateDefaultValues(GSTRdbConnection,transaction, newEpakId, defaultApplicationName);
 
                 transaction.Commit();
@@ -942,11 +941,13 @@ namespace KSDAO
                 if (app.IsNew && oldId != 0)
                 {
 
+                    var originalIcode = app.Icode;
+                    var originalDescription = app.Description;
+                    var originalOwnerId = app.Owner_id;
                     foreach (KSEntity item in app.Items)
                     {
                         // This is the same object as app, not a copy. Each iteration overwrites
-                        // app's Icode, Description and Owner_id, so after the loop app holds the
-                        // last item's values.
+                        // app's Icode, Description and Owner_id; they are restored after the loop.
                         KS_Application subItemApp = app;
                         // The item's Type enum value is cast to char to form the icode.
                         // Description carries the item id as text.
@@ -955,6 +956,9 @@ namespace KSDAO
                         subItemApp.Owner_id = oldId;
                         InsertAppAndSubItems(subItemApp, GSTRdbConnection);
                     }
+                    app.Icode = originalIcode;
+                    app.Description = originalDescription;
+                    app.Owner_id = originalOwnerId;
                 }
             }
             catch (Exception ex)
