@@ -26,8 +26,8 @@ namespace KSDAO
         protected string _ksVersion = string.Empty;
 
         /// <summary>
-        /// This constructor leaves _logger null, so any reader that hits an exception will throw
-        /// NullReferenceException from its catch block instead of returning the default.
+        /// This constructor uses the shared "DAO" logger, so readers that hit an exception log it
+        /// and return the default.
         /// </summary>
         public KSDAOBase()
         {
@@ -35,6 +35,7 @@ namespace KSDAO
             // so the later Open fails on an invalid connection string.
             _connectionString = KSSQLHelper.GetConnectionStringByName("KS_Object");
             _ksVersion = !string.IsNullOrWhiteSpace(ConfigurationManager.AppSettings["Version"]) ? ConfigurationManager.AppSettings["Version"] : "10.06.09";
+            _logger = GetKsLogger(null);
         }
 
         public KSDAOBase(IKSLogger logger, string connectionString)
