@@ -198,8 +198,7 @@ namespace KSDAO
                         sqlCommand.Parameters.Add("@sectionID", SqlDbType.Int).Value = sectionID;
                         sqlCommand.ExecuteNonQuery();
                         // The output parameter is read only after ExecuteNonQuery completes. A
-                        // NULL output makes this cast throw, and the catch then leaves count at 0,
-                        // which reads as "no incomplete deliverables".
+                        // NULL output makes this cast throw, and the catch logs and rethrows it.
                         count = (int)outParameter.Value;
                     }
                 }
@@ -207,6 +206,7 @@ namespace KSDAO
             catch (Exception e) 
             {
                 _logger.Error(_className, METHODNAME, e);
+                throw;
             }
             finally 
             {
@@ -214,8 +214,8 @@ namespace KSDAO
                 _logger.ExitMessage(_className, METHODNAME);
             }
 
-            // Any nonzero count is true. Errors are logged and swallowed, so a failed query
-            // returns false.
+            // Any nonzero count is true. Errors are logged and rethrown, so a failed query
+            // reaches the caller.
             return (count != 0);
         }
 
@@ -245,8 +245,8 @@ namespace KSDAO
                         sqlCommand.Parameters.Add("@max_action", SqlDbType.Int).Value = maxAction;
                         sqlCommand.Parameters.Add("@max_sms", SqlDbType.Int).Value = maxSMS;
                         sqlCommand.ExecuteNonQuery();
-                        // As with the incomplete check, a NULL output or any error leaves count at
-                        // 0, and the method reports no pending deliverable.
+                        // A NULL output or any error leaves count at 0, and the method reports no
+                        // pending deliverable.
                         count = (int)outParameter.Value;
                     }
                 }
