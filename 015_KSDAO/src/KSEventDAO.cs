@@ -1173,7 +1173,7 @@ namespace KSDAO
                     {
                         var programDeliver = new RunProgramDeliverable();
                         programDeliver.Text = "Run Program";
-                        for (int i = 0; i < runProgArray.Count(); i = i + 5)
+                        for (int i = 0; i + 3 < runProgArray.Count(); i = i + 5)
                         {
                             RunProgram rp = new RunProgram();
                             rp.RunProgramName = runProgArray[i];
@@ -3360,7 +3360,7 @@ namespace KSDAO
                 command.Parameters.Add("@userID", SqlDbType.Int).Value = user.Id;
                 command.Parameters.Add("@applicationID", SqlDbType.Int).Value = targetApplicationID;
 
-                result = command.ExecuteNonQuery();
+                result = Convert.ToInt32(command.ExecuteScalar());
 
                 _logger.Info(_className, methodName, "dbo.duplicateEvent call successful. Duplicate Event created, ID = " + result);
             }

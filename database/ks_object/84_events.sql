@@ -1399,11 +1399,11 @@ END
 $$;
 
 -- Copies an event with all its parts into the application given (the same description; no
--- lookup, which names one event). The done-count is the new event's id, which DuplicateEvent logs
--- and returns as the copy's id.
+-- lookup, which names one event). The new event's id is what DuplicateEvent logs and returns as
+-- the copy's id.
 CREATE FUNCTION duplicateevent(eventid int DEFAULT NULL, ksversion text DEFAULT NULL, userid int DEFAULT NULL,
                                applicationid int DEFAULT NULL)
-RETURNS TABLE (rowcount int) LANGUAGE plpgsql AS $$
+RETURNS TABLE (id int) LANGUAGE plpgsql AS $$
 #variable_conflict use_column
 DECLARE
     src event;
