@@ -356,6 +356,7 @@ namespace KSDAO
             catch (Exception e)
             {
                 _logger.Error(_className, methodName, e);
+                throw;
             }
             finally
             {
