@@ -71,9 +71,7 @@ namespace KSDAO
                 KSSQLHelper.CloseSQLConnection(connection);
                 _logger.ExitMessage(_className, fName);
             }
-            // When notified is null the catch swallows the error, and this dereference then throws
-            // NullReferenceException.
-            return notified.Id;
+            return notified != null ? notified.Id : -1;
         }
     }
 }
