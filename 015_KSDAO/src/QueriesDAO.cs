@@ -531,6 +531,7 @@ namespace KSDAO
 						{
 							while (sqlDataReader.Read())
 							{
+								query.Ukey = readString(sqlDataReader, "ukey", "");
 								string columnsDB = readProtectedString(sqlDataReader, query.Ukey, "columns");
 								string columnAliasesDB = readProtectedString(sqlDataReader, query.Ukey, "columns_text");
 								string columnStylesDB = readString(sqlDataReader, "columns_style", "");
