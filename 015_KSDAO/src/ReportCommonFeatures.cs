@@ -75,6 +75,14 @@ namespace KSDAO
                             value = hKeyHKLM1.GetValue(registryKey) as string;
                         }
                     }
+                    if (string.IsNullOrEmpty(value))
+                    {
+                        RegistryKey hKeyHKLM2 = Registry.LocalMachine.OpenSubKey(_32bitRegistryPath + key);
+                        if (hKeyHKLM2 != null)
+                        {
+                            value = hKeyHKLM2.GetValue(registryKey) as string;
+                        }
+                    }
                 }
                 catch (Exception) { }
             }
