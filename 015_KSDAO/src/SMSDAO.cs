@@ -59,11 +59,10 @@ namespace KSDAO
                 cmd.Parameters.Add(new SqlParameter("@user", SqlDbType.NVarChar)).Value = provider.ModifiedBy;
                 cmd.Parameters.Add(new SqlParameter("@version", SqlDbType.NVarChar)).Value = _ksVersion;
 
-                // ExecuteNonQuery returns the number of rows affected, not a column value. The
-                // procedure's row count, as reported by SQL Server, is what ends up in
-                // provider.ID.
-                int providerID = cmd.ExecuteNonQuery();
-                provider.ID = providerID;
+                // The procedure's scalar, when it returns one, is taken as the provider id. When it
+                // returns none, the caller's id is kept.
+                object providerID = cmd.ExecuteScalar();
+                if (providerID != null && providerID != DBNull.Value) { provider.ID = Convert.ToInt32(providerID); }
                 return provider.ID;
             }
             catch (Exception e)

@@ -636,12 +636,12 @@ CREATE TABLE sms_provider (
     changed_version      varchar(32)
 );
 
--- A provider id <= 0 adds one; the rows saved are the count (the DAO keeps it as the "ID").
+-- A provider id <= 0 adds one; the provider's id is returned (the DAO keeps it as the "ID").
 CREATE FUNCTION saveupdatesmsprovider(userid int DEFAULT NULL, ksversion text DEFAULT NULL,
         provider_id int DEFAULT NULL, provider_type int DEFAULT NULL, provider_description text DEFAULT NULL,
         provider_sid text DEFAULT NULL, provider_auth text DEFAULT NULL, provider_active boolean DEFAULT NULL,
         "user" text DEFAULT NULL, version text DEFAULT NULL)
-RETURNS TABLE (rowcount int) LANGUAGE plpgsql AS $$
+RETURNS TABLE (id int) LANGUAGE plpgsql AS $$
 #variable_conflict use_column
 DECLARE pid int;
 BEGIN
@@ -657,7 +657,7 @@ BEGIN
                 saveupdatesmsprovider.ksversion)
         RETURNING sms_provider.id INTO pid;
         PERFORM ks_access_grant(saveupdatesmsprovider.userid, 'sms', pid);
-        RETURN QUERY SELECT 1;
+        RETURN QUERY SELECT pid;
     ELSE
         UPDATE sms_provider SET provider_type = saveupdatesmsprovider.provider_type,
             provider_description = trim(saveupdatesmsprovider.provider_description),
@@ -666,7 +666,9 @@ BEGIN
             changed_user = saveupdatesmsprovider."user", changed_dt = LOCALTIMESTAMP,
             changed_version = saveupdatesmsprovider.ksversion
         WHERE sms_provider.id = saveupdatesmsprovider.provider_id;
-        RETURN QUERY SELECT (CASE WHEN FOUND THEN 1 ELSE 0 END);
+        IF FOUND THEN
+            RETURN QUERY SELECT saveupdatesmsprovider.provider_id;
+        END IF;
     END IF;
 END $$;
 

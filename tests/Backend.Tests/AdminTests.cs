@@ -263,9 +263,9 @@ namespace Backend.Tests
         public void SmsProviders_AreSaved_AndTheTestMessageCantReachTwilio()
         {
             string name = Unique("Twilio");
-            Assert.Equal(1, (int)Ok("sms/saveSMSProvider", new { ID = -1, SMSType = 0, Description = name, AccountSID = "AC0000", AuthToken = "token", Active = true, userId = 1, ModifiedBy = "admin" }));
-            int id = (int)Find("sms/getListSMSProviders", new { Id = 1 }, "Description", name)["ID"];
-            Assert.Equal(1, (int)Ok("sms/saveSMSProvider", new { ID = id, SMSType = 0, Description = name, AccountSID = "AC1111", AuthToken = "token", Active = true, ModifiedBy = "admin" }));
+            int id = (int)Ok("sms/saveSMSProvider", new { ID = -1, SMSType = 0, Description = name, AccountSID = "AC0000", AuthToken = "token", Active = true, userId = 1, ModifiedBy = "admin" });
+            Assert.Equal(id, (int)Find("sms/getListSMSProviders", new { Id = 1 }, "Description", name)["ID"]);
+            Assert.Equal(id, (int)Ok("sms/saveSMSProvider", new { ID = id, SMSType = 0, Description = name, AccountSID = "AC1111", AuthToken = "token", Active = true, ModifiedBy = "admin" }));
             Assert.Equal("AC1111", (string)Find("sms/getListSMSProviders", new { Id = 1 }, "ID", id)["AccountSID"]);
             Assert.Contains("The SMS provider description is required.", Fails("sms/saveSMSProvider", new { ID = -1, Description = "" }));
 
