@@ -67,7 +67,7 @@ namespace KSDAO
         /// <summary>
         /// Builds and returns the SQL for the current query.
         /// </summary>
-        /// <returns>The generated SQL, or what was built before an error</returns>
+        /// <returns>The generated SQL</returns>
         public string GetSQL()
         {
             string strSQL = "";
@@ -114,6 +114,7 @@ namespace KSDAO
             catch (Exception e)
             {
                 _logger.Error(_class, strMethodName, e.ToString());
+                throw;
             }
             finally
             {
