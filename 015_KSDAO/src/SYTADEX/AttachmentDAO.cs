@@ -30,9 +30,8 @@ namespace KSDAO
         /// <returns>Id of saved record</returns>
         public int SaveUpdateAttachments(Attachment attach)
         {
-            // Any failure after the null check is logged and swallowed, so the caller gets back
-            // whatever Id the attachment held at that moment; a new attachment whose insert failed
-            // returns -1.
+            // Any failure is logged and then rethrown to the caller, so no Id is returned for a
+            // save that did not succeed.
             string methodName = "SaveUpdateAttachments";
             _logger.EntryMessage(_className, methodName);
 
@@ -84,17 +83,17 @@ namespace KSDAO
             catch (Exception e)
             {
                 _logger.Error(_className, methodName, e);
+                throw;
             }
             finally
             {
                 // Runs on success and on failure, so the connection is released even when the
-                // exception is swallowed.
+                // exception is rethrown.
                 KSSQLHelper.CloseSQLConnection(sqlConnection);
                 _logger.ExitMessage(_className, methodName);
             }
-            // A null attachment throws inside the try and is caught, so the finally block still
-            // runs; reading Id on the null reference here then throws NullReferenceException to
-            // the caller.
+            // A null attachment throws inside the try; it is logged, the finally block runs, and
+            // the exception is rethrown, so this line is reached only after a successful save.
             return attach.Id;
         }
     }
