@@ -369,9 +369,8 @@ namespace KSDAO
                 command.Parameters.Add(new SqlParameter("@user", SqlDbType.NVarChar)).Value = sqlobj.Created_User;
                 command.Parameters.Add(new SqlParameter("@ksVersion", SqlDbType.NVarChar)).Value = _ksVersion;
 
-                // ExecuteNonQuery returns the affected row count, and that count is what gets
-                // stored as the event's ID and returned.
-                result = command.ExecuteNonQuery();
+                // The procedure returns the new event's id, which is stored as the event's ID and returned.
+                result = Convert.ToInt32(command.ExecuteScalar());
                 sqlobj.ID = result;
             }
             catch (Exception ex) 

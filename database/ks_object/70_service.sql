@@ -118,7 +118,7 @@ BEGIN
 END
 $$;
 
--- A pending run of an event; ExecuteNonQuery's count (1) is what InsertEventDetails returns.
+-- A pending run of an event; its new id is what InsertEventDetails returns.
 -- id (from the monitor's last-checked lookup of a re-used event) is not stored.
 CREATE FUNCTION insertrowoutsql(id int DEFAULT NULL, section_id int DEFAULT NULL,
                                 complete int DEFAULT 0, attempts int DEFAULT 0, status int DEFAULT 0,
@@ -127,7 +127,7 @@ CREATE FUNCTION insertrowoutsql(id int DEFAULT NULL, section_id int DEFAULT NULL
                                 connection_id int DEFAULT NULL, schedule_type int DEFAULT NULL,
                                 description text DEFAULT NULL, "user" text DEFAULT NULL,
                                 ksversion text DEFAULT NULL)
-RETURNS TABLE (rowcount int) LANGUAGE sql AS $$
+RETURNS TABLE (id int) LANGUAGE sql AS $$
     WITH n AS (
         INSERT INTO out_sql (section, section_id, priority, status, complete, attempts, runtime,
                              description, schedule_type, triggered, connection_id, created_user,
@@ -139,9 +139,9 @@ RETURNS TABLE (rowcount int) LANGUAGE sql AS $$
                 coalesce(insertrowoutsql.triggered, 0), insertrowoutsql.connection_id,
                 insertrowoutsql."user", insertrowoutsql.ksversion, insertrowoutsql."user",
                 LOCALTIMESTAMP, insertrowoutsql.ksversion)
-        RETURNING 1
+        RETURNING out_sql.id
     )
-    SELECT count(*)::int FROM n
+    SELECT n.id FROM n
 $$;
 
 -- Settings the service's path reads without a fallback: the folder of the Basic scripts (the

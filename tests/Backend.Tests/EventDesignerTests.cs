@@ -249,11 +249,12 @@ namespace Backend.Tests
             int id = SaveEvent(NewEvent(appId, name), appId);
             Assert.True((bool)Post("appEvents/isNotEventPending", new { sectionId = id }));
 
-            Assert.Equal(1, (int)Post("appEvents/runNow", new { section = 500, sectionId = id, priority = 3, description = name, Created_User = "tester" }));
+            int runId = (int)Post("appEvents/runNow", new { section = 500, sectionId = id, priority = 3, description = name, Created_User = "tester" });
 
             Assert.False((bool)Post("appEvents/isNotEventPending", new { sectionId = id }));
             // The monitor's pending list shows the run under the event's description.
             Event pending = new KSEventDAO(null).GetPendingApplicationEvents(_userId, DateTime.Today.AddDays(-1), DateTime.Today.AddDays(1)).Single(e => e.Description == name);
+            Assert.Equal(runId, pending.ID);
             Assert.Equal(3, pending.Priority);
             Assert.False(pending.Complete);
             Assert.Contains(new ServiceDAO(null).GetMessageDetail(), m => m.Server_ID == 3 && !m.Read);
@@ -362,7 +363,7 @@ namespace Backend.Tests
             Post("appEvents/saveEvent", read);
             Assert.Empty(Post("appEvents/getEventTrackRecords", new { Id = id, uniqueColumn = "Customer" }));
             db.InsertTriggered(new KSTriggeredItem(0) { EventID = id, UniqueValue = "4", TriggerTable = "triggernumber", LastDate = seen });
-            Assert.Equal(1, (int)Post("appEvents/runNow", new { section = 500, sectionId = id, priority = 3, description = "re-use" }));
+            Assert.True((int)Post("appEvents/runNow", new { section = 500, sectionId = id, priority = 3, description = "re-use" }) > 0);
             Assert.Empty(Post("appEvents/getEventTrackRecords", new { Id = id, uniqueColumn = "Customer" }));
         }
 

@@ -106,9 +106,13 @@ namespace Backend.Tests
         private int RunNow(int eventId)
         {
             var run = new JObject { ["section"] = 500, ["sectionId"] = eventId, ["priority"] = 4, ["description"] = "run now", ["Created_User"] = "admin" };
-            Assert.Equal("1", Send(HttpMethod.Post, "appEvents/runNow", run));
+            string runId = Send(HttpMethod.Post, "appEvents/runNow", run);
             using (SqlConnection con = Open())
-                return (int)new SqlCommand("SELECT max(id) FROM out_sql WHERE section_id = " + eventId, con).ExecuteScalar();
+            {
+                int id = (int)new SqlCommand("SELECT max(id) FROM out_sql WHERE section_id = " + eventId, con).ExecuteScalar();
+                Assert.Equal(id.ToString(), runId);
+                return id;
+            }
         }
 
         private static Package NewPackage(int eventId, string subject, int applicationId = 0)
