@@ -863,7 +863,7 @@ namespace KSDAO
                             user.Pager_Id1 = readInt(reader, "pager_id1");
                             user.Pager_Id2 = readInt(reader, "pager_id2");
                             user.Pager_Id1_Alt = readString(reader, "pager_id1_alt");
-                            user.Pager_Id2_Alt = readString(reader, "pager_id1_alt");
+                            user.Pager_Id2_Alt = readString(reader, "pager_id2_alt");
                             user.FTP_Username1 = readString(reader, "ftp_username1");
                             user.FTP_Password1 = readString(reader, "ftp_password1");
                             user.FTP_Username2 = readString(reader, "ftp_username2");
@@ -951,7 +951,7 @@ namespace KSDAO
                             user.Pager_Id1 = readInt(reader, "pager_id1");
                             user.Pager_Id2 = readInt(reader, "pager_id2");
                             user.Pager_Id1_Alt = readString(reader, "pager_id1_alt");
-                            user.Pager_Id2_Alt = readString(reader, "pager_id1_alt");
+                            user.Pager_Id2_Alt = readString(reader, "pager_id2_alt");
                             user.FTP_Username1 = readString(reader, "ftp_username1");
                             user.FTP_Password1 = readString(reader, "ftp_password1");
                             user.FTP_Username2 = readString(reader, "ftp_username2");
@@ -1042,7 +1042,7 @@ namespace KSDAO
                             user.Pager_Id1 = readInt(reader, "pager_id1");
                             user.Pager_Id2 = readInt(reader, "pager_id2");
                             user.Pager_Id1_Alt = readString(reader, "pager_id1_alt");
-                            user.Pager_Id2_Alt = readString(reader, "pager_id1_alt");
+                            user.Pager_Id2_Alt = readString(reader, "pager_id2_alt");
                             user.FTP_Username1 = readString(reader, "ftp_username1");
                             user.FTP_Password1 = readString(reader, "ftp_password1");
                             user.FTP_Username2 = readString(reader, "ftp_username2");
