@@ -248,8 +248,8 @@ namespace KSDAO
                 }
 
                 // Reached only if no step threw. The parameter, authorization, response, delete
-                // and link-table helpers log and swallow their own errors, so a failed child write
-                // can still be committed.
+                // and link-table helpers log and rethrow their errors, so a failed child write
+                // rolls back the whole save.
                 transaction.Commit();
                 return webAPIDefinitionRootID;
             }
@@ -316,6 +316,7 @@ namespace KSDAO
             catch (Exception ex)
             {
                 _logger.Error(_className, SPName, ex);
+                throw;
             }
             finally
             {
@@ -368,6 +369,7 @@ namespace KSDAO
             catch (Exception ex)
             {
                 _logger.Error(_className, SPName, ex);
+                throw;
             }
             finally
             {
@@ -409,6 +411,7 @@ namespace KSDAO
             catch (Exception ex)
             {
                 _logger.Error(_className, SPName, ex);
+                throw;
             }
             finally
             {
@@ -455,6 +458,7 @@ namespace KSDAO
             catch (Exception ex)
             {
                 _logger.Error(_className, SPName, ex);
+                throw;
             }
             finally
             {
@@ -521,7 +525,9 @@ namespace KSDAO
 
                             // Only parameters and authorizations are copied. Responses are not,
                             // and credentials here stay in their stored form, read as-is.
+                            SqlConnection outerCon = con;
                             WebAPIDefinition apiWithDetails = GetWebAPIDetails(api);
+                            con = outerCon;
                             api.Parameters = apiWithDetails.Parameters;
                             api.Authorizations = apiWithDetails.Authorizations;
                             webAPIList.Add(api);
@@ -713,7 +719,8 @@ namespace KSDAO
             try
             {
                 // Get the connection
-                con = KSSQLHelper.GetSqlConnection(_connectionString);
+                if (con == null)
+                    con = KSSQLHelper.GetSqlConnection(_connectionString);
                 // Setup the SQL statement
                 cmd = KSSQLHelper.GetSqlCommand("dbo.getWebAPIDetails", con);
                 //Parameters are always needed
@@ -833,6 +840,8 @@ namespace KSDAO
             }
             finally
             {
+                if (apiReader != null)
+                    apiReader.Close();
                 _logger.ExitMessage(_className, SPName);
             }
             return apiDefinition;
@@ -908,6 +917,7 @@ namespace KSDAO
             catch (Exception ex)
             {
                 _logger.Error(_className, SPName, ex);
+                throw;
             }
             finally
             {
