@@ -34,6 +34,7 @@ namespace ALMELIX
         private KSEventDAO _eventDAO;
         private UtilityDAO _utilityDAO;
         private EventExecutor _eventExecutor;
+        private readonly object _executorLock = new object();
         private List<Task> taskList = new List<Task>();
         private int _maxAttempts;
         #endregion
@@ -196,8 +197,11 @@ namespace ALMELIX
 
                     }
                     _token.ThrowIfCancellationRequested();
-                    _eventExecutor.ExecuteEvent(appEvent);
-                    EnableModules(_eventExecutor.ExecContext, appEvent.EventDefinition.Id);
+                    lock (_executorLock)
+                    {
+                        _eventExecutor.ExecuteEvent(appEvent);
+                        EnableModules(_eventExecutor.ExecContext, appEvent.EventDefinition.Id);
+                    }
                 });
                 logger.ExitMessage(_className, proc);
             }
@@ -260,8 +264,11 @@ namespace ALMELIX
                 if (!_dbDAO.AnyIncompleteDeliverable(previousEvent))
                 {
                     _token.ThrowIfCancellationRequested();
-                    _eventExecutor.ExecuteEvent(currentEvent);
-                    EnableModules(_eventExecutor.ExecContext, currentEvent.EventDefinition.Id);
+                    lock (_executorLock)
+                    {
+                        _eventExecutor.ExecuteEvent(currentEvent);
+                        EnableModules(_eventExecutor.ExecContext, currentEvent.EventDefinition.Id);
+                    }
                     // A new instance is passed to Remove, so an entry is only taken out when
                     // JobStreamEvent compares equal by value.
                     jobStreamEvents.Remove(new JobStreamEvent { jobStreamId = currentEvent.Triggered, previousEventId = previousEvent, jobStreamEvent = currentEvent });
@@ -269,8 +276,11 @@ namespace ALMELIX
                 else if (!_dbDAO.AnyIncompleteDeliverable(previousEvent))
                 {
                     _token.ThrowIfCancellationRequested();
-                    _eventExecutor.ExecuteEvent(currentEvent);
-                    EnableModules(_eventExecutor.ExecContext, currentEvent.EventDefinition.Id);
+                    lock (_executorLock)
+                    {
+                        _eventExecutor.ExecuteEvent(currentEvent);
+                        EnableModules(_eventExecutor.ExecContext, currentEvent.EventDefinition.Id);
+                    }
                     jobStreamEvents.Remove(new JobStreamEvent { jobStreamId = currentEvent.Triggered, previousEventId = previousEvent, jobStreamEvent = currentEvent });
                 }
                 else
@@ -387,6 +397,7 @@ namespace ALMELIX
                     }
                 }
                 FillEventList(eventList, jobStreamEvents, eventListCopy);
+                eventList.AddRange(eventListCopy);
             }
             catch (Exception ex)
             {
