@@ -108,11 +108,11 @@ namespace ALMELIX
 					copyFile.Copy_Type = copy1Type;
 					copy1 = LocationFormatType(copy1Type, copy1, ftpUsername1, ftpPassword1);
 					copyFile.Location = copy1;
-					// The same CopyFile instance is reused for the secondary destination, so both
-					// saves and both entries in ExecutionContext.CopyFiles share one object
-					// holding the last values set.
+					// The secondary destination gets its own CopyFile instance, so each save and
+					// each entry in ExecutionContext.CopyFiles keeps its own values.
 					this.GenerateCopyFile(copyFile, primaryCopy);
 
+					copyFile = this.GetNewCopyFile(targetSection, targetId);
 					copyFile.Copy_Type = copy2Type;
 					copy2 = LocationFormatType(copy2Type, copy2, ftpUsername2, ftpPassword2);
 					copyFile.Location = copy2;
@@ -190,8 +190,8 @@ namespace ALMELIX
 			var methodName = "LocationFormatType";
 			logger.EntryMessage(className, methodName);
 			string locationFormatted = string.Empty;
-			// A null type throws here before the empty-type check is reached.
-			if (typeOfCopy.ToUpper().Equals("COPY")) {
+			// A null type skips this check and is handled by the empty-type branch.
+			if (typeOfCopy != null && typeOfCopy.ToUpper().Equals("COPY")) {
 				locationFormatted = location;
 			} else if (string.IsNullOrWhiteSpace(typeOfCopy)) {
 				if (location.ToUpper().StartsWith("SFTP")) {
