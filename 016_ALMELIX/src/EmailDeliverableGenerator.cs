@@ -80,10 +80,10 @@ namespace ALMELIX
                     if (!string.IsNullOrEmpty(bccEmail))
                         email.Address_BCC = RemoveBlanks(ExecutionContext.TranslateColumnToken(bccEmail, ExecutionContext.ResultDataSetIndex, false));
 
-                    // The same Email object is sent to both addresses; the second call overwrites
-                    // Address, and ExecutionContext.Emails may hold the same instance twice.
+                    // Each address gets its own Email object built from the same values.
+                    var secondEmail = CopyEmail(email);
                     GenerateEmail(email, su.Email_Address1, su.PrimaryEmail, _includeCC, _includeBCC, _isFromSubscriber);
-                    GenerateEmail(email, su.Email_Address2, su.SecondaryEmail, _includeCC, _includeBCC, _isFromSubscriber);
+                    GenerateEmail(secondEmail, su.Email_Address2, su.SecondaryEmail, _includeCC, _includeBCC, _isFromSubscriber);
                 }
             }
             catch (Exception ex)
@@ -137,6 +137,33 @@ namespace ALMELIX
             }
             logger.ExitMessage(_className, methodName);
             return result;
+        }
+
+        private static Email CopyEmail(Email source)
+        {
+            return new Email
+            {
+                Complete = source.Complete,
+                Status = source.Status,
+                Section = source.Section,
+                Section_Id = source.Section_Id,
+                Package_Id = source.Package_Id,
+                SendAttempts = source.SendAttempts,
+                Description = source.Description,
+                Email_File = source.Email_File,
+                Email_Reports = source.Email_Reports,
+                Email_Wait = source.Email_Wait,
+                Email_Id = source.Email_Id,
+                Target_Section = source.Target_Section,
+                Target_Id = source.Target_Id,
+                SMTPFromName = source.SMTPFromName,
+                CreatedBy = source.CreatedBy,
+                ModifiedBy = source.ModifiedBy,
+                IsNew = source.IsNew,
+                CreateDate = source.CreateDate,
+                Address_CC = source.Address_CC,
+                Address_BCC = source.Address_BCC
+            };
         }
 
         /// <summary>
