@@ -1078,7 +1078,7 @@ namespace ALMELIX
                     }
                 }
 
-                package.SMS_Message = sms != null && sms.Details != null && sms.Details.Count > 0
+                package.SMS_Message = sms != null && sms.Details != null && sms.Details.Count > 1
                     ? execContext.SubstituteText(sms.Details[1].Value, startindex, endindex)
                     : string.Empty;
 
