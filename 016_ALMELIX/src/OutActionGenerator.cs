@@ -48,8 +48,8 @@ namespace ALMELIX
 
         #region Public methods
         /// <summary>
-        /// One KSOutAction is reused for every item in a list; whether each save inserts a new row
-        /// or updates the earlier one depends on SaveUpdateOutAction and the Id left on the object.
+        /// Each item in a list gets its own new KSOutAction, so every save works on a separate
+        /// object and each list entry keeps its own values.
         /// </summary>
         public override void GenerateDeliverable(SubscriberBase Subscriber)
         {
@@ -104,6 +104,7 @@ namespace ALMELIX
                 {
                     SubmitSQLs.ForEach(submitsql =>
                     {
+                        outAction = NewOutAction();
                         // The final true passed to SubstituteText is used only for SQL, which sets
                         // it differently from the other substitutions.
                         outAction.SubmitSQL = ExecutionContext.SubstituteText(submitsql.SubmitSQLScript, ExecutionContext.ResultDataSetIndex, ExecutionContext.ResultDataSetEndIndex, true, true);
@@ -129,6 +130,7 @@ namespace ALMELIX
                 {
                     Programs.ForEach(program =>
                     {
+                        outAction = NewOutAction();
                         outAction.RunCommand = !string.IsNullOrEmpty(program.RunCommand) ? ExecutionContext.SubstituteText(program.RunCommand, ExecutionContext.ResultDataSetIndex, ExecutionContext.ResultDataSetEndIndex, true, false) : null;
                         outAction.RunProgram = !string.IsNullOrEmpty(program.RunProgramName) ? ExecutionContext.SubstituteText(program.RunProgramName, ExecutionContext.ResultDataSetIndex, ExecutionContext.ResultDataSetEndIndex, true, false) : null;
                         outAction.RunWait = program.RunWait;
@@ -147,6 +149,7 @@ namespace ALMELIX
                 {
                     BasicScripts.ForEach(script =>
                     {
+                        outAction = NewOutAction();
                         outAction.TypeDescription = RUN_BASIC_SCRIPT;
                         outAction.ScriptID = script.Id;
                         _actionDAO.SaveUpdateOutAction(outAction);
@@ -189,6 +192,7 @@ namespace ALMELIX
                     {
                         SynRequests.ForEach(request =>
                         {
+                            outAction = NewOutAction();
                             outAction.TypeDescription = SYNERGY_WORKFLOW;
                             // -1 stands for no server when the event has no workflow deliverable.
                             var synGFServerId = AppEvent.EventDefinition.SynergyWorkFlowDeliverable != null ? AppEvent.EventDefinition.SynergyWorkFlowDeliverable.SynergyServerId : -1;
@@ -224,6 +228,7 @@ namespace ALMELIX
                     {
                         SynDocuments.ForEach(document =>
                         {
+                            outAction = NewOutAction();
                             outAction.TypeDescription = SYNERGY_DOCUMENT;
                             // Stored in ScriptID, the same field basic scripts use for their
                             // script id.
@@ -261,6 +266,31 @@ namespace ALMELIX
             {
                 logger.Error(_className, proc, ex);
             }
+        }
+        #endregion
+
+        #region Private methods
+        private KSOutAction NewOutAction()
+        {
+            return new KSOutAction
+            {
+                IsNew = true,
+                IsComplete = false,
+                Status = 0,
+                Description = string.Empty,
+                Section = AppEvent.Section,
+                EventID = AppEvent.SectionID,
+                PackageID = ExecutionContext.CurrentPackage.Id,
+                ActionType = (int)DeliverableType,
+                CreateDate = this.CREATED_MODIFIED_DATE,
+                ModifiedDate = this.CREATED_MODIFIED_DATE,
+                CreatedBy = DB_USER,
+                ModifiedBy = DB_USER,
+                Created_version = KS_VERSION,
+                Modified_version = KS_VERSION,
+                StartIndex = ExecutionContext.ResultDataSetIndex,
+                EndIndex = ExecutionContext.ResultDataSetEndIndex
+            };
         }
         #endregion
     }
