@@ -53,11 +53,11 @@ namespace ALMELIX
                     sms.SendAttempts = 0;
                     sms.IsNew = true;
                     sms.SmsWait = AppEvent.EventDefinition.SMSDeliverable.SmsWait;
-                    // The same SMS object serves both numbers, so the secondary call overwrites
-                    // Number and SenderNumber and saves again with whatever the first save left on
-                    // it.
+                    // Each number gets its own SMS object, copied before the first save so both
+                    // start from the same unsaved values.
+                    SMS secondarySms = CopySMS(sms);
                     GenerateSMS(sms, user.SMSPrimaryPhoneNumber, user.PrimarySMS);
-                    GenerateSMS(sms, user.SMSSecondaryPhoneNumber, user.SecondarySMS);
+                    GenerateSMS(secondarySms, user.SMSSecondaryPhoneNumber, user.SecondarySMS);
                 }
             }
             catch (Exception ex)
@@ -113,5 +113,25 @@ namespace ALMELIX
             return smsID;
         }
         #endregion
+
+        private SMS CopySMS(SMS source)
+        {
+            SMS copy = new SMS();
+            copy.Complete = source.Complete;
+            copy.Status = source.Status;
+            copy.Section = source.Section;
+            copy.SectionId = source.SectionId;
+            copy.PackageId = source.PackageId;
+            copy.Description = source.Description;
+            copy.SMSId = source.SMSId;
+            copy.TargetSection = source.TargetSection;
+            copy.TargetId = source.TargetId;
+            copy.CreatedBy = source.CreatedBy;
+            copy.ModifiedBy = source.ModifiedBy;
+            copy.SendAttempts = source.SendAttempts;
+            copy.IsNew = source.IsNew;
+            copy.SmsWait = source.SmsWait;
+            return copy;
+        }
     }
 }
