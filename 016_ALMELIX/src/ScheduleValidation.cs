@@ -52,8 +52,13 @@ namespace ALMELIX
             }
 
             DateTime currentDateTime = DateTime.Now;
-            // A window that crosses midnight, such as 22:00 to 02:00, never matches because the
-            // end comes before the start.
+            // A window that crosses midnight, such as 22:00 to 02:00, matches from the start
+            // onwards or up to the end.
+            if (toTime < fromTime)
+            {
+                return currentDateTime >= fromTime || currentDateTime <= toTime;
+            }
+
             if (currentDateTime >= fromTime && currentDateTime <= toTime)
             {
                 return true;
