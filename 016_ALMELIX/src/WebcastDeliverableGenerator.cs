@@ -78,11 +78,13 @@ namespace ALMELIX
                     // CreatedDate property.
                     webcast.Expiry_Date = DateTime.Now.AddDays(AppEvent.EventDefinition.WebcastDeliverable.ExpirationDays);
 
+                    var secondaryWebcast = CopyWebcast(webcast);
+
                     //if we have a primary one.
                     GenerateWebcast(webcast, subUser.Webcast_Name1, subUser.Webcaster_Id1, subUser.PrimaryWebcast);
 
                     //if we have a secondary one.
-                    GenerateWebcast(webcast, subUser.Webcast_Name2, subUser.Webcaster_Id2, subUser.SecondaryWebcast);
+                    GenerateWebcast(secondaryWebcast, subUser.Webcast_Name2, subUser.Webcaster_Id2, subUser.SecondaryWebcast);
                 }
             }
             catch (Exception ex)
@@ -189,6 +191,35 @@ namespace ALMELIX
             }
 
             return 0;
+        }
+
+        /// <summary>
+        /// Creates a separate webcast object with the same base values
+        /// </summary>
+        /// <param name="source">KSOutWebcast object to copy</param>
+        /// <returns>A new KSOutWebcast object</returns>
+        private static KSOutWebcast CopyWebcast(KSOutWebcast source)
+        {
+            return new KSOutWebcast
+            {
+                IsComplete = source.IsComplete,
+                Status = source.Status,
+                Section = source.Section,
+                Section_Id = source.Section_Id,
+                Package_Id = source.Package_Id,
+                Description = source.Description,
+                Webcast_File = source.Webcast_File,
+                Webcast_Reports = source.Webcast_Reports,
+                Webcast_Wait = source.Webcast_Wait,
+                BackgroundColor = source.BackgroundColor,
+                Target_Section = source.Target_Section,
+                Target_Id = source.Target_Id,
+                CreatedBy = source.CreatedBy,
+                ModifiedBy = source.ModifiedBy,
+                IsNew = source.IsNew,
+                CreateDate = source.CreateDate,
+                Expiry_Date = source.Expiry_Date
+            };
         }
         #endregion
     }
