@@ -212,10 +212,16 @@ namespace PrinoNor.Gmail
                 var msg = request.Execute();
                 _emailMessages.Add(PopulateMessage(msg));
             }
+            catch (GoogleApiException ex) when (ex.HttpStatusCode == HttpStatusCode.NotFound)
+            {
+                // A message deleted since it was listed can never be read; it is skipped.
+                _logger.Warning(_className, methodname, _accountName + ": Message " + message.Id + " no longer exists and is skipped.");
+            }
             catch (Exception ex)
             {
                 _logger.Warning(_className, methodname, _accountName + ": Was not possible to retrieve message "+ message.Id  + " information.");
                 _logger.Error(_className, methodname, ex);
+                throw;
             } 
             _logger.ExitMessage(_className, methodname);
         }
@@ -250,7 +256,7 @@ namespace PrinoNor.Gmail
             else if (msg.Payload.Parts != null && msg.Payload.Parts.Count > 0)
             {
                 email.Message = FindMessageOnBodyParts(msg.Payload.Parts[0]);
-                if (msg.Payload.Parts.Count > 1 && _messageFormat == "html")
+                if (msg.Payload.Parts.Count > 1 && _messageFormat == "html" && msg.Payload.Parts[1].MimeType == "text/html")
                 {
                     email.Message = FindMessageOnBodyParts(msg.Payload.Parts[1]);
                 }
@@ -267,9 +273,18 @@ namespace PrinoNor.Gmail
                     switch (header.Name)
                     {
                         case "From":
-                            var address = new MailAddress(header.Value);
-                            email.From = address.Address;
-                            email.FromName = address.DisplayName;
+                            try
+                            {
+                                var address = new MailAddress(header.Value);
+                                email.From = address.Address;
+                                email.FromName = address.DisplayName;
+                            }
+                            catch (FormatException)
+                            {
+                                _logger.Error(_className, methodname, "Invalid Email Sender: " + header.Value);
+                                email.From = header.Value;
+                                email.FromName = header.Value;
+                            }
                             email.FromPath = header.Value;
                             break;
 
@@ -278,6 +293,7 @@ namespace PrinoNor.Gmail
                             break;
 
                         case "CC":
+                        case "Cc":
                             email.CC = GetEmails(header.Value);
                             break;
 
@@ -287,8 +303,10 @@ namespace PrinoNor.Gmail
                             break;
 
                         case "Date":
-                            var dateTimeOffset = DateTimeOffset.Parse(Regex.Replace(header.Value, @"\(.*?\)", ""));
-                            email.ReceivedDate = dateTimeOffset.LocalDateTime;
+                            DateTimeOffset dateTimeOffset;
+                            email.ReceivedDate = DateTimeOffset.TryParse(Regex.Replace(header.Value, @"\(.*?\)", ""), out dateTimeOffset)
+                                ? dateTimeOffset.LocalDateTime
+                                : DateTime.Now;
                             break;
                     }
                 }
@@ -318,7 +336,7 @@ namespace PrinoNor.Gmail
                 }
 
                 var bytes = Convert.FromBase64String(text);
-                return Encoding.ASCII.GetString(bytes);
+                return Encoding.UTF8.GetString(bytes);
             }
 
             return string.Empty;
