@@ -253,6 +253,7 @@ namespace PrinoNor.Outlook
                 else
                 {
                     _logger.Error(_className, _methodName, ex.Message);
+                    throw;
                 }
                 return attachments;
             }
@@ -312,13 +313,13 @@ namespace PrinoNor.Outlook
                         BatchRequestStep value;
                         batchRequest.BatchRequestSteps.TryGetValue(r, out value);
                         //Retry request after specific number of seconds.
-                        retryDelay = responseMessage.Headers.RetryAfter.Delta.Value.Seconds > retryDelay ? responseMessage.Headers.RetryAfter.Delta.Value.Seconds : retryDelay;
+                        retryDelay = Math.Max(retryDelay, (int)Math.Ceiling(responseMessage.Headers.RetryAfter?.Delta?.TotalSeconds ?? retryDelay));
 
                         // The message id is recovered from the step's URI rather than stored. For
                         // a path like /v1.0/me/messages/{id}/move, the segments are "/", "v1.0/",
                         // "me/", "messages/", "{id}/", so index 4 is the id segment. A different
                         // URL shape would shift this index.
-                        var idToResend = value.Request.RequestUri.Segments[MESSAGE_IS_POSITION];
+                        var idToResend = value.Request.RequestUri.Segments[MESSAGE_IS_POSITION].TrimEnd('/');
                         idsToResend.Add(idToResend);
                     }
                 }
