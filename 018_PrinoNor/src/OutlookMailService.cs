@@ -70,6 +70,7 @@ namespace PrinoNor
                     if (_pelvonorTransport.NeedsRecovery)
                     {
                         emailList = emailList.FindAll(o => o.ReceivedDate > _pelvonorTransport.LastDeltaRequest);
+                        responseObject.EmailList = _messageMapper.MapMessages(emailList);
                         _logger.Info(
                             _className,
                             _methodName,
@@ -128,7 +129,7 @@ namespace PrinoNor
             _logger.EntryMessage(_className, _methodName);
             var client = new HttpClient();
             var tokenRequest = new HttpRequestMessage(HttpMethod.Post, clientCredential.TokenUrl);
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             var body = new System.Collections.Generic.List<KeyValuePair<string, string>>();
             body.Add(new KeyValuePair<string, string>("client_id", clientCredential.ClientId));
             body.Add(new KeyValuePair<string, string>("client_secret", clientCredential.ClientSecret));
