@@ -64,9 +64,9 @@ namespace MitaVel
         {
             get
             {
-                // Throws when Dsn is set but DataProvider is null; the provider comparison is
+                // False when Dsn is set but DataProvider is null; the provider comparison is
                 // lower-cased, so any casing of System.Data.Odbc counts.
-                return !String.IsNullOrEmpty(dsn) && DataProvider.ToLower().Equals("system.data.odbc");
+                return !String.IsNullOrEmpty(dsn) && !String.IsNullOrEmpty(DataProvider) && DataProvider.ToLower().Equals("system.data.odbc");
             }
         }
 
