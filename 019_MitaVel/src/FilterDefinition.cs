@@ -851,8 +851,8 @@ namespace MitaVel
                         }
                         else
                         {
-                            // not one of the placeholders, just append what is there
-                            replaceBuilder.Append(cmprValueArray[i]);
+                            // not one of the placeholders, just append what is there (a date variable translated for preview)
+                            replaceBuilder.Append(isPreview ? DateCalculation.TranslateDateVariable(cmprValueArray[i]) : cmprValueArray[i]);
                         }
 
                         // add the delimiter back in between the BETWEEN parameters
@@ -885,11 +885,11 @@ namespace MitaVel
                 case DataTypes.Date:
                     if (conn.IsOracle())
                     {
-                        return " TO_DATE('" + modifiedCompareValueString + "', '" + ClientConnection.OracleDateMask + "')";
+                        return GetModifiedCompareValueString(modifiedCompareValueString, " TO_DATE('", "', '" + ClientConnection.OracleDateMask + "')");
                     }
                     else if (conn.IsProvidex() || conn.IsCOdbc())
                     {//Date split with the odbc driver
-                        return "{d'" + modifiedCompareValueString + "'}";
+                        return GetModifiedCompareValueString(modifiedCompareValueString, "{d'", "'}");
                     }
                     else if (conn.IsAccess)
                     {
