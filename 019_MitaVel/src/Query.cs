@@ -837,6 +837,7 @@ namespace MitaVel
             {
                 foreach (FilterDefinition fd in FilterList)
                 {
+                    fd.ParamSequenceNumberList.Clear();
                     List<String> vals = new List<String>();
                     if (fd.CompareValue != null) 
                         vals=fd.CompareValue.Split('\x0002').ToList();
@@ -861,6 +862,7 @@ namespace MitaVel
             {
                 foreach (FilterDefinition fd in _havingFilters)
                 {
+                    fd.ParamSequenceNumberList.Clear();
                     List<String> vals = new List<String>();
                     if (fd.CompareValue != null)
                         vals = fd.CompareValue.Split('\x0002').ToList();
@@ -1369,7 +1371,7 @@ namespace MitaVel
             }
             catch (Exception e)
             {
-                str = "";
+                throw;
             }
             return str;
         }
@@ -1404,7 +1406,7 @@ namespace MitaVel
             }
             catch (Exception e)
             {
-                str = "";
+                throw;
             }
             return str;
         }
