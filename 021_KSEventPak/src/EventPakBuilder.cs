@@ -89,8 +89,7 @@ namespace KSEventPak
                     _logger.Debug(_className, methodname, "kseFile:" + kseFile);
                     foreach (string table in accDb.GetTableList())
                     {
-                        // Tables are copied one by one. A table whose write fails is only logged,
-                        // so the load can report success with some tables missing.
+                        // Tables are copied one by one. A table whose write fails stops the load.
                         dbStruct.CopyDataByTable(table, accDb.GetSourceConnectionString);
                     }
                 }

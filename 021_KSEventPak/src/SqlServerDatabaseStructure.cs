@@ -69,7 +69,7 @@ namespace KSEventPak
 
         /// <summary>
         /// Copies one source table into the staging table of the same name under dbo. Target errors
-        /// are logged and swallowed, while source-side failures are rethrown.
+        /// are logged and rethrown, as are source-side failures.
         /// </summary>
         public void CopyDataByTable(string tableName, string sourceConnectionString)
         {
@@ -108,6 +108,7 @@ namespace KSEventPak
                                 catch (Exception ex)
                                 {
                                     logger.Error(className, methodname, ex.Message.ToString());
+                                    throw;
                                 }
                             }
                         }
