@@ -63,9 +63,9 @@ namespace TorroTec
                         if (decValue == decimal.Zero)
                             columnValue = string.Empty;
                         if (displayLength == 0)
-                            columnValue.PadLeft(18 - columnValue.Length);
+                            columnValue = columnValue.PadLeft(18);
                         else
-                            columnValue.PadLeft(displayLength - columnValue.Length);
+                            columnValue = columnValue.PadLeft(displayLength);
                         return columnValue;
 
                     case CURRENCY_LEFT_JUSTIFIED_CHAR:
@@ -77,15 +77,15 @@ namespace TorroTec
                         return columnValue.ToString();
 
                     case NUMERIC_RIGHT_JUSTIFIED_CHAR:
-                        int.TryParse(columnValue, out intValue);
-                        if (intValue == 0)
+                        decimal.TryParse(columnValue, out decValue);
+                        if (decValue == decimal.Zero)
                             columnValue = string.Empty;
                         else
-                            columnValue = intValue.ToString();
+                            columnValue = decValue.ToString();
                         if (displayLength == 0)
-                            columnValue.PadLeft(18 - columnValue.Length);
+                            columnValue = columnValue.PadLeft(18);
                         else
-                            columnValue.PadLeft(displayLength - columnValue.Length);
+                            columnValue = columnValue.PadLeft(displayLength);
                         return columnValue;
 
                     case NUMERIC_LEFT_JUSTIFIED_CHAR:
@@ -106,9 +106,9 @@ namespace TorroTec
                             columnValue = intValue.ToString();
                         }
                         if (displayLength == 0)
-                            columnValue.PadLeft(12 - columnValue.Length);
+                            columnValue = columnValue.PadLeft(12);
                         else
-                            columnValue.PadLeft(displayLength - columnValue.Length);
+                            columnValue = columnValue.PadLeft(displayLength);
                         return columnValue;
 
                     case NUMERIC_LEFT_JUSTIFIED_NO_DECIMAL_CHAR:
@@ -144,14 +144,14 @@ namespace TorroTec
                     case SqlDbType.Char:
                     case SqlDbType.NVarChar:
                     case SqlDbType.VarChar:
-                        outputValue = columnValue.PadRight(columnSize - columnValue.Length);
+                        outputValue = columnValue.PadRight(columnSize);
                         break;
 
                     case SqlDbType.Decimal:
                     case SqlDbType.Int:
                         decimal decValue;
                         decimal.TryParse(columnValue, out decValue);
-                        outputValue = string.Empty.PadRight(15 - columnValue.Length) + decValue.ToString();
+                        outputValue = decValue.ToString().PadLeft(15);
                         break;
 
                     case SqlDbType.BigInt:
