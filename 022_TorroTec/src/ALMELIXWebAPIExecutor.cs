@@ -125,7 +125,9 @@ namespace TorroTec
                 foreach (var element in _eventWebApi.WebApi.ResponseList)
                 {
                     DataColumn dc = new DataColumn();
-                    dc.DataType = this.GetDataColumnType(element.Data_Type);
+                    Type columnType = this.GetDataColumnType(element.Data_Type);
+                    if (columnType != null)
+                        dc.DataType = columnType;
                     dc.ColumnName = element.Name;
                     dt.Columns.Add(dc);
                 }
@@ -270,8 +272,11 @@ namespace TorroTec
                 foreach (DataColumn column in responseTable.Columns)
                 {
                     var dataType = column.DataType.Name;
-                    // Throws if a table column has no response item with the same name.
-                    var path = dataFields.FirstOrDefault(x => x.Name.Equals(column.ColumnName)).JPath;
+                    // A table column with no response item of the same name is skipped.
+                    var field = dataFields.FirstOrDefault(x => x.Name.Equals(column.ColumnName));
+                    if (field == null)
+                        continue;
+                    var path = field.JPath;
                     responses.Add(column.ColumnName, this.GetPathValue(webApiResponse, path, dataType));
                 }
             }

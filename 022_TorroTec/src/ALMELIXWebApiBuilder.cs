@@ -437,7 +437,8 @@ namespace TorroTec
             for (int row = 0; row < rowsNumber; row++)
             {
                 DataRow newRow = webApiTable.NewRow();
-                for (int column = 0; column < webApiTable.Columns.Count; column++)
+                // ks_index, added to the table after its first load, has no column in the matrix.
+                for (int column = 0; column < Math.Min(webApiTable.Columns.Count, matrix.GetLength(1)); column++)
                 {
                     if (matrix[row, column].initialized)
                     {
