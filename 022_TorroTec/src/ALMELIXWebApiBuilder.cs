@@ -67,12 +67,13 @@ namespace TorroTec
             int higherLevel = 0;
             int lastColumnLevel = 0;
             int lastColumnIndex = 0;
+            bool hasValues = false;
 
             columnName = string.Empty;
 
             foreach (var dataField in responses)
             {
-                if (!string.IsNullOrWhiteSpace(dataField.Key))
+                if (!hasValues && !string.IsNullOrWhiteSpace(dataField.Key))
                     columnName = dataField.Key;
 
                 // Only the first value's level is read, so every value in a column is taken to
@@ -80,6 +81,7 @@ namespace TorroTec
                 if (dataField.Value.Count > 0)
                 {
                     lastColumnLevel = dataField.Value[0].level;
+                    hasValues = true;
 
                     if (lastColumnLevel == 0 && higherLevel == 0)
                     {
@@ -444,7 +446,7 @@ namespace TorroTec
                     {
                         // Decimal values written in exponent form are parsed as double first. If
                         // the parse fails, the cell is left unset in the new row.
-                        if (webApiTable.Columns[column].DataType.Name == SqlDbType.Decimal.ToString() && matrix[row, column].value.ToLower().Contains("e"))
+                        if (webApiTable.Columns[column].DataType.Name == SqlDbType.Decimal.ToString() && matrix[row, column].value != null && matrix[row, column].value.ToLower().Contains("e"))
                         {
                             bool isValueConvertible = Double.TryParse(matrix[row, column].value, out double newvalue);
                             if (isValueConvertible)
