@@ -423,7 +423,7 @@ namespace TorroTec
                         repeatString = rawinputString.GetRightString("{BEGIN*REPEAT}");
                     }
                     //Lets apply the format base in the format to the tokens
-                    sb.Append(SubstituteValuesFromResponse(leftString, startIndex, isHTMLformat));
+                    sb.Append(SubstituteValuesFromResponse(leftString, startIndex, isHTMLformat, isSubmit));
 
                     if (ResponseDataset.Tables != null && ResponseDataset.Tables.Count > 0)
                     {
@@ -453,7 +453,7 @@ namespace TorroTec
 
                 //Is there another repeat section?
                 if (outputString.Contains("{BEGIN*REPEAT}"))
-                    outputString = ReplaceBeginEndRepeatWithResponseValues(outputString, startIndex, endIndex, isHTMLformat, false);
+                    outputString = ReplaceBeginEndRepeatWithResponseValues(outputString, startIndex, endIndex, isHTMLformat, isSubmit);
 
                 //KS custome style
                 if (outputString.Contains(@"class=""ks-repeat"""))
