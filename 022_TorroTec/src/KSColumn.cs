@@ -107,10 +107,10 @@ namespace TorroTec
                 case KSTypeEnum.None:
                     if (_displayLength > 0)
                     {
-                        if (_displayLength < Value.Length)
-                            _value = Value.Substring(0, _displayLength);
+                        if (_displayLength < _value.Length)
+                            _value = _value.Substring(0, _displayLength);
                         else
-                            _value = Value.PadRight(_displayLength);
+                            _value = _value.PadRight(_displayLength);
                     }
                     _displayLength = -1;
                     break;
