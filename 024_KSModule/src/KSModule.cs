@@ -181,10 +181,10 @@ namespace KSModule
         {
             logger.Debug(_className, "start", "Starting processing for " + name + " service.");
             // A new thread is made only when the old one is gone and the last known status is
-            // STOPPED. In every case startEvent is still set afterwards.
+            // STOPPED or UNKNOWN. In every case startEvent is still set afterwards.
             if (processorThread == null || !processorThread.IsAlive)
             {
-                if (status == KSModuleStatusEnum.STOPPED)
+                if (status == KSModuleStatusEnum.STOPPED || status == KSModuleStatusEnum.UNKNOWN)
                 {
                     startNewThread();
                 }
@@ -217,7 +217,13 @@ namespace KSModule
 
                     logger.Debug(_className, _methodName, "Waiting for processorThread to complete its current work...");
                     //Cancel the CancellationToken.
-                    _tokenSource.Cancel();
+                    try
+                    {
+                        _tokenSource.Cancel();
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                    }
 
                     // Blocks until the loop exits. That happens only once the current
                     // invokeOperation returns.
