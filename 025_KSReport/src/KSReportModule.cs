@@ -51,7 +51,7 @@ namespace KSReport
             catch (Exception ex)
             {
               logger.Error(_className, methodName, ex);
-                
+                throw;
             }
 
         }
