@@ -17,9 +17,9 @@ namespace KSServiceUtility
                 // Opens in append mode; the folder must already exist or the constructor throws.
                 using (StreamWriter w = new StreamWriter(@"C://Temp//Log//ServiceLog.txt", true))
                 {
-                    // The text is used as a format string, so "{0}" in it receives the timestamp
-                    // and any other brace in it makes string.Format throw.
-                    w.WriteLine(string.Format(text, DateTime.Now.ToString("dd/MM/yyyy hh:mm:ss tt")));
+                    // Any "{0}" in the text receives the timestamp
+                    // and any other brace in it is written as it is.
+                    w.WriteLine((text ?? string.Empty).Replace("{0}", DateTime.Now.ToString("dd/MM/yyyy hh:mm:ss tt")));
                     w.Close();
                 }
             }
