@@ -71,7 +71,7 @@ namespace DataWebApi.Controllers
             catch (Exception ex)
             {
                 logger.Error(className, methodName, ex);
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.Message)) });
             }
             finally
             {
@@ -123,7 +123,7 @@ namespace DataWebApi.Controllers
             catch (Exception ex)
             {
                 logger.Error(className, methodName, ex);
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.Message)) });
             }
             finally
             {

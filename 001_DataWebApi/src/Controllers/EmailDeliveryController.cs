@@ -42,7 +42,7 @@ namespace DataWebApi.Controllers
                 logger.Error(className, methodName, ex.ToString());
                 var resp = new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(ex.ToString()))
+                    Content = new StringContent(string.Format(ex.Message))
                 };
                 throw new HttpResponseException(resp);
             }
@@ -71,7 +71,7 @@ namespace DataWebApi.Controllers
                 logger.Error(className, methodName, ex.ToString());
                 var resp = new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(ex.ToString()))
+                    Content = new StringContent(string.Format(ex.Message))
                 };
                 throw new HttpResponseException(resp);
             }
@@ -101,7 +101,7 @@ namespace DataWebApi.Controllers
                 logger.Error(className, methodName, ex.ToString());
                 var resp = new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(ex.ToString()))
+                    Content = new StringContent(string.Format(ex.Message))
                 };
                 throw new HttpResponseException(resp);
             }
@@ -131,7 +131,7 @@ namespace DataWebApi.Controllers
                 logger.Error(className, methodName, ex.ToString());
                 var resp = new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(String.Format(ex.ToString()))
+                    Content = new StringContent(String.Format(ex.Message))
                 };
                 throw new HttpResponseException(resp);
             }

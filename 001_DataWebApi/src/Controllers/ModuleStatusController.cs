@@ -44,7 +44,7 @@ namespace DataWebApi.Controllers
                 logger.Error(className, methodName, ex.ToString());
                 var resp = new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(String.Format(ex.ToString()))
+                    Content = new StringContent(String.Format(ex.Message))
                 };
                 throw new HttpResponseException(resp);
 
@@ -78,7 +78,7 @@ namespace DataWebApi.Controllers
                 logger.Error(className, methodName, ex);
                 var resp = new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(String.Format(ex.ToString()))
+                    Content = new StringContent(String.Format(ex.Message))
                 };
                 throw new HttpResponseException(resp);
 

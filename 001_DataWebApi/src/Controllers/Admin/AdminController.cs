@@ -88,7 +88,7 @@ namespace DataWebApi.Controllers.Admin
                 logger.Error(className, util, ex);
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(ex.ToString()))
+                    Content = new StringContent(string.Format(ex.Message))
                 });
             }
 
@@ -117,7 +117,7 @@ namespace DataWebApi.Controllers.Admin
                 logger.Error(className, method, ex);
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(ex.ToString()))
+                    Content = new StringContent(string.Format(ex.Message))
                 });
             }
 
@@ -180,7 +180,7 @@ namespace DataWebApi.Controllers.Admin
                 logger.Error(className, method, ex);
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(ex.ToString()))
+                    Content = new StringContent(string.Format(ex.Message))
                 });
             }
 
@@ -268,7 +268,7 @@ namespace DataWebApi.Controllers.Admin
                 logger.Error(className, methodName, ex);
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(ex.ToString()))
+                    Content = new StringContent(string.Format(ex.Message))
                 });
             }
 
@@ -303,7 +303,7 @@ namespace DataWebApi.Controllers.Admin
                 logger.Error(className, methodName, ex);
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(ex.ToString()))
+                    Content = new StringContent(string.Format(ex.Message))
                 });
             }
             finally
@@ -361,7 +361,7 @@ namespace DataWebApi.Controllers.Admin
                 logger.Error(className, method, ex);
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(ex.ToString()))
+                    Content = new StringContent(string.Format(ex.Message))
                 });
             }
 
@@ -421,7 +421,7 @@ namespace DataWebApi.Controllers.Admin
                 logger.Error(className, method, ex);
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(ex.ToString()))
+                    Content = new StringContent(string.Format(ex.Message))
                 });
             }
 
@@ -459,7 +459,7 @@ namespace DataWebApi.Controllers.Admin
                 logger.Error(className, methodName, ex);
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(ex.ToString()))
+                    Content = new StringContent(string.Format(ex.Message))
                 });
             }
 
@@ -545,7 +545,7 @@ namespace DataWebApi.Controllers.Admin
                 logger.Error(className, method, ex);
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(ex.ToString()))
+                    Content = new StringContent(string.Format(ex.Message))
                 });
             }
 
@@ -611,7 +611,7 @@ namespace DataWebApi.Controllers.Admin
                 logger.Error(className, method, ex);
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(ex.ToString()))
+                    Content = new StringContent(string.Format(ex.Message))
                 });
             }
 
@@ -718,7 +718,7 @@ namespace DataWebApi.Controllers.Admin
                 logger.Error(className, methodName, ex);
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(ex.ToString()))
+                    Content = new StringContent(string.Format(ex.Message))
                 });
             }
 
@@ -750,7 +750,7 @@ namespace DataWebApi.Controllers.Admin
                 logger.Error(className, method, ex);
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(ex.ToString()))
+                    Content = new StringContent(string.Format(ex.Message))
                 });
             }
             finally
@@ -779,7 +779,7 @@ namespace DataWebApi.Controllers.Admin
                 logger.Error(className, method, ex);
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(ex.ToString()))
+                    Content = new StringContent(string.Format(ex.Message))
                 });
             }
 
@@ -809,7 +809,7 @@ namespace DataWebApi.Controllers.Admin
                 logger.Error(className, method, ex);
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(ex.ToString()))
+                    Content = new StringContent(string.Format(ex.Message))
                 });
             }
 
@@ -852,7 +852,7 @@ namespace DataWebApi.Controllers.Admin
                 logger.Error(className, method, ex);
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(ex.ToString()))
+                    Content = new StringContent(string.Format(ex.Message))
                 });
             }
             finally
@@ -881,7 +881,7 @@ namespace DataWebApi.Controllers.Admin
                 logger.Error(className, method, ex);
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(ex.ToString()))
+                    Content = new StringContent(string.Format(ex.Message))
                 });
             }
             finally
@@ -914,7 +914,7 @@ namespace DataWebApi.Controllers.Admin
                 logger.Error(className, method, ex);
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(ex.ToString()))
+                    Content = new StringContent(string.Format(ex.Message))
                 });
             }
 
@@ -947,7 +947,7 @@ namespace DataWebApi.Controllers.Admin
                 logger.Error(className, method, ex);
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(ex.ToString()))
+                    Content = new StringContent(string.Format(ex.Message))
                 });
             }
 
@@ -980,7 +980,7 @@ namespace DataWebApi.Controllers.Admin
                 logger.Error(className, method, ex);
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(ex.ToString()))
+                    Content = new StringContent(string.Format(ex.Message))
                 });
             }
 
@@ -1025,7 +1025,7 @@ namespace DataWebApi.Controllers.Admin
                 logger.Error(className, method, ex);
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(ex.ToString()))
+                    Content = new StringContent(string.Format(ex.Message))
                 });
             }
 
@@ -1301,7 +1301,7 @@ namespace DataWebApi.Controllers.Admin
                 logger.Error(className, method, ex);
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(ex.ToString()))
+                    Content = new StringContent(string.Format(ex.Message))
                 });
             }
             finally

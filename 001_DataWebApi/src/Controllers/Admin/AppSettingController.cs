@@ -47,7 +47,7 @@ namespace DataWebApi.Controllers.Admin
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
                     Content =
-                    new StringContent(string.Format(e.ToString(), Array.Empty<object>()))
+                    new StringContent(string.Format(e.Message, Array.Empty<object>()))
                 });
             }
             finally

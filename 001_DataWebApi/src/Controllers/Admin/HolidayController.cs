@@ -42,7 +42,7 @@ namespace DataWebApi.Controllers.Admin
 				throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
 				{
 					Content =
-					new StringContent(string.Format(exception.ToString(), Array.Empty<object>()))
+					new StringContent(string.Format(exception.Message, Array.Empty<object>()))
 				});
 			}
 			finally
@@ -70,7 +70,7 @@ namespace DataWebApi.Controllers.Admin
 				throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
 				{
 					Content =
-					new StringContent(string.Format(e.ToString(), Array.Empty<object>()))
+					new StringContent(string.Format(e.Message, Array.Empty<object>()))
 				});
 			}
 			finally
@@ -97,7 +97,7 @@ namespace DataWebApi.Controllers.Admin
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
                     Content =
-                    new StringContent(string.Format(exception.ToString(), Array.Empty<object>()))
+                    new StringContent(string.Format(exception.Message, Array.Empty<object>()))
                 });
             }
             finally
@@ -124,7 +124,7 @@ namespace DataWebApi.Controllers.Admin
 				throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
 				{
 					Content =
-					new StringContent(string.Format(exception.ToString(), Array.Empty<object>()))
+					new StringContent(string.Format(exception.Message, Array.Empty<object>()))
 				});
 			}
 			finally

@@ -59,7 +59,7 @@ namespace DataWebApi.Controllers.DataSourcesController
             catch (Exception ex)
             {
                 this.logger.Error(className, methodName, ex.ToString());
-                HttpResponseMessage err = new HttpResponseMessage(HttpStatusCode.NotFound) { Content = new StringContent(string.Format(ex.ToString())) };
+                HttpResponseMessage err = new HttpResponseMessage(HttpStatusCode.NotFound) { Content = new StringContent(string.Format(ex.Message)) };
                 throw new HttpResponseException(err);
             }
             finally
@@ -84,7 +84,7 @@ namespace DataWebApi.Controllers.DataSourcesController
             catch (Exception ex)
             {
                 logger.Error(className, methodName, ex.ToString());
-                HttpResponseMessage err = new HttpResponseMessage(HttpStatusCode.NotFound) { Content = new StringContent(string.Format(ex.ToString())) };
+                HttpResponseMessage err = new HttpResponseMessage(HttpStatusCode.NotFound) { Content = new StringContent(string.Format(ex.Message)) };
                 throw new HttpResponseException(err);
             }
             finally

@@ -106,7 +106,7 @@ namespace DataWebApi.Controllers.EventPak
             catch (Exception ex)
             {
                 logger.Error(className, name, ex.ToString());
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.Message)) });
             }
 
             return Ok(eventPak);
@@ -125,7 +125,7 @@ namespace DataWebApi.Controllers.EventPak
             catch (Exception ex)
             {
                 logger.Error(className, name, ex.ToString());
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.Message)) });
             }
 
             return Ok(eventPak);
@@ -145,7 +145,7 @@ namespace DataWebApi.Controllers.EventPak
             catch (Exception ex)
             {
                 logger.Error(className, name, ex.ToString());
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.Message)) });
             }
 
             return Ok(returnValue);
@@ -165,7 +165,7 @@ namespace DataWebApi.Controllers.EventPak
             catch (Exception ex)
             {
                 logger.Error(className, name, ex.ToString());
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.Message)) });
             }
             return Ok(ksEventPakApplicationList);
         }
@@ -190,7 +190,7 @@ namespace DataWebApi.Controllers.EventPak
             catch (Exception ex)
             {
                 logger.Error(className, name, ex.ToString());
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.Message)) });
             }
             return Ok(true);
         }
@@ -245,7 +245,7 @@ namespace DataWebApi.Controllers.EventPak
             catch (Exception ex)
             {
                 logger.Error(className, name, ex.ToString());
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.Message)) });
             }
             return Ok(returnValue);
         }

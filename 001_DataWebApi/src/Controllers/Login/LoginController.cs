@@ -102,7 +102,7 @@ namespace DataWebApi.Controllers.Login
                 logger.Error(this.className, funcName, ex.ToString());
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(ex.ToString(), Array.Empty<object>()))
+                    Content = new StringContent(string.Format(ex.Message, Array.Empty<object>()))
                 });
             }
             finally

@@ -40,7 +40,7 @@ namespace DataWebApi.Controllers.Monitor
             catch (Exception error)
             {
                 logger.Error(className, methodName, error.ToString());
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(error.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(error.Message)) });
             }
             return Ok(ActionsTakenRecords);
         }
@@ -60,7 +60,7 @@ namespace DataWebApi.Controllers.Monitor
             catch (Exception error)
             {
                 logger.Error(className, methodName, error.ToString());
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(error.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(error.Message)) });
             }
             return Ok(ActionsTakenRecords);
         }
@@ -80,7 +80,7 @@ namespace DataWebApi.Controllers.Monitor
             catch (Exception error)
             {
                 logger.Error(className, methodName, error.ToString());
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(error.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(error.Message)) });
             }
             
             return Ok(ActionsTakenRecords);
@@ -104,7 +104,7 @@ namespace DataWebApi.Controllers.Monitor
             catch (Exception error)
             {
                 logger.Error(className, methodName, error.ToString());
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(error.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(error.Message)) });
             }
             finally
             {

@@ -43,7 +43,7 @@ namespace DataWebApi.Controllers.Monitor
                 logger.Error(className, methodName, ex.ToString());
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(ex.ToString()))
+                    Content = new StringContent(string.Format(ex.Message))
                 });
             }
             return Ok(emailResponses);
@@ -69,7 +69,7 @@ namespace DataWebApi.Controllers.Monitor
                 this.logger.Error(className, methodName, ex.ToString());
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(ex.ToString()))
+                    Content = new StringContent(string.Format(ex.Message))
                 });
             }
             finally

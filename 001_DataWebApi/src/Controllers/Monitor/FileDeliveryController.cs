@@ -42,7 +42,7 @@ namespace DataWebApi.Controllers.Monitor
             catch (Exception error)
             {
                 logger.Error(className, methodName, error.ToString());
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(error.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(error.Message)) });
             }
             return Ok(copyFiles);
         }
@@ -62,7 +62,7 @@ namespace DataWebApi.Controllers.Monitor
             catch (Exception error)
             {
                 logger.Error(className, methodName, error.ToString());
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(error.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(error.Message)) });
             }
             finally
             {

@@ -75,7 +75,7 @@ namespace DataWebApi.Controllers.Monitor
             catch (Exception e)
             {
                 logger.Error(this.className, methodName, e);
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(e.ToString()) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(e.Message) });
             }
             finally
             {
@@ -136,7 +136,7 @@ namespace DataWebApi.Controllers.Monitor
             catch (Exception e)
             {
                 logger.Error(this.className, methodName, e);
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(e.ToString()) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(e.Message) });
             }
             finally
             {

@@ -52,7 +52,7 @@ namespace DataWebApi.Controllers.Monitor
             catch (Exception ex)
             {
                 logger.Error(className, name, ex.ToString());
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent((string.Format(ex.ToString()))) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent((string.Format(ex.Message))) });
             }
             finally { logger.ExitMessage(className, name); }
             return Ok(KSReportGeneration);
@@ -78,7 +78,7 @@ namespace DataWebApi.Controllers.Monitor
             catch (Exception ex)
             {
                 logger.Error(className, name, ex.ToString());
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent((string.Format(ex.ToString()))) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent((string.Format(ex.Message))) });
             }
             finally { logger.ExitMessage(className, name); }
             return Ok(KSReportGeneration);
@@ -104,7 +104,7 @@ namespace DataWebApi.Controllers.Monitor
             catch (Exception ex)
             {
                 logger.Error(className, name, ex.ToString());
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent((string.Format(ex.ToString()))) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent((string.Format(ex.Message))) });
             }
             finally { logger.ExitMessage(className, name); }
             return Ok(KSReportGeneration);
@@ -130,7 +130,7 @@ namespace DataWebApi.Controllers.Monitor
             catch (Exception ex)
             {
                 logger.Error(className, name, ex.ToString());
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent((string.Format(ex.ToString()))) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent((string.Format(ex.Message))) });
             }
             finally { logger.ExitMessage(className, name); }
             return Ok(returnValue);

@@ -54,7 +54,7 @@ namespace DataWebApi.Controllers.Monitor
             catch (Exception ex)
             {
                 logger.Error(className, name, ex.ToString());
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.Message)) });
             }
             finally { logger.ExitMessage(className, name); }
 

@@ -58,7 +58,7 @@ namespace DataWebApi.Controllers.Admin.Services
 			catch (Exception ex)
 			{
 				logger.Error(className, methodName, ex);
-				throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.ToString())) });
+				throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.Message)) });
 			}
 			finally
 			{
@@ -81,7 +81,7 @@ namespace DataWebApi.Controllers.Admin.Services
 			catch (Exception ex)
 			{
 				logger.Error(className, methodName, ex.ToString());
-				throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.ToString())) } );
+				throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.Message)) } );
 			}
 			finally
 			{

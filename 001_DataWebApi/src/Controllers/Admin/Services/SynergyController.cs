@@ -87,7 +87,7 @@ namespace DataWebApi.Controllers.Admin.Services
             catch (Exception ex)
             {
                 logger.Error(className, methodName, ex);
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.Message)) });
             }
             finally
             {
@@ -114,7 +114,7 @@ namespace DataWebApi.Controllers.Admin.Services
             catch (Exception ex)
             {
                 logger.Error(className, methodName, ex);
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.NotFound) { Content = new StringContent(string.Format(ex.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.NotFound) { Content = new StringContent(string.Format(ex.Message)) });
             }
             finally
             {

@@ -50,7 +50,7 @@ namespace DataWebApi.Controllers.EventDesigner.JobStream
             {
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(e.ToString() + ""))
+                    Content = new StringContent(string.Format(e.Message + ""))
                 });
             }
             finally
@@ -84,7 +84,7 @@ namespace DataWebApi.Controllers.EventDesigner.JobStream
 
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(e.ToString() + ""))
+                    Content = new StringContent(string.Format(e.Message + ""))
                 });
             }
             finally
@@ -118,7 +118,7 @@ namespace DataWebApi.Controllers.EventDesigner.JobStream
 
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(e.ToString() + ""))
+                    Content = new StringContent(string.Format(e.Message + ""))
                 });
             }
             finally
@@ -153,7 +153,7 @@ namespace DataWebApi.Controllers.EventDesigner.JobStream
 
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(e.ToString() + ""))
+                    Content = new StringContent(string.Format(e.Message + ""))
                 });
             }
             finally
@@ -183,7 +183,7 @@ namespace DataWebApi.Controllers.EventDesigner.JobStream
 
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(e.ToString() + ""))
+                    Content = new StringContent(string.Format(e.Message + ""))
                 });
             }
             finally

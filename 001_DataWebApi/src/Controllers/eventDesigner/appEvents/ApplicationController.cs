@@ -52,7 +52,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
                 logger.Error(className, methodName, dalEx.ToString());
                 throw new HttpResponseException(new System.Net.Http.HttpResponseMessage(System.Net.HttpStatusCode.NotFound)
                 {
-                    Content = new System.Net.Http.StringContent(dalEx.ToString())
+                    Content = new System.Net.Http.StringContent(dalEx.Message)
                 });
             }
             logger.ExitMessage(className, methodName);
@@ -75,7 +75,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
                 logger.Error(className, methodName, dalEx.ToString());
                 throw new HttpResponseException(new System.Net.Http.HttpResponseMessage(System.Net.HttpStatusCode.NotFound)
                 {
-                    Content = new System.Net.Http.StringContent(dalEx.ToString())
+                    Content = new System.Net.Http.StringContent(dalEx.Message)
                 });
             }
             logger.ExitMessage(className, methodName);
@@ -98,7 +98,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
                 logger.Error(className, methodName, dalEx.ToString());
                 throw new HttpResponseException(new System.Net.Http.HttpResponseMessage(System.Net.HttpStatusCode.NotFound)
                 {
-                    Content = new System.Net.Http.StringContent(dalEx.ToString())
+                    Content = new System.Net.Http.StringContent(dalEx.Message)
                 });
             }
             logger.ExitMessage(className, methodName);
@@ -121,7 +121,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
                 logger.Error(className, methodName, dalEx.ToString());
                 throw new HttpResponseException(new System.Net.Http.HttpResponseMessage(System.Net.HttpStatusCode.NotFound)
                 {
-                    Content = new System.Net.Http.StringContent(dalEx.ToString())
+                    Content = new System.Net.Http.StringContent(dalEx.Message)
                 });
             }
             logger.ExitMessage(className, methodName);
@@ -154,7 +154,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
                 logger.Error(className, methodName, dalEx.ToString());
                 throw new HttpResponseException(new System.Net.Http.HttpResponseMessage(System.Net.HttpStatusCode.NotFound)
                 {
-                    Content = new System.Net.Http.StringContent(dalEx.ToString())
+                    Content = new System.Net.Http.StringContent(dalEx.Message)
                 });
             }
             logger.ExitMessage(className, methodName);
@@ -177,7 +177,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
                 logger.Error(className, methodName, dalEx.ToString());
                 throw new HttpResponseException(new System.Net.Http.HttpResponseMessage(System.Net.HttpStatusCode.NotFound)
                 {
-                    Content = new System.Net.Http.StringContent(dalEx.ToString())
+                    Content = new System.Net.Http.StringContent(dalEx.Message)
                 });
             }
             logger.ExitMessage(className, methodName);
@@ -200,7 +200,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
                 logger.Error(className, methodName, dalEx.ToString());
                 throw new HttpResponseException(new System.Net.Http.HttpResponseMessage(System.Net.HttpStatusCode.NotFound)
                 {
-                    Content = new System.Net.Http.StringContent(dalEx.ToString())
+                    Content = new System.Net.Http.StringContent(dalEx.Message)
                 });
             }
             logger.ExitMessage(className, methodName);
@@ -261,7 +261,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
                 logger.Error(className, methodName, dalEx.ToString());
                 throw new HttpResponseException(new System.Net.Http.HttpResponseMessage(System.Net.HttpStatusCode.NotFound)
                 {
-                    Content = new System.Net.Http.StringContent(dalEx.ToString())
+                    Content = new System.Net.Http.StringContent(dalEx.Message)
                 });
             }
             logger.ExitMessage(className, methodName);
@@ -284,7 +284,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
                 logger.Error(className, methodName, dalEx.ToString());
                 throw new HttpResponseException(new System.Net.Http.HttpResponseMessage(System.Net.HttpStatusCode.NotFound)
                 {
-                    Content = new System.Net.Http.StringContent(dalEx.ToString())
+                    Content = new System.Net.Http.StringContent(dalEx.Message)
                 });
             }
             logger.ExitMessage(className, methodName);

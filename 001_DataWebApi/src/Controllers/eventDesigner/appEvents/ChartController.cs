@@ -42,7 +42,7 @@ namespace DataWebApi.Controllers.EventDesigner.AppEvents
             catch (Exception ex)
             {
                 logger.Error(className, methodBase, ex);
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.Message)) });
             }
             finally
             {
@@ -66,7 +66,7 @@ namespace DataWebApi.Controllers.EventDesigner.AppEvents
             catch (Exception ex)
             {
                 logger.Error(className, methodBase, ex);
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.NotFound) { Content = new StringContent(string.Format(ex.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.NotFound) { Content = new StringContent(string.Format(ex.Message)) });
             }
             finally
             {
@@ -98,7 +98,7 @@ namespace DataWebApi.Controllers.EventDesigner.AppEvents
             catch (Exception ex)
             {
                 logger.Error(className, methodBase, ex);
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.NotFound) { Content = new StringContent(string.Format(ex.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.NotFound) { Content = new StringContent(string.Format(ex.Message)) });
             }
             finally
             {

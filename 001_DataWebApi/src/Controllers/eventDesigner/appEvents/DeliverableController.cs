@@ -43,7 +43,7 @@ namespace DataWebApi.Controllers.EventDesigner.AppEvents
             catch (Exception ex)
             {
                 logger.Error(className, methodBase, ex.ToString());
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(string.Format(ex.Message)) });
             }
             finally
             {

@@ -46,7 +46,7 @@ namespace DataWebApi.Controllers.EventDesigner.AppEvents
 
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(e.ToString() + ""))
+                    Content = new StringContent(string.Format(e.Message + ""))
                 });
             }
             finally
@@ -78,7 +78,7 @@ namespace DataWebApi.Controllers.EventDesigner.AppEvents
 
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(e.ToString() + ""))
+                    Content = new StringContent(string.Format(e.Message + ""))
                 });
             }
             finally
@@ -108,7 +108,7 @@ namespace DataWebApi.Controllers.EventDesigner.AppEvents
 
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(e.ToString() + ""))
+                    Content = new StringContent(string.Format(e.Message + ""))
                 });
             }
             finally
@@ -173,7 +173,7 @@ namespace DataWebApi.Controllers.EventDesigner.AppEvents
 
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(e.ToString() + ""))
+                    Content = new StringContent(string.Format(e.Message + ""))
                 });
             }
             finally
@@ -202,7 +202,7 @@ namespace DataWebApi.Controllers.EventDesigner.AppEvents
 
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(e.ToString() + ""))
+                    Content = new StringContent(string.Format(e.Message + ""))
                 });
             }
             finally
@@ -284,7 +284,7 @@ namespace DataWebApi.Controllers.EventDesigner.AppEvents
 
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(e.ToString() + ""))
+                    Content = new StringContent(string.Format(e.Message + ""))
                 });
             }
             finally
@@ -321,7 +321,7 @@ namespace DataWebApi.Controllers.EventDesigner.AppEvents
 
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(e.ToString() + ""))
+                    Content = new StringContent(string.Format(e.Message + ""))
                 });
             }
             finally
@@ -354,7 +354,7 @@ namespace DataWebApi.Controllers.EventDesigner.AppEvents
 
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.NotFound)
                 {
-                    Content = new StringContent(string.Format(e.ToString() + ""))
+                    Content = new StringContent(string.Format(e.Message + ""))
                 });
             }
             finally
@@ -385,7 +385,7 @@ namespace DataWebApi.Controllers.EventDesigner.AppEvents
 
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.NotFound)
                 {
-                    Content = new StringContent(string.Format(e.ToString() + ""))
+                    Content = new StringContent(string.Format(e.Message + ""))
                 });
             }
             finally
@@ -418,7 +418,7 @@ namespace DataWebApi.Controllers.EventDesigner.AppEvents
 
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(e.ToString() + ""))
+                    Content = new StringContent(string.Format(e.Message + ""))
                 });
             }
             finally
@@ -448,7 +448,7 @@ namespace DataWebApi.Controllers.EventDesigner.AppEvents
 
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(e.ToString() + ""))
+                    Content = new StringContent(string.Format(e.Message + ""))
                 });
             }
             finally

@@ -72,7 +72,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
             catch (Exception e)
             {
                 logger.Error(className, mName, e.ToString());
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(String.Format(e.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(String.Format(e.Message)) });
             }
 
             logger.ExitMessage(className, mName);
@@ -96,7 +96,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
             catch (Exception e)
             {
                 logger.Error(className, mName, e.ToString());
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(String.Format(e.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(String.Format(e.Message)) });
             }
 
             logger.ExitMessage(className, mName);
@@ -120,7 +120,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
             catch (Exception e)
             {
                 logger.Error(className, mName, e.ToString());
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(String.Format(e.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(String.Format(e.Message)) });
             }
 
             logger.ExitMessage(className, mName);
@@ -209,7 +209,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
             catch (Exception ex)
             {
                 logger.Error(className, mName, ex.ToString());
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(String.Format(ex.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent(String.Format(ex.Message)) });
             }
             finally
             {
@@ -269,7 +269,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
             catch (Exception e)
             {
                 logger.Error(className, mName, e.ToString());
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.NotFound) { Content = new StringContent(String.Format(e.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.NotFound) { Content = new StringContent(String.Format(e.Message)) });
             }
 
             logger.ExitMessage(className, mName);
@@ -295,7 +295,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
             catch (Exception ex)
             {
                 logger.Error(className, mName, ex.ToString());
-                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.NotFound) { Content = new StringContent(String.Format(ex.ToString())) });
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.NotFound) { Content = new StringContent(String.Format(ex.Message)) });
             }
 
             logger.ExitMessage(className, mName);

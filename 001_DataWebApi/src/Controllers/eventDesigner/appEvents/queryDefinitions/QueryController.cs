@@ -153,7 +153,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents.queryDefinitions
                 logger.Error(className, methodName, e.ToString());
                 var response = new HttpResponseMessage(HttpStatusCode.NotFound)
                 {
-                    Content = new StringContent(e.ToString())
+                    Content = new StringContent(e.Message)
                 };
                 throw new HttpResponseException(response);
             }
