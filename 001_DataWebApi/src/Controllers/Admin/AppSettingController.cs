@@ -111,6 +111,10 @@ namespace DataWebApi.Controllers.Admin
         [HttpGet]
         public IHttpActionResult GetSettingFromWebConfig([FromUri] string key)
         {
+            if (key != null && key.IndexOf("secret", StringComparison.OrdinalIgnoreCase) >= 0)
+            {
+                return StatusCode(HttpStatusCode.Forbidden);
+            }
             string methodName = "GetSettingFromWebConfig";
             string result = string.Empty;
             try
