@@ -625,7 +625,7 @@ namespace KSClientDAO
             string value;
             try
             {
-                if (conn.WithDbOwner && table.SchemaOwner.Any())
+                if (conn.WithDbOwner && !string.IsNullOrEmpty(table.SchemaOwner))
                 {
                     value = (conn.Alias_char_left + table.SchemaOwner + conn.Alias_char_right + "." + conn.Alias_char_left + table.Name + conn.Alias_char_right);
                 }
