@@ -1254,6 +1254,7 @@ namespace MitaVel
             }
             catch (Exception e)
             {
+                throw;
             }
             return str;        
         }
@@ -1328,6 +1329,7 @@ namespace MitaVel
             }
             catch (Exception e)
             {
+                throw;
             }
             return str;
         }
