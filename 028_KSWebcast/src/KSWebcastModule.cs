@@ -45,8 +45,8 @@ namespace KSWebcast
             }
             catch (Exception ex)
             {
-                // Constructor failures are only logged, so the DAOs may be left null.
                 logger.Error(_className, methodName, ex);
+                throw;
             }
         }
 
