@@ -617,13 +617,13 @@ namespace KSDAO
                             eTransport.SMTPFromName = readString(sqlReader, "smtpfromname", "");
                             eTransport.AuthenticationMethods = readString(sqlReader, "authmethod", "");
                             // The ports are read only for POP3 accounts, so other mail types keep
-                            // the default SMTPPort. Convert.ToInt32 throws on an empty smtpport,
-                            // which would make the catch below return only the accounts read so
-                            // far.
+                            // the default SMTPPort, as does a blank smtpport.
                             if (eTransport.MailType == TransportMailType.POP3.ToString())
                             {
                                 eTransport.PopPort = readString(sqlReader, "popport", "");
-                                eTransport.SMTPPort =  Convert.ToInt32(readString(sqlReader, "smtpport", ""));
+                                string smtpPort = readString(sqlReader, "smtpport", "");
+                                if (!string.IsNullOrWhiteSpace(smtpPort))
+                                    eTransport.SMTPPort = Convert.ToInt32(smtpPort);
                             }
                             // In case of authentication methods does not exist in database
                             if (string.IsNullOrEmpty(eTransport.AuthenticationMethods))
