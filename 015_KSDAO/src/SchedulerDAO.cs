@@ -65,7 +65,7 @@ namespace KSDAO
                     }
                 }
             }
-            catch (Exception ex) { _logger.Error(_className, _action, ex); }
+            catch (Exception ex) { _logger.Error(_className, _action, ex); throw; }
             finally
             {
                 // Close is guarded by IsClosed because the using block may already have disposed
