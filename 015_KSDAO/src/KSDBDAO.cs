@@ -245,8 +245,7 @@ namespace KSDAO
                         sqlCommand.Parameters.Add("@max_action", SqlDbType.Int).Value = maxAction;
                         sqlCommand.Parameters.Add("@max_sms", SqlDbType.Int).Value = maxSMS;
                         sqlCommand.ExecuteNonQuery();
-                        // A NULL output or any error leaves count at 0, and the method reports no
-                        // pending deliverable.
+                        // A NULL output makes this cast throw, and the catch logs and rethrows it.
                         count = (int)outParameter.Value;
                     }
                 }
@@ -254,6 +253,7 @@ namespace KSDAO
             catch (Exception e)
             {
                 _logger.Error(_className, METHODNAME, e);
+                throw;
             }
             finally
             {
