@@ -274,7 +274,7 @@ namespace KSClientDAO
             try
             {
 
-                string strQuery = $@"INSERT INTO dbo.{emailTransport.PopTable}({strTest}) VALUES ({strSql})";
+                string strQuery = $@"INSERT INTO {(emailTransport.PopTable.Contains(".") ? "" : "dbo.")}{emailTransport.PopTable}({strTest}) VALUES ({strSql})";
 
                 conn = GetConnection(_clientConn.DataProvider, connectionString);
 
