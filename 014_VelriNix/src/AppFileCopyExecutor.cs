@@ -226,6 +226,7 @@ namespace VelriNix
             // still marks the file as failed when Copy_Files is set.
             bool attachmentsValid = CopyWebcastOrReportFiles(file, fileAttachmentPath, semicolon);
             bool valid = attachmentsValid;
+            bool anyFailed = false;
 
             if (file.Copy_Files)
             {
@@ -255,8 +256,7 @@ namespace VelriNix
                                     if (!valid)
                                     {
                                         // The first failed part stops the remaining parts of this
-                                        // entry only. Later entries in fdefList are still copied
-                                        // and overwrite valid.
+                                        // entry only. Later entries in fdefList are still copied.
                                         break;
                                     }
                                    
@@ -267,12 +267,13 @@ namespace VelriNix
                                 var filedetails = fname.Contains("{") ? FileOperations.ProcessFiles(fname) : fname;
                                 valid = CopyFile(filedetails, file);
                             }
+                            anyFailed |= !valid;
                         }
                     }
                 }
             }
 
-            this.SetFileStatus(file, valid && attachmentsValid);
+            this.SetFileStatus(file, valid && attachmentsValid && !anyFailed);
             this.UpdateStatus(file);
 
             logger.ExitMessage(_className, methodName);
