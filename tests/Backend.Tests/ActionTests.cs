@@ -275,6 +275,21 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void SubmitSql_WithARepeatSection_QuotesTheValuesBeforeIt()
+        {
+            Client("UPDATE " + _table + " SET title = 'O''Brien''s printer' WHERE id = 7");
+            int connectionId = SaveConnection();
+            var action = RunActions(DefineEvent(connectionId, SaveApplication(connectionId), new
+            {
+                DeliverableType = (int)DeliverableTypes.SubmitSQL, deliverableOrder = 1,
+                sqlStatements = new[] { new { connection = new { Id = connectionId }, sqlStatement = "UPDATE " + _table + " SET state = '{Title}' WHERE id = {Ticket}{BEGIN*REPEAT} AND id = {Ticket}{END*REPEAT}", waitForReports = false } }
+            })).Single();
+
+            Assert.Equal("O'Brien's printer", (string)Client("SELECT state FROM " + _table + " WHERE id = 7"));
+            Assert.NotNull(Monitored("Completed", action.Id));
+        }
+
+        [Fact]
         public void SubmitSql_Failing_IsRecordedAsFailedAndNotRunAgain()
         {
             int connectionId = SaveConnection();

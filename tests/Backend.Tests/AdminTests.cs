@@ -40,14 +40,15 @@ namespace Backend.Tests
 
         private HttpResponseMessage SignIn(string user, string password)
         {
+            return Token(new Dictionary<string, string> { { "grant_type", "password" }, { "username", user }, { "password", WebApiTests.UiEncrypt(password) } });
+        }
+
+        private HttpResponseMessage Token(Dictionary<string, string> form)
+        {
             using (var client = new HttpClient())
             {
                 client.DefaultRequestHeaders.Add("User-Agent", "Mozilla/5.0 (X11; Linux x86_64) Firefox/128.0");
-                var form = new FormUrlEncodedContent(new Dictionary<string, string>
-                {
-                    { "grant_type", "password" }, { "username", user }, { "password", WebApiTests.UiEncrypt(password) }
-                });
-                return client.PostAsync(_api.BaseUrl + "token", form).Result;
+                return client.PostAsync(_api.BaseUrl + "token", new FormUrlEncodedContent(form)).Result;
             }
         }
 
@@ -150,7 +151,9 @@ namespace Backend.Tests
             JObject definition = (JObject)Ok("admin/getKSUserDefinition", new { loggedInUser = new { Id = 1 }, selectedUser = new { Id = userId } });
             Assert.Equal(name, (string)definition["username"]);
             Assert.True((bool)definition["allRoles"]);
-            Assert.Equal(HttpStatusCode.OK, SignIn(name, "secret-1").StatusCode);
+            HttpResponseMessage signedIn = SignIn(name, "secret-1");
+            Assert.Equal(HttpStatusCode.OK, signedIn.StatusCode);
+            string refreshToken = (string)JObject.Parse(signedIn.Content.ReadAsStringAsync().Result)["refresh_token"];
             Assert.Contains("already exists", Fails("admin/saveKSUser", user(-1, true)));
 
             // An inactive user can't sign in; the password kept when none is sent.
@@ -158,6 +161,10 @@ namespace Backend.Tests
             HttpResponseMessage refused = SignIn(name, "secret-1");
             Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
             Assert.Contains("inactive", refused.Content.ReadAsStringAsync().Result);
+            // Nor does the session it had get a new token.
+            HttpResponseMessage refreshed = Token(new Dictionary<string, string> { { "grant_type", "refresh_token" }, { "refresh_token", refreshToken } });
+            Assert.Equal(HttpStatusCode.Forbidden, refreshed.StatusCode);
+            Assert.DoesNotContain("access_token", refreshed.Content.ReadAsStringAsync().Result);
 
             int copy = (int)Ok("admin/pasteKSUser", new { Id = userId, username = name + "c", password = WebApiTests.UiEncrypt("secret-2"), CreatedBy = "admin", loggedInUserId = 1 });
             Assert.Equal(HttpStatusCode.Forbidden, SignIn(name + "c", "secret-2").StatusCode); // copied inactive

@@ -316,11 +316,18 @@ namespace Backend.Tests
             string png = Path.Combine(TempFolder(), "sales.png");
             KSOutReport report = PendingReport(1, queryId.ToString(), "{type}\u0001Column\u0001\u0001{title}\u0001Sales by region", connectionId, 0,
                 (int)KSReportDefinitionBase.ReportFormatEnum.PNG, png);
+            // A number in the category column is drawn as its text.
+            int numberQueryId = Convert.ToInt32(Scalar("INSERT INTO query (connection_id, description, sql) VALUES (@p0, @p1, 'SELECT length(region), total FROM sales_by_region ORDER BY region') RETURNING id", connectionId, Unique("Sales")));
+            string numberPng = Path.Combine(TempFolder(), "lengths.png");
+            KSOutReport numbers = PendingReport(1, numberQueryId.ToString(), "{type}\u0001Column\u0001\u0001{title}\u0001Sales by name length", connectionId, 0,
+                (int)KSReportDefinitionBase.ReportFormatEnum.PNG, numberPng);
 
-            RenderReports(report);
+            RenderReports(report, numbers);
 
             Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, File.ReadAllBytes(png).Take(4).ToArray());
             Assert.NotNull(MonitorReport("completed", report.Id));
+            Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, File.ReadAllBytes(numberPng).Take(4).ToArray());
+            Assert.NotNull(MonitorReport("completed", numbers.Id));
         }
 
         [Fact]
@@ -384,6 +391,19 @@ namespace Backend.Tests
             Assert.Equal(File.ReadAllText(source), File.ReadAllText(Path.Combine(root, folder + "-sftp", name)));
             List<CopyFile> completed = new CopyDAO(Logger).GetFileDeliveryListByStatus("completed", 0, Today, Today);
             Assert.All(copies, c => Assert.Contains(completed, m => m.Id == c.Id && m.Description == "Success"));
+        }
+
+        [Fact]
+        public void FileCopy_WithOneOfTheEventsFilesMissing_IsInError()
+        {
+            string dir = TempFolder(), source = Path.Combine(dir, "orders.csv");
+            File.WriteAllText(source, "id\n1\n");
+            CopyFile copy = PendingCopy(Path.Combine(dir, "missing.csv"), "COPY", Path.Combine(dir, "out"));
+            Scalar("INSERT INTO event_file (section, section_id, filename, description) VALUES (500, @p0, @p1, 'Orders') RETURNING id", copy.Section_Id, source);
+
+            CopyFiles(copy);
+
+            Assert.Contains(new CopyDAO(Logger).GetFileDeliveryListByStatus("error", 0, Today, Today), c => c.Id == copy.Id);
         }
 
         [Fact]

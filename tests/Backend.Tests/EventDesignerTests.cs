@@ -331,6 +331,7 @@ namespace Backend.Tests
             int appId = SaveApplication();
             string text = Refused("appEvents/saveEvent", NewEvent(appId, Unique("Broken"), Email("s", "{BEGIN*REPEAT} a {BEGIN*REPEAT} b {END*REPEAT}")), HttpStatusCode.InternalServerError);
             Assert.Contains("Mismatched BEGIN*REPEAT/END*REPEAT tags found in email message.", text);
+            Assert.DoesNotContain(" at ", text); // the message, not the stack trace
             Assert.Empty(Post("appEvents/eventsList", new { Id = appId }));
         }
 

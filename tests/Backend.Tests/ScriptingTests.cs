@@ -77,6 +77,26 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void BuildScripts_KeepsDimsPrivateSubsAndBlockEnds()
+        {
+            var helper = new ScriptHelper(logger);
+            helper.BuildScripts(Script("s.bas",
+                "Dim count As Integer",
+                "Private Sub Helper()",
+                "  count = 1",
+                "End Sub",
+                "Select Case count",
+                "  Case 1",
+                "    count = 2",
+                "End Select"), dir);
+
+            Assert.Equal(new[] { "'#Language \"WWB.COM\"", "Public myscriptcontext as Variant", "Dim count As Integer",
+                "Private Sub Helper()", "  count = 1", "End Sub", "", "Sub MainScript (scripting)", "    myscriptcontext = scripting",
+                "   Select Case count", "     Case 1", "       count = 2", "   End Select", "End Sub" },
+                Lines(helper.ScriptMainPath).Take(14).ToArray());
+        }
+
+        [Fact]
         public void GetColums_DropsTheStatusVariables()
         {
             var helper = new ScriptHelper(logger);
