@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Starts the Web API (001_DataWebApi) under Mono's ASP.NET: the product database first
+# Starts the Web API (DataWebApi) under Mono's ASP.NET: the product database first
 # (scripts/db-start.sh), a build of 001 when needed, then fastcgi-mono-server4 serving the site and
 # nginx in front of it on 127.0.0.1, and waits until the API answers. Idempotent: a running API is
 # left alone unless its build, its configuration or the database was renewed (then it is restarted).
@@ -10,7 +10,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 ROOT=$(pwd)
-SITE="$ROOT/001_DataWebApi"
+SITE="$ROOT/DataWebApi"
 PORT=${KS_WEBAPI_PORT:-8088}
 FCGI_PORT=${KS_WEBAPI_FCGI_PORT:-9088}
 RUN=${KS_WEBAPI_RUN_DIR:-/tmp/ks-webapi}
@@ -62,7 +62,7 @@ RESTART=0
 DLL="$SITE/bin/DataWebApi.dll"
 if [ ! -f "$DLL" ] || [ -n "$(find . -path ./tests -prune -o -path '*/bin' -prune -o -path '*/obj' -prune -o \
      \( -name '*.cs' -o -name '*.csproj' -o -name '*.json' -o -name 'Directory.Build.props' \) -newer "$DLL" -print -quit)" ]; then
-  echo "webapi: building 001_DataWebApi"
+  echo "webapi: building DataWebApi"
   dotnet build "$SITE/DataWebApi.csproj" -nologo -v q >"$RUN/build.log" 2>&1 || { cat "$RUN/build.log"; exit 1; }
   touch "$DLL"
   RESTART=1
@@ -135,4 +135,4 @@ if [ "${code:-}" != 403 ]; then
   tail -n 40 /var/log/ks/portal/KSPortal.log >&2 2>/dev/null || true
   exit 1
 fi
-echo "webapi: serving 001_DataWebApi on http://127.0.0.1:$PORT/ (FastCGI log $RUN/fcgi.log, API log /var/log/ks/portal/KSPortal.log)"
+echo "webapi: serving DataWebApi on http://127.0.0.1:$PORT/ (FastCGI log $RUN/fcgi.log, API log /var/log/ks/portal/KSPortal.log)"

@@ -1,4 +1,4 @@
--- What the service host (032_KSService) calls on its own path: the schedules it looks at
+-- What the service host (KSService) calls on its own path: the schedules it looks at
 -- (SchedulerDAO.GetHolidayDetails, GetScheduleDetails) and the pending event a due schedule
 -- becomes (SchedulerDAO.InsertEventDetails -> insertRowOutSql, as the Web API's run-now).
 -- The tables are the smallest the procedures need; the event designer's procedures (saving

@@ -61,7 +61,7 @@ CREATE TABLE webapi_authorization (
 -- Settings start-up and the sign-in screen read. OEM values come from here per request
 -- (UtilityDAO.GetOEMConfiguration: app setting first, then getParamSetting);
 -- TreatAllEmailsAsPlainText must be a boolean text (Convert.ToBoolean). The portal's log settings
--- name the folder of 001_DataWebApi/log4net.config, which start-up prunes to the newest files.
+-- name the folder of DataWebApi/log4net.config, which start-up prunes to the newest files.
 -- SynergyModule is a Portal setting: start-up copies those into the app settings, where
 -- login/getOEMConfiguration reads it; the engine reads it through GetOEMConfiguration.
 -- Not shipped: EncryptionKeys and EncryptionType (created by the first start), licences.

@@ -5,7 +5,7 @@
 // ErrorAlert for the error, then End) and ends with an Error saying that the engine is not
 // available, the way a call to an unreachable server fails. It executes no Basic code.
 // The files of this folder are compiled into the FendaLin.Basic assembly together with part 002's
-// own files (002_FendaLinBasic/FendaLinBasic.csproj): the two reference each other's types.
+// own files (FendaLin.Basic/FendaLin.Basic.csproj): the two reference each other's types.
 using System;
 using System.Collections;
 using System.IO;

@@ -10,7 +10,7 @@ using Xunit;
 namespace Backend.Tests
 {
     /// <summary>
-    /// The service host's rules (032_KSService): which start requests start which module, and when
+    /// The service host's rules (KSService): which start requests start which module, and when
     /// a schedule is due (against the product database, started by scripts/db-start.sh).
     /// </summary>
     public class ServiceHostTests
