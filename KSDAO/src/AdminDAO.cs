@@ -1584,7 +1584,7 @@ namespace KSDAO
                 if (newWebcastKey > 0)
                 {
                     var utilityDAO = new UtilityDAO(_logger);
-                    utilityDAO.EnableModule(9);
+                    utilityDAO.EnableModule((int)KSEnum.ModuleType.Webcast);
                 }
 
                 // The sign of the returned key carries the outcome. For example, key 42 with
@@ -1651,7 +1651,7 @@ namespace KSDAO
                 if (newEmailKey > 0)
                 {
                     var utilityDAO = new UtilityDAO(_logger);
-                    utilityDAO.EnableModule(4);
+                    utilityDAO.EnableModule((int)KSEnum.ModuleType.Email);
                 }
             }
             catch (Exception e)
@@ -1716,7 +1716,7 @@ namespace KSDAO
                 if (newSMSKey > 0)
                 {
                     var utilityDAO = new UtilityDAO(_logger);
-                    utilityDAO.EnableModule(5);
+                    utilityDAO.EnableModule((int)KSEnum.ModuleType.SMS);
                 }
             }
             catch (Exception e)

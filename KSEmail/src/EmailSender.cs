@@ -277,7 +277,7 @@ namespace KSEmail
                     // sending.
                     if (!IsValidEmailFormat(emailObj.Address))
                     {
-                        emailObj.Status = -1;
+                        emailObj.Status = (int)KSEmailStatusEnum.IncorrectEmailAddress;
                         _emailDAO.UpdateEmailStatus(emailObj, "Invalid Email Address");
                         emailObj.Sent = false;
                         emailObj.ReadyToSend = false;
@@ -286,7 +286,7 @@ namespace KSEmail
                     }
                     else if (mailer.Send())
                     {
-                        emailObj.Status = 0;
+                        emailObj.Status = (int)KSEmailStatusEnum.Success;
                         _emailDAO.UpdateEmailStatus(emailObj, "Success");
                         emailObj.Sent = true;
                         emailObj.ReadyToSend = false;
@@ -296,7 +296,7 @@ namespace KSEmail
                     else
                     {
                         //set flag to keep the email in the queue to retry
-                        emailObj.Status = -10;
+                        emailObj.Status = (int)KSEmailStatusEnum.Retry;
                         _emailDAO.UpdateEmailStatus(emailObj, "Retrying send the email");
                         logger.Error(_className, methodName, "Error in sending emails for ID: " + emailObj.Id.ToString() + " Attempt: " + emailObj.SendAttempts.ToString());
                     }
@@ -581,7 +581,7 @@ namespace KSEmail
 
                             if(string.IsNullOrEmpty(filePath))
                             {
-                                emailObj.Status = 20935;
+                                emailObj.Status = (int)KSEmailStatusEnum.ExistingFileNotFound;
                                 _emailDAO.UpdateEmailStatus(emailObj, "Unable to locate existing file");
                                 continue;
                             }
@@ -630,7 +630,7 @@ namespace KSEmail
                         catch (MailBee.MailBeeException ex)
                         {
                             logger.Info(_className, methodName, "Error in Processing Attachments - " + attach.FileName + " Attempt: " + emailObj.ProcessAttempts.ToString() + " Error: " + ex.ToString());
-                            emailObj.Status = 20935;
+                            emailObj.Status = (int)KSEmailStatusEnum.ExistingFileNotFound;
                             _emailDAO.UpdateEmailStatus(emailObj, "Unable to locate existing file");
                             result = false;
                         }
@@ -696,7 +696,7 @@ namespace KSEmail
                                     }
                                     else
                                     {
-                                        email.Status = 20935;
+                                        email.Status = (int)KSEmailStatusEnum.ExistingFileNotFound;
                                         _emailDAO.UpdateEmailStatus(email, "Unable to locate existing file");
                                     }
                                 }
@@ -705,7 +705,7 @@ namespace KSEmail
                         catch (MailBee.MailBeeException ex)
                         {
                             logger.Debug(_className, methodName, "Error in Processing Attachments - " + attach.FileName + " Attempt: " + email.ProcessAttempts.ToString() + " Error: " + ex.ToString());
-                            email.Status = 20935;
+                            email.Status = (int)KSEmailStatusEnum.ExistingFileNotFound;
                             _emailDAO.UpdateEmailStatus(email, "Unable to locate existing file");
                             result = false;
                         }
@@ -804,7 +804,7 @@ namespace KSEmail
                             }
                             else
                             {
-                                emailObject.Status = 20935;
+                                emailObject.Status = (int)KSEmailStatusEnum.ExistingFileNotFound;
                                 _emailDAO.UpdateEmailStatus(emailObject, "Unable to locate existing file");
                             }
                         }
@@ -813,7 +813,7 @@ namespace KSEmail
                 catch (Exception ex)
                 {
                     logger.Debug(_className, loggerMethodName, "Error in Processing Attachments - " + attach.FileName + " Attempt: " + emailObject.ProcessAttempts.ToString() + " Error: " + ex.ToString());
-                    emailObject.Status = 20935;
+                    emailObject.Status = (int)KSEmailStatusEnum.ExistingFileNotFound;
                     emailObject.Sent = false;
                     _sendOffice365Email = false;
                     _emailDAO.UpdateEmailStatus(emailObject, "Unable to locate existing file");
@@ -902,7 +902,7 @@ namespace KSEmail
                                     }
                                     else
                                     {
-                                        emailObject.Status = 20935;
+                                        emailObject.Status = (int)KSEmailStatusEnum.ExistingFileNotFound;
                                         _emailDAO.UpdateEmailStatus(emailObject, "Unable to locate existing file");
                                     }
                                 }
@@ -911,7 +911,7 @@ namespace KSEmail
                         catch (Exception ex)
                         {
                             logger.Debug(_className, methodName, "Error in Processing Attachments - " + attach.FileName + " Attempt: " + emailObject.ProcessAttempts.ToString() + " Error: " + ex.ToString());
-                            emailObject.Status = 20935;
+                            emailObject.Status = (int)KSEmailStatusEnum.ExistingFileNotFound;
                             emailObject.Sent = false;
                             _sendOffice365Email = false;
                             _emailDAO.UpdateEmailStatus(emailObject, "Unable to locate existing file");
@@ -985,7 +985,7 @@ namespace KSEmail
                     await graphServiceClient.Users[emailObject.EmailSenderServer.LoginName].SendMail(message).Request().PostAsync();
                     emailObject.Sent = true;
                     emailObject.ReadyToSend = false;
-                    emailObject.Status = 0;
+                    emailObject.Status = (int)KSEmailStatusEnum.Success;
                     _emailDAO.UpdateEmailStatus(emailObject, "Success");
                     logger.Debug(_className, methodName, "The message was sent successfully for email object: " + emailObject.Id.ToString());
                 }
@@ -1063,7 +1063,7 @@ namespace KSEmail
 
                             if (filePath == null || filePath.Length == 0)
                             {
-                                emailObj.Status = 20935;
+                                emailObj.Status = (int)KSEmailStatusEnum.ExistingFileNotFound;
                                 _emailDAO.UpdateEmailStatus(emailObj, "Unable to locate existing file");
                                 continue;
                             }                          
@@ -1105,7 +1105,7 @@ namespace KSEmail
                         catch (Exception ex)
                         {
                             logger.Info(_className, methodName, "Error in Processing Attachments - " + attach.FileName + " Attempt: " + emailObj.ProcessAttempts.ToString() + " Error: " + ex.ToString());
-                            emailObj.Status = 20935;
+                            emailObj.Status = (int)KSEmailStatusEnum.ExistingFileNotFound;
                             _emailDAO.UpdateEmailStatus(emailObj, "Unable to locate existing file");
                             result = false;
                         }

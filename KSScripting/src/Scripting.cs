@@ -225,7 +225,7 @@ namespace KSScripting
                 schedule.Description = string.Empty;
 
                 ScheduleDao.InsertEventDetails(schedule);
-                UtilityDao.EnableModule(3);
+                UtilityDao.EnableModule((int)KSEnum.ModuleType.DB);
 
                 return string.Empty;
             }

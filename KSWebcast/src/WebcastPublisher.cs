@@ -772,7 +772,7 @@ namespace KSWebcast
 
             //EnableModule
             UtilityDAO utilityDAO = new UtilityDAO(_logger);
-            utilityDAO.EnableModule(7);
+            utilityDAO.EnableModule((int)KSEnum.ModuleType.FTP);
 
             _logger.ExitMessage(_className, functionName);
         }

@@ -468,7 +468,7 @@ namespace PELVONOR
                                         // After cancellation each remaining message only writes a
                                         // status row with code 1001 and the count downloaded so
                                         // far. Nothing more is downloaded.
-                                        _ersDAO.UpsertERSInboxStatus(1001, "Cancellation Token Fired", email.Description,
+                                        _ersDAO.UpsertERSInboxStatus((int)ErrorCodes.CancellationTokenFired, "Cancellation Token Fired", email.Description,
                                         email.Id, email.MailType, downloadedEmailsCount, DateTime.Now, _ksVersion);
                                     }
                                 }
@@ -484,7 +484,7 @@ namespace PELVONOR
                                 catch (Exception ex)
                                 {
                                     logger.Error(_className, MethodBase.GetCurrentMethod().Name, ex);
-                                    _ersDAO.UpsertERSInboxStatus(1000, $"{ex.Message}----{messageId}",
+                                    _ersDAO.UpsertERSInboxStatus((int)ErrorCodes.FailedToSave, $"{ex.Message}----{messageId}",
                                     email.Description, email.Id, email.MailType, 0, DateTime.Now, _ksVersion);
                                 }
                             }
@@ -608,7 +608,7 @@ namespace PELVONOR
             string methodName = "TokenValidationError";
             // Code 1000 is the same code used for per-message failures.
             pelvonorResponse.ErrorMessage = $"Access token could not be retrieved. Reconnect with your Office 365 credentials - Error: {errorMessage}";
-            pelvonorResponse.ErrorCode = 1000;
+            pelvonorResponse.ErrorCode = (int)ErrorCodes.FailedToSave;
             logger.Error(_className, methodName, $"{mailTransport.Description} - {pelvonorResponse.ErrorMessage}");
         }
 
@@ -1023,7 +1023,7 @@ namespace PELVONOR
             catch (Exception ex)
             {
                 logger.Error(_className, "ERS Post Failed", ex);
-                _ersDAO.UpsertERSInboxStatus(1002, $"ERS Pop Post Failed---{ex.Message}", mailTransport.Description, mailTransport.Id,
+                _ersDAO.UpsertERSInboxStatus((int)ErrorCodes.ERSPopPostFailed, $"ERS Pop Post Failed---{ex.Message}", mailTransport.Description, mailTransport.Id,
                 mailTransport.MailType, 0, DateTime.Now, _ksVersion);
             }
             try
@@ -1038,7 +1038,7 @@ namespace PELVONOR
             catch (Exception ex)
             {
                 logger.Error(_className, "Inbox save Failed", ex);
-                _ersDAO.UpsertERSInboxStatus(1003, $"Inbox save Failed---{ex.Message}", mailTransport.Description, mailTransport.Id,
+                _ersDAO.UpsertERSInboxStatus((int)ErrorCodes.ERSInboxSaveFailed, $"Inbox save Failed---{ex.Message}", mailTransport.Description, mailTransport.Id,
                 mailTransport.MailType, 0, DateTime.Now, _ksVersion);
             }
         }
@@ -1066,7 +1066,7 @@ namespace PELVONOR
                 }
                 else
                 {
-                    _ersDAO.UpsertERSInboxStatus(1004, "Post Table Missing", mailTransport.Description, mailTransport.Id,
+                    _ersDAO.UpsertERSInboxStatus((int)ErrorCodes.ERSPostTableMissing, "Post Table Missing", mailTransport.Description, mailTransport.Id,
                     mailTransport.MailType, 0, DateTime.Now, _ksVersion);
                     return 0;
                 }
@@ -1391,13 +1391,13 @@ namespace PELVONOR
                         {
                             // Once cancellation is requested, every remaining message writes its
                             // own 1001 status row.
-                            _ersDAO.UpsertERSInboxStatus(1001, "Cancellation Token Fired", emailTransport.Description,
+                            _ersDAO.UpsertERSInboxStatus((int)ErrorCodes.CancellationTokenFired, "Cancellation Token Fired", emailTransport.Description,
                             emailTransport.Id, emailTransport.MailType, messagesDownloaded, DateTime.Now, _ksVersion);
                         }
                     }
                     catch (Exception ex)
                     {
-                        _ersDAO.UpsertERSInboxStatus(1000, $"{ex.Message}----{ksInbox.MessageId}",
+                        _ersDAO.UpsertERSInboxStatus((int)ErrorCodes.FailedToSave, $"{ex.Message}----{ksInbox.MessageId}",
                         emailTransport.Description, emailTransport.Id, emailTransport.MailType, messagesDownloaded, DateTime.Now, _ksVersion);
                         logger.Error(_className, methodName, ex);
                     }

@@ -192,7 +192,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
             {
                 logger.EntryMessage(className, METHOD_NAME);
 
-                int moduleId = 1;
+                int moduleId = (int)KSEnum.ModuleType.Scheduler;
                 moduleDAO.IsModuleRunning(moduleId, out returnValue);
             }
             catch (Exception ex)
@@ -233,7 +233,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
                 UtilityDAO objUtilityDAO = new UtilityDAO(logger);
                 returnValue = objSchedulerDAO.InsertEventDetails(e);
 
-                objUtilityDAO.EnableModule(3);
+                objUtilityDAO.EnableModule((int)KSEnum.ModuleType.DB);
 
             }
             catch (Exception ex)
