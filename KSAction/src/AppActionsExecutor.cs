@@ -53,8 +53,8 @@ namespace KSAction
           if (action.ReadyToProcess)
           {
             // Only the first pending task with a matching action id is used as the previous task.
-            List<KSActionTask> list = _pendingActions.Where<KSActionTask>((Func<KSActionTask, bool>) (t => t.ActionId == action.Id)).ToList<KSActionTask>();
-            KSActionTask previousTask = list.Count > 0 ? list.ElementAt<KSActionTask>(0) : (KSActionTask) null;
+            List<KSActionTask> list = _pendingActions.Where(t => t.ActionId == action.Id).ToList();
+            KSActionTask previousTask = list.Count > 0 ? list.ElementAt(0) : null;
             IActionExecutor actionExecutor = ActionFactory.getActionExecutor(action, token);
             this.executeAction(actionExecutor, previousTask);
           }
@@ -81,9 +81,8 @@ namespace KSAction
       {
         Package package = new Package();
         package.Id = action.Package_ID;
-        EmailDAO emailDao = this._emailDAO;
         // A package with no reports is ready without reading report status.
-        return emailDao.GetReportsCount(package) == 0 || this.ValidateAttachedReports(action);
+        return this._emailDAO.GetReportsCount(package) == 0 || this.ValidateAttachedReports(action);
       }
       return true;
     }
@@ -164,7 +163,7 @@ namespace KSAction
       KSActionTask action = actionExecutor.Execute();
       // Attempts counts this run, so the first execution records 1 when the action started at 0.
       action.Attempts = action.Attempts + 1;
-      logger.Info(this._className, methodName, string.Format("Action Id: {0} | Attempts: {1}", (object) action.ActionId, (object) action.Attempts));
+      logger.Info(this._className, methodName, string.Format("Action Id: {0} | Attempts: {1}", action.ActionId, action.Attempts));
       // A finished or failed task is persisted and its pending entry dropped; an unfinished one is
       // not written back.
       if (action.IsComplete || action.IsErrorOut)
@@ -172,17 +171,7 @@ namespace KSAction
         this.updateActionStatus(action);
         if (previousTask != null)
           this._pendingActions.Remove(previousTask);
-        KSLogger.KSLogger logger = this.logger;
-        string className = this._className;
-        string methodName1 = methodName;
-        string message = "Action Id: {0} | Type: {1} | Attempts: {2}";
-        int actionId = action.ActionId;
-        string str1 = actionId.ToString();
-        string typeDescription = action.TypeDescription;
-        actionId = action.Attempts;
-        string str2 = actionId.ToString();
-        string str3 = string.Format(message, (object) str1, (object) typeDescription, (object) str2);
-        logger.Info(className, methodName1, str3);
+        logger.Info(this._className, methodName, string.Format("Action Id: {0} | Type: {1} | Attempts: {2}", action.ActionId, action.TypeDescription, action.Attempts));
       }
       else
       {

@@ -63,7 +63,7 @@ namespace KSAction
                         ksActionTasks.Add(task);
                         // The task was just added, so this check is always true and the else
                         // branch never runs.
-                        if (ksActionTasks.Any<KSActionTask>((Func<KSActionTask, bool>)(task1 => task1.ProcessID == task.ProcessID)))
+                        if (ksActionTasks.Any(task1 => task1.ProcessID == task.ProcessID))
                         {
                             this._logger.Debug(this._className, methodName, KSActionConstants.TASKSTILLRUNNING);
                         }

@@ -83,7 +83,7 @@ namespace KSAction
             bool isFileAppend = this._createFileObj.IsFileAppend;
             bool isFileOverwrite = this._createFileObj.IsFileOverwrite;
             string fileName = Path.GetFileName(this._createFileObj.FileSpec);
-            StreamWriter streamWriter = (StreamWriter)null;
+            StreamWriter streamWriter = null;
             try
             {
                 // A bare file name is placed under the configured folder by plain concatenation,
@@ -97,7 +97,7 @@ namespace KSAction
                 // false.
                 if (File.Exists(this._createFileObj.FileSpec) && !isFileAppend && !isFileOverwrite)
                 {
-                    string message = string.Format("Output file specification: {0} already exists and 'Overwrite' is set to no(false).", (object)this._createFileObj.FileSpec);
+                    string message = string.Format(KSActionConstants.FILE_ALREADY_EXISTS, this._createFileObj.FileSpec);
                     this._logger.Error(this._className, methodName, message);
                     ksActionTask.IsComplete = false;
                     ksActionTask.IsErrorOut = true;

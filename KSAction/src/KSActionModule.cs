@@ -82,13 +82,13 @@ namespace KSAction
                 this._utilityDAO.UpdateStatus(moduleStatus);
                 this.logger.Debug(this._className, methodName, "Updated the Status of Actions Module");
                 List<MitaVel.KSAction> pendingActions = new ActionDAO(logger).GetListOfActions(this._maxAttempts);
-                this.logger.Info(this._className, methodName, string.Format("Processing {0} pending actions.", (object)pendingActions.Count));
+                this.logger.Info(this._className, methodName, string.Format("Processing {0} pending actions.", pendingActions.Count));
                 List<Task> taskList = new List<Task>();
                 // Checks the base class token here but the method parameter token in the loop
                 // below.
                 if (!this._token.IsCancellationRequested && pendingActions.Any<MitaVel.KSAction>())
                 {
-                    int[] array = pendingActions.Select<MitaVel.KSAction, int>((System.Func<MitaVel.KSAction, int>)(action => action.Application.Id)).Distinct<int>().ToArray<int>();
+                    int[] array = pendingActions.Select(action => action.Application.Id).Distinct().ToArray();
                     for (int index = 0; index < array.Length; ++index)
                     {
                         int appId = array[index];
@@ -137,7 +137,7 @@ namespace KSAction
                 return;
             lock (this.appActionsExecutorMap)
             {
-                foreach (int key in appActionsExecutorMap.Keys.OrderByDescending<int, int>((System.Func<int, int>)(o => o)).ToList<int>())
+                foreach (int key in appActionsExecutorMap.Keys.OrderByDescending(o => o).ToList())
                 {
                     if (appActionsExecutorMap[key].isIdle())
                       appActionsExecutorMap.Remove(key);
