@@ -75,17 +75,17 @@ namespace DataWebApi.Controllers.Admin
         [HttpPost]
         public IHttpActionResult GetListOfRoles(KSUser user)
         {
-            string util = "GetListOfRoles";
+            string methodName = "GetListOfRoles";
             List<KSRole> list = null;
             try
             {
-                logger.EntryMessage(className, util);
+                logger.EntryMessage(className, methodName);
                 list = dao.GetListOfRoles(user, user);
 
             }
             catch (Exception ex)
             {
-                logger.Error(className, util, ex);
+                logger.Error(className, methodName, ex);
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
                     Content = new StringContent(string.Format(ex.Message))
@@ -94,7 +94,7 @@ namespace DataWebApi.Controllers.Admin
 
             finally
             {
-                logger.ExitMessage(className, util);
+                logger.ExitMessage(className, methodName);
             }
             return Ok(list);
         }

@@ -22,7 +22,7 @@ namespace DataWebApi.Controllers.EventDesigner.JobStream
     [KSAuthorization]
     public class JobStreamController : ApiController
     {
-        private JobStreamDAO submappingDAO;
+        private JobStreamDAO jobStreamDAO;
         private String _className = string.Empty;
 
         private KSLogger logger = KSLoggerFactory.getInstance().getKSLogger("KSPortalLogger");
@@ -31,7 +31,7 @@ namespace DataWebApi.Controllers.EventDesigner.JobStream
         public JobStreamController()
         {
             this._className = GetType().Name;
-            submappingDAO = new JobStreamDAO(logger);
+            jobStreamDAO = new JobStreamDAO(logger);
         }
 
         [HttpPost]
@@ -44,7 +44,7 @@ namespace DataWebApi.Controllers.EventDesigner.JobStream
             List<MitaVel.JobStream> listOfJobs = new List<MitaVel.JobStream>();
             try
             {
-                listOfJobs = submappingDAO.GetListOfJobStreams(userInSession);
+                listOfJobs = jobStreamDAO.GetListOfJobStreams(userInSession);
             }
             catch (Exception e)
             {
@@ -144,7 +144,7 @@ namespace DataWebApi.Controllers.EventDesigner.JobStream
                     dynamic json = j;
 
                     MitaVel.JobStream jb = (MitaVel.JobStream)json.ToObject<MitaVel.JobStream>();
-                    id = submappingDAO.SaveJobStreamInSubmapping(jb);
+                    id = jobStreamDAO.SaveJobStreamInSubmapping(jb);
                 }
             }
             catch (Exception e)
@@ -175,7 +175,7 @@ namespace DataWebApi.Controllers.EventDesigner.JobStream
             int id = -1;
             try
             {
-                id = submappingDAO.DeleteJobStreamData(jobStreamId);
+                id = jobStreamDAO.DeleteJobStreamData(jobStreamId);
             }
             catch (Exception e)
             {

@@ -47,12 +47,12 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
             {
                 apps = _appDAO.GetApplicationsAndFolders(user, true, user, true);
             }
-            catch (Exception dalEx)
+            catch (Exception ex)
             {
-                logger.Error(className, methodName, dalEx.ToString());
+                logger.Error(className, methodName, ex.ToString());
                 throw new HttpResponseException(new System.Net.Http.HttpResponseMessage(System.Net.HttpStatusCode.NotFound)
                 {
-                    Content = new System.Net.Http.StringContent(dalEx.Message)
+                    Content = new System.Net.Http.StringContent(ex.Message)
                 });
             }
             logger.ExitMessage(className, methodName);
@@ -70,12 +70,12 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
             {
                 apps = _appDAO.GetListOfApplications(user);
             }
-            catch (Exception dalEx)
+            catch (Exception ex)
             {
-                logger.Error(className, methodName, dalEx.ToString());
+                logger.Error(className, methodName, ex.ToString());
                 throw new HttpResponseException(new System.Net.Http.HttpResponseMessage(System.Net.HttpStatusCode.NotFound)
                 {
-                    Content = new System.Net.Http.StringContent(dalEx.Message)
+                    Content = new System.Net.Http.StringContent(ex.Message)
                 });
             }
             logger.ExitMessage(className, methodName);
@@ -93,12 +93,12 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
             {
                 result = _appDAO.SaveFolder(folder);
             }
-            catch (Exception dalEx)
+            catch (Exception ex)
             {
-                logger.Error(className, methodName, dalEx.ToString());
+                logger.Error(className, methodName, ex.ToString());
                 throw new HttpResponseException(new System.Net.Http.HttpResponseMessage(System.Net.HttpStatusCode.NotFound)
                 {
-                    Content = new System.Net.Http.StringContent(dalEx.Message)
+                    Content = new System.Net.Http.StringContent(ex.Message)
                 });
             }
             logger.ExitMessage(className, methodName);
@@ -116,12 +116,12 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
             {
                 result = _appDAO.DeleteAppOrFolder(appOrFolder);
             }
-            catch (Exception dalEx)
+            catch (Exception ex)
             {
-                logger.Error(className, methodName, dalEx.ToString());
+                logger.Error(className, methodName, ex.ToString());
                 throw new HttpResponseException(new System.Net.Http.HttpResponseMessage(System.Net.HttpStatusCode.NotFound)
                 {
-                    Content = new System.Net.Http.StringContent(dalEx.Message)
+                    Content = new System.Net.Http.StringContent(ex.Message)
                 });
             }
             logger.ExitMessage(className, methodName);
@@ -149,12 +149,12 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
                 }
 
             }
-            catch (Exception dalEx)
+            catch (Exception ex)
             {
-                logger.Error(className, methodName, dalEx.ToString());
+                logger.Error(className, methodName, ex.ToString());
                 throw new HttpResponseException(new System.Net.Http.HttpResponseMessage(System.Net.HttpStatusCode.NotFound)
                 {
-                    Content = new System.Net.Http.StringContent(dalEx.Message)
+                    Content = new System.Net.Http.StringContent(ex.Message)
                 });
             }
             logger.ExitMessage(className, methodName);
@@ -172,12 +172,12 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
             {
                 connections = _connectionDAO.GetListOfConnections(user, user);
             }
-            catch (Exception dalEx)
+            catch (Exception ex)
             {
-                logger.Error(className, methodName, dalEx.ToString());
+                logger.Error(className, methodName, ex.ToString());
                 throw new HttpResponseException(new System.Net.Http.HttpResponseMessage(System.Net.HttpStatusCode.NotFound)
                 {
-                    Content = new System.Net.Http.StringContent(dalEx.Message)
+                    Content = new System.Net.Http.StringContent(ex.Message)
                 });
             }
             logger.ExitMessage(className, methodName);
@@ -195,12 +195,12 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
             {
                 connectionDetails = _connectionDAO.GetConnectionDetails(connection);
             }
-            catch (Exception dalEx)
+            catch (Exception ex)
             {
-                logger.Error(className, methodName, dalEx.ToString());
+                logger.Error(className, methodName, ex.ToString());
                 throw new HttpResponseException(new System.Net.Http.HttpResponseMessage(System.Net.HttpStatusCode.NotFound)
                 {
-                    Content = new System.Net.Http.StringContent(dalEx.Message)
+                    Content = new System.Net.Http.StringContent(ex.Message)
                 });
             }
             logger.ExitMessage(className, methodName);
@@ -236,10 +236,10 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
                 this.UpgradeQueries(oldConnection, connection);
 
             }
-            catch (Exception dalEx)
+            catch (Exception ex)
             {
-                logger.Error(className, methodName, dalEx.ToString());
-                return BadRequest(dalEx.Message);
+                logger.Error(className, methodName, ex.ToString());
+                return BadRequest(ex.Message);
             }
             logger.ExitMessage(className, methodName);
             return Ok(connectionId);
@@ -256,12 +256,12 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
             {
                 result = _connectionDAO.DeleteConnection(connection);
             }
-            catch (Exception dalEx)
+            catch (Exception ex)
             {
-                logger.Error(className, methodName, dalEx.ToString());
+                logger.Error(className, methodName, ex.ToString());
                 throw new HttpResponseException(new System.Net.Http.HttpResponseMessage(System.Net.HttpStatusCode.NotFound)
                 {
-                    Content = new System.Net.Http.StringContent(dalEx.Message)
+                    Content = new System.Net.Http.StringContent(ex.Message)
                 });
             }
             logger.ExitMessage(className, methodName);
@@ -279,12 +279,12 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
             {
                 dbType = ClientConnection.determineDatabaseType(connection.DataProvider, connection.Driver);
             }
-            catch (Exception dalEx)
+            catch (Exception ex)
             {
-                logger.Error(className, methodName, dalEx.ToString());
+                logger.Error(className, methodName, ex.ToString());
                 throw new HttpResponseException(new System.Net.Http.HttpResponseMessage(System.Net.HttpStatusCode.NotFound)
                 {
-                    Content = new System.Net.Http.StringContent(dalEx.Message)
+                    Content = new System.Net.Http.StringContent(ex.Message)
                 });
             }
             logger.ExitMessage(className, methodName);
@@ -303,12 +303,12 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
                 var dbRepo = DbFactory.GetDbRepository(logger, connection.DataProvider);
                 isTestPass = dbRepo.TestConnection(connection);
             }
-            catch (Exception dalEx)
+            catch (Exception ex)
             {
-                logger.Error(className, methodName, dalEx.ToString());
+                logger.Error(className, methodName, ex.ToString());
                 throw new HttpResponseException(new System.Net.Http.HttpResponseMessage(System.Net.HttpStatusCode.NotFound)
                 {
-                    Content = new System.Net.Http.StringContent(dalEx.Message.ToString())
+                    Content = new System.Net.Http.StringContent(ex.Message.ToString())
                 });
             }
             logger.ExitMessage(className, methodName);

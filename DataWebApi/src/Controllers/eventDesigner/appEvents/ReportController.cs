@@ -131,8 +131,8 @@ namespace DataWebApi.Controllers.EventDesigner.AppEvents
             {
                 logger.EntryMessage(this.className, methodName);
 
-                var xrEx = new SSRSReportExecutor(logger);
-                reports = xrEx.GetSSRSreports(reportService);
+                var ssrsExecutor = new SSRSReportExecutor(logger);
+                reports = ssrsExecutor.GetSSRSreports(reportService);
             }
             catch (Exception e)
             {
@@ -232,8 +232,8 @@ namespace DataWebApi.Controllers.EventDesigner.AppEvents
                 {
                     if (System.IO.File.Exists(report.FileSpec))
                     {
-                        var xrEx = new KSCrystalReportExecutor.CrystalReportExecutor(logger);
-                        rparams = xrEx.ReadReportParametersFromReport(report);
+                        var crystalExecutor = new KSCrystalReportExecutor.CrystalReportExecutor(logger);
+                        rparams = crystalExecutor.ReadReportParametersFromReport(report);
                         report.ReportParameters = rparams;
                     }
                     else
@@ -245,8 +245,8 @@ namespace DataWebApi.Controllers.EventDesigner.AppEvents
                 {
                     rsd = _reportDAO.GetReportServerDetails(report.ReportServerDetails.Id)[0];
                     report.ReportServerDetails = rsd;
-                    var _xrEx = new SSRSReportExecutor(logger);
-                    rparams = _xrEx.ReadReportParametersFromReport(report);
+                    var ssrsExecutor = new SSRSReportExecutor(logger);
+                    rparams = ssrsExecutor.ReadReportParametersFromReport(report);
                     report.ReportParameters = rparams;
                 }
 
@@ -309,8 +309,8 @@ namespace DataWebApi.Controllers.EventDesigner.AppEvents
                 logger.EntryMessage(this.className, methodName);
                 if (System.IO.File.Exists(report.FileSpec))
                 {
-                    var xrEx = new KSCrystalReportExecutor.CrystalReportExecutor(logger);
-                    result = xrEx.ReadSubReportsFromReport(report);
+                    var crystalExecutor = new KSCrystalReportExecutor.CrystalReportExecutor(logger);
+                    result = crystalExecutor.ReadSubReportsFromReport(report);
                 }
 
 

@@ -22,12 +22,12 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
         private string className;
         KSLogger.KSLogger logger = KSLoggerFactory.getInstance().getKSLogger("KSPortalLogger");
         private WebAPIDAO _dao;
-        private WebApiExecutor wDao;
+        private WebApiExecutor webApiExecutor;
         public WebAPIController()
         {
             _dao = new WebAPIDAO(logger);
             className = GetType().Name;
-            wDao = new WebApiExecutor(logger);
+            webApiExecutor = new WebApiExecutor(logger);
         }
 
         [Route("listOfWebApi")]
@@ -140,14 +140,14 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
 
             try
             {
-                response = wDao.ExecuteWebApi(w, false, true);
+                response = webApiExecutor.ExecuteWebApi(w, false, true);
 
                 // if error is returned is because the token is expired, invoke the refresh of the token.
-                if (wDao.WebApiTokenExpired(response))
+                if (webApiExecutor.WebApiTokenExpired(response))
                 {
-                    wDao.RefreshWebApiToken(w);
+                    webApiExecutor.RefreshWebApiToken(w);
                     _ = _dao.SaveUpdateWebAPIDetails(w, true);
-                    response = wDao.ExecuteWebApi(w, false, true);
+                    response = webApiExecutor.ExecuteWebApi(w, false, true);
                 }
 
             }
@@ -158,7 +158,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
             }
             finally
             {
-                wDao = null;
+                webApiExecutor = null;
             }
 
             logger.ExitMessage(className, mName);
@@ -177,7 +177,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
 
             try
             {
-                response = wDao.OAuth2WebApi(w, false, true);
+                response = webApiExecutor.OAuth2WebApi(w, false, true);
             }
             catch (Exception e)
             {
@@ -186,7 +186,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
             }
             finally
             {
-                wDao = null;
+                webApiExecutor = null;
             }
 
             logger.ExitMessage(className, mName);
@@ -204,7 +204,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
             try
             {
                 string response = ((dynamic)j).response.ToObject<string>();
-                listOfPaths = wDao.GetAllPathsOfResponse(response);
+                listOfPaths = webApiExecutor.GetAllPathsOfResponse(response);
             }
             catch (Exception ex)
             {
@@ -213,7 +213,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
             }
             finally
             {
-                wDao = null;
+                webApiExecutor = null;
             }
 
             logger.ExitMessage(className, mName);
@@ -232,7 +232,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
             {
                 string response = ((dynamic)j).response.ToObject<string>();
                 string path = ((dynamic)j).path.ToObject<string>();
-                output = ((object)wDao.ParseWebApiResponse(response, path, true)).ToString();
+                output = ((object)webApiExecutor.ParseWebApiResponse(response, path, true)).ToString();
 
             }
             catch (Exception e)
@@ -243,7 +243,7 @@ namespace DataWebApi.Controllers.eventDesigner.appEvents
             }
             finally
             {
-                wDao = null;
+                webApiExecutor = null;
             }
 
             logger.ExitMessage(className, mName);
