@@ -1040,7 +1040,7 @@ namespace ALMELIX
                 var sms = appEvent.EventDefinition.SMSDeliverable;
 
                 package.Complete = 0;
-                package.Section = 500;
+                package.Section = (int)KSEnum.ObjectTypes.Event;
                 package.SectionID = appEvent.SectionID;
                 package.AttachmentCount = 0;
                 package.CreatedBy = "DB";

@@ -1567,7 +1567,7 @@ namespace KSDAO
                     newWeb.Description = desc;
                     newWeb.Target_Id = 0;
                     newWeb.Target_Section = 0;
-                    newWeb.Section = 500;
+                    newWeb.Section = (int)KSEnum.ObjectTypes.Event;
                     newWeb.Section_Id = evenTableKey;
                     newWeb.Package_Id = packageKey;
                     newWeb.Webcast_Id = webcast.Id;
@@ -1638,7 +1638,7 @@ namespace KSDAO
                     newEmail.Description = "";
                     newEmail.Target_Id = 0;
                     newEmail.Target_Section = 0;
-                    newEmail.Section = 500;
+                    newEmail.Section = (int)KSEnum.ObjectTypes.Event;
                     newEmail.Section_Id = evenTableKey;
                     newEmail.Package_Id = packageKey;
                     newEmail.Email_Id = email.Id;
@@ -1702,7 +1702,7 @@ namespace KSDAO
                     // webcast tests. Only the section value 500 is shared by all three.
                     newSMS.TargetId = 1;
                     newSMS.TargetSection = 3000;
-                    newSMS.Section = 500;
+                    newSMS.Section = (int)KSEnum.ObjectTypes.Event;
                     newSMS.SectionId = evenTableKey;
                     newSMS.PackageId = packageKey;
                     newSMS.SMSId = sms.ID;

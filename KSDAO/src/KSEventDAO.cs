@@ -2578,7 +2578,7 @@ namespace KSDAO
                     command.Parameters.Add("@ukey", SqlDbType.NVarChar).Value = "";
                     command.Parameters.Add("@epak_id", SqlDbType.Int).Value = 0;
                     command.Parameters.Add("@filename", SqlDbType.NVarChar).Value = file.FileName;
-                    command.Parameters.Add("@section", SqlDbType.Int).Value = 500;
+                    command.Parameters.Add("@section", SqlDbType.Int).Value = (int)KSEnum.ObjectTypes.Event;
                     command.Parameters.Add("@section_id", SqlDbType.Int).Value = ev.Id;
                     command.Parameters.Add("@description", SqlDbType.NVarChar).Value = SetValue(file.Text);
                     command.Parameters.Add("@ascii", SqlDbType.Bit).Value = file.ASCII;
@@ -2845,7 +2845,7 @@ namespace KSDAO
                     dep = first ? new Dependency() : ev.Dependencies[i - 1];
 
                     command.Parameters.Add("@deleteRelevantDeps", SqlDbType.Bit).Value = first;
-                    command.Parameters.Add("@section", SqlDbType.Int).Value = 500;
+                    command.Parameters.Add("@section", SqlDbType.Int).Value = (int)KSEnum.ObjectTypes.Event;
                     command.Parameters.Add("@section_id", SqlDbType.Int).Value = ev.Id;
                     command.Parameters.Add("@sqlalert_id", SqlDbType.Int).Value = first ? 0 : dep.EventDefinition.Id;
                     command.Parameters.Add("@ksVersion", SqlDbType.NVarChar).Value = _ksVersion;
@@ -2905,7 +2905,7 @@ namespace KSDAO
                     sub = first ? new SubscriberUser() : ev.UserSubs[i - 1];
 
                     command.Parameters.Add("@deleteRelevantTargets", SqlDbType.Bit).Value = first;
-                    command.Parameters.Add("@section", SqlDbType.Int).Value = 500;
+                    command.Parameters.Add("@section", SqlDbType.Int).Value = (int)KSEnum.ObjectTypes.Event;
                     command.Parameters.Add("@section_id", SqlDbType.Int).Value = ev.Id;
                     // A group goes in target_id with detail_id 0, and a single user goes in
                     // detail_id with target_id 0. The clearing call sends 0 for both.
@@ -2940,7 +2940,7 @@ namespace KSDAO
                     sub = first ? new SubscriberComputer() : ev.ComputerSubs[i - 1];
 
                     command.Parameters.Add("@deleteRelevantTargets", SqlDbType.Bit).Value = first;
-                    command.Parameters.Add("@section", SqlDbType.Int).Value = 500;
+                    command.Parameters.Add("@section", SqlDbType.Int).Value = (int)KSEnum.ObjectTypes.Event;
                     command.Parameters.Add("@section_id", SqlDbType.Int).Value = ev.Id;
                     command.Parameters.Add("@target_id", SqlDbType.Int).Value = first ? 0 : sub.IsGroup ? sub.Id : 0;
                     command.Parameters.Add("@target_section", SqlDbType.Int).Value = 2000;
@@ -3009,7 +3009,7 @@ namespace KSDAO
                     command.Parameters.Add("@isNew", SqlDbType.Int).Value = report.IsNew;
                     command.Parameters.Add("@ukey", SqlDbType.Int).Value = DBNull.Value;
                     command.Parameters.Add("@epak_id", SqlDbType.Int).Value = 0;
-                    command.Parameters.Add("@section", SqlDbType.Int).Value = 500;
+                    command.Parameters.Add("@section", SqlDbType.Int).Value = (int)KSEnum.ObjectTypes.Event;
                     command.Parameters.Add("@section_id", SqlDbType.Int).Value = eventDef.Id;
                     command.Parameters.Add("@report_id", SqlDbType.Int).Value = report.Report.Id;
                     command.Parameters.Add("@parameter_names", SqlDbType.NVarChar).Value = ksRp.ParameterNamesDB;

@@ -334,7 +334,7 @@ namespace KSDAO
                     cmd.Parameters.Add("@sequence", SqlDbType.Int).Value = index;
                     // Both deliverable kinds are saved with section 500 and the event id as
                     // section_id. They are told apart only by the @type passed to the delete.
-                    cmd.Parameters.Add("@section", SqlDbType.Int).Value = 500;
+                    cmd.Parameters.Add("@section", SqlDbType.Int).Value = (int)KSEnum.ObjectTypes.Event;
                     cmd.Parameters.Add("@section_id", SqlDbType.Int).Value = ev.Id;
                     cmd.Parameters.Add("@rsyntype", SqlDbType.NVarChar).Value = e.SynParam.SynType;
                     cmd.Parameters.Add("@rsynxml", SqlDbType.NVarChar).Value = e.SynParam.SynXML;
@@ -494,7 +494,7 @@ namespace KSDAO
                     cmd.Parameters.Add("@isNew", SqlDbType.Bit).Value = e.IsNew;
                     cmd.Parameters.Add("@epak_id", SqlDbType.Int).Value = 0;
                     cmd.Parameters.Add("@sequence", SqlDbType.Int).Value = index;
-                    cmd.Parameters.Add("@section", SqlDbType.Int).Value = 500;
+                    cmd.Parameters.Add("@section", SqlDbType.Int).Value = (int)KSEnum.ObjectTypes.Event;
                     cmd.Parameters.Add("@section_id", SqlDbType.Int).Value = ev.Id;
                     cmd.Parameters.Add("@rsyntype", SqlDbType.NVarChar).Value = e.SynParam.SynType;
                     cmd.Parameters.Add("@rsynreports", SqlDbType.Bit).Value = e.SynParam.UseReports;

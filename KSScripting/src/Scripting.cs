@@ -212,7 +212,7 @@ namespace KSScripting
                 schedule.Complete = false;
                 // Section 500 and the "A" users mark the row as scheduled from a script; keep
                 // these in step with whatever reads scheduled events.
-                schedule.Section = 500;
+                schedule.Section = (int)KSEnum.ObjectTypes.Event;
                 schedule.SectionID = eventDefinition.Id;
                 schedule.Status = 0;
                 schedule.Changed_DT = DateTime.Now;
