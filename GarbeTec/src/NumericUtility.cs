@@ -4,7 +4,7 @@ namespace GarbeTec
     {
         public static int GetCommandTimeout(this int commandTimeout)
         {
-            return commandTimeout < 30 ? 30 : commandTimeout;
+            return commandTimeout < Constants.KS_MIN_COMMAND_TIMEOUT ? Constants.KS_MIN_COMMAND_TIMEOUT : commandTimeout;
         }
     }
 }

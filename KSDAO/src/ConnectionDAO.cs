@@ -808,14 +808,14 @@ namespace KSDAO
         /// </summary>
         private void ValidateCommandTimeout(ClientConnection conn)
         {
-            if (conn.CommandTimeout > ConfigurationManager.AppSettings["MaxCommandTimeout"].ParseStringToInt(180))
+            if (conn.CommandTimeout > ConfigurationManager.AppSettings[Constants.MaxCommandTimeout].ParseStringToInt(Constants.KS_MAX_DEFAULT_COMMAND_TIMEOUT))
             {
                 throw new Exception("Command time out exceeds maximum value allowed.");
             }
 
-            if (conn.CommandTimeout < 30)
+            if (conn.CommandTimeout < Constants.KS_MIN_COMMAND_TIMEOUT)
             {
-                throw new Exception($"Command time out cannot be lower than {30} seconds.");
+                throw new Exception($"Command time out cannot be lower than {Constants.KS_MIN_COMMAND_TIMEOUT} seconds.");
             }
         }
 
