@@ -1,6 +1,6 @@
 // Stand-in for the FendaLin Basic engine's editor control, BasicIdeCtl (outside code, not to be
 // had here). A plain WinForms control: a text box holding one macro file, an error pane, a status
-// line, and the menu that 002's BasicIdeToolStripMenuItem builds and keeps up to date (Merge,
+// line, and the menu that the part's BasicIdeToolStripMenuItem builds and keeps up to date (Merge,
 // Fixup) from a definition string. New/Open/Save/Save As/Exit work on the file; Run and End go to
 // the engine stand-in (BasicNoUIObj), which can't execute Basic code, so a run ends with its error
 // shown in the pane. No syntax colouring, debugger, sheets or recent-file list.

@@ -4,7 +4,7 @@
 // be there; a missing one is a load error), and every run raises the events a run raises (Begin, then
 // ErrorAlert for the error, then End) and ends with an Error saying that the engine is not
 // available, the way a call to an unreachable server fails. It executes no Basic code.
-// The files of this folder are compiled into the FendaLin.Basic assembly together with part 002's
+// The files of this folder are compiled into the FendaLin.Basic assembly together with the part's
 // own files (FendaLin.Basic/FendaLin.Basic.csproj): the two reference each other's types.
 using System;
 using System.Collections;

@@ -1,6 +1,6 @@
 // Stand-in for the FendaLin Basic engine's (outside code, not to be had here) enumerations that
 // the project names: trace, taskbar-icon and shutdown constants of BasicIdeObj, and the IDE element
-// kinds that 002's IdeUpdateEventArgs carries. Only the members the callers use; the values are
+// kinds that the part's IdeUpdateEventArgs carries. Only the members the callers use; the values are
 // this stand-in's own (nothing stores them).
 using System;
 
