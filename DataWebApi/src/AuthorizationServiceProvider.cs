@@ -19,7 +19,6 @@ namespace DataWebApi
         private static KSLogger.KSLogger _logger = KSLoggerFactory.getInstance().getKSLogger("KSPortalLogger");
         private LoginDAO loginDao = new LoginDAO(_logger);
         private const string _className = "AuthorizationServiceProvider";
-        private const string _password = "password";
         private const string _userObject = "userObject";
         private const string _id = "Id";
         private const string _reasonPhrase = "Forbidden";
@@ -61,7 +60,6 @@ namespace DataWebApi
             if (userAlreadyExisted.Id > 0 && userAlreadyExisted.Active)
             {
                 identity.AddClaim(new Claim(ClaimTypes.Name, context.UserName));
-                identity.AddClaim(new Claim(_password, context.Password));
                 // add id and username to identify the user that has logged in
                 identity.AddClaim(new Claim(ClaimTypes.Sid, userAlreadyExisted.Id.ToString()));
                 context.Validated(identity);
@@ -88,13 +86,12 @@ namespace DataWebApi
         {
             KSUser ksUser = new KSUser();
             ksUser.UserName = context.Identity.Claims.Where(c => c.Type == ClaimTypes.Name).Select(c => c.Value).SingleOrDefault();
-            ksUser.Password = context.Identity.Claims.Where(c => c.Type == _password).Select(c => c.Value).SingleOrDefault();
             ksUser.Id = Convert.ToInt32(context.Identity.Claims.Where(c => c.Type == ClaimTypes.Sid).Select(c => c.Value).SingleOrDefault());
 
             // set username class property for logging thread
             log4net.ThreadContext.Properties["user_name"] = ksUser.UserName;
 
-            // validate username and password in DB
+            // validate username and id in DB
             KSUser userObject = loginDao.GetLoginDetails(ksUser);
 
             // check user if he is active or not

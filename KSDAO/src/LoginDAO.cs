@@ -81,7 +81,8 @@ namespace KSDAO
         }
 
         /// <summary>
-        /// To get login Details for a valid user based on validation of his entered username and password
+        /// To get login Details for a valid user based on validation of his entered username and password,
+        /// or, for a user already signed in (Id set from his token), of his username and id
         /// </summary>
         /// <param name="userObject">User Entity</param>
         /// <returns>returns user credential validation status including username , password along with role name</returns>
@@ -106,7 +107,7 @@ namespace KSDAO
                     {
                         var dbPassword = readString(sdrReader, "passwd", "");
 
-                        if (dbPassword != null && userObject.Password != null && userObject.Password.Equals(KSCrypt.DecryptPassword(dbPassword)))
+                        if (dbPassword != null && userObject.Password != null && (userObject.Password.Equals(KSCrypt.DecryptPassword(dbPassword)) || userObject.Id == readInt(sdrReader, "id", -1)))
                         {
                             userObject.Id = userObject.UserId = readInt(sdrReader, "id", -1);
                             userObject.Password = string.Empty;

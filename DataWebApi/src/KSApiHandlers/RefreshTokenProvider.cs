@@ -46,7 +46,6 @@ namespace DataWebApi.KSApiHandlers
 
             KSUser ksUser = new KSUser();
             ksUser.UserName = context.Ticket.Identity.Claims.Where(c => c.Type == ClaimTypes.Name).Select(c => c.Value).SingleOrDefault();
-            ksUser.Password = context.Ticket.Identity.Claims.Where(c => c.Type == "password").Select(c => c.Value).SingleOrDefault();
             ksUser.Id = Convert.ToInt32(context.Ticket.Identity.Claims.Where(c => c.Type == ClaimTypes.Sid).Select(c => c.Value).SingleOrDefault());
 
 
