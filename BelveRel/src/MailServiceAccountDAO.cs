@@ -53,17 +53,17 @@ namespace BelveRel
         /// Save access token in database
         /// </summary>
         /// <param name="email"></param>
-        public void SaveAccessTokenWithClientCredentials(EmailTransport email)
+        public Task SaveAccessTokenWithClientCredentials(EmailTransport email)
         {
             var tempEmail = GetEmailWithCredentials(email);
-            this.SaveAccessToken(tempEmail);
+            return this.SaveAccessToken(tempEmail);
         }
 
         /// <summary>
         /// Save access token in database
         /// </summary>
         /// <param name="email"></param>
-        public async void SaveAccessToken(EmailTransport email)
+        public async Task SaveAccessToken(EmailTransport email)
         {
             try
             {
@@ -108,7 +108,7 @@ namespace BelveRel
         /// </summary>
         /// <param name="email"></param>
         /// <param name="clientCredentials"></param>
-        public async void SaveAccessTokenWithAuthorizationCode(EmailTransport email, OAuth2.ClientCredentials clientCredentials)
+        public async Task SaveAccessTokenWithAuthorizationCode(EmailTransport email, OAuth2.ClientCredentials clientCredentials)
         {
             try
             {
@@ -127,7 +127,7 @@ namespace BelveRel
         /// </summary>
         /// <param name="email"></param>
         /// <param name="clientCredentials"></param>
-        public async void SaveAccessTokenWithAuthorizationCodeGmail(EmailTransport email, OAuth2.ClientCredentials clientCredentials)
+        public async Task SaveAccessTokenWithAuthorizationCodeGmail(EmailTransport email, OAuth2.ClientCredentials clientCredentials)
         {
             try
             {

@@ -91,18 +91,18 @@ namespace KSClientDAO
                         if (emailTransport.SMTPServerName.Contains("gmail")) //GMAIL service
                         {
                             ClientCredentials clientCred = GetClientCredentialsByAuthorizationCodeGmail();
-                            _mailServiceAccountDAO.SaveAccessTokenWithAuthorizationCodeGmail(emailTransport, clientCred);
+                            _mailServiceAccountDAO.SaveAccessTokenWithAuthorizationCodeGmail(emailTransport, clientCred).Wait();
                         }
                         else
                         {
                             ClientCredentials clientCred = GetClientCredentialsByAuthorizationCode();
-                            _mailServiceAccountDAO.SaveAccessTokenWithAuthorizationCode(emailTransport, clientCred);
+                            _mailServiceAccountDAO.SaveAccessTokenWithAuthorizationCode(emailTransport, clientCred).Wait();
                         }
                     }
                     else
                     {
                         //Client_Credentials grant type
-                        _mailServiceAccountDAO.SaveAccessToken(emailTransport);
+                        _mailServiceAccountDAO.SaveAccessToken(emailTransport).Wait();
                     }
                 }
             }

@@ -311,7 +311,7 @@ namespace Backend.Tests
         }
 
         /// <summary>An Office 365 mailbox whose token is due; its row (access token, refresh token,
-        /// valid) once the service's refresh (AccessTokenValidator, not awaited) has written it.</summary>
+        /// valid) as the service's refresh (AccessTokenValidator) has written it when it returns.</summary>
         private static Tuple<string, string, bool> RefreshToken(string tag, string tokenUrl)
         {
             int id = (int)Scalar("KS_Object", "INSERT INTO email (description, mail_type, loginname, smtpservername, client_id, client_secret, tenant_id, access_token, refresh_token, expires_on, is_credential_valid, active) " +
@@ -319,20 +319,15 @@ namespace Backend.Tests
                 "Token test " + tag, KSCrypt.EncryptEmailPassword("client-1"), KSCrypt.EncryptEmailPassword("secret-1"), KSCrypt.EncryptEmailPassword("tenant-1"), DateTime.UtcNow.AddMinutes(-1));
             ConfigurationManager.AppSettings["OFFICE365AccessTokenURL"] = tokenUrl;
             new KSClientDAO.AccessTokenValidator(KSLogger.KSLoggerFactory.getInstance().getKSLogger("Email")).RefreshAccessTokenEmailOAuth2();
-            for (int i = 0; i < 100; i++)
+            using (var con = new SqlConnection(ConfigurationManager.ConnectionStrings["KS_Object"].ConnectionString))
             {
-                using (var con = new SqlConnection(ConfigurationManager.ConnectionStrings["KS_Object"].ConnectionString))
+                con.Open();
+                using (var row = new SqlCommand("SELECT access_token, refresh_token, is_credential_valid FROM email WHERE id = " + id, con).ExecuteReader())
                 {
-                    con.Open();
-                    using (var row = new SqlCommand("SELECT access_token, refresh_token, is_credential_valid FROM email WHERE id = " + id, con).ExecuteReader())
-                    {
-                        row.Read();
-                        if (row.GetString(0) != "old" || !row.GetBoolean(2)) return Tuple.Create(row.GetString(0), row.GetString(1), row.GetBoolean(2));
-                    }
+                    row.Read();
+                    return Tuple.Create(row.GetString(0), row.GetString(1), row.GetBoolean(2));
                 }
-                Thread.Sleep(100);
             }
-            return null;
         }
 
         [Fact]

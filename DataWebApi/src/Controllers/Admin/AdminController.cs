@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
@@ -28,7 +29,7 @@ namespace DataWebApi.Controllers.Admin
     [RoutePrefix("admin")]
     public class AdminController : BaseController
     {
-        public static string token = string.Empty;
+        public static ConcurrentDictionary<string, string> tokens = new ConcurrentDictionary<string, string>();
         public static Dictionary<string, List<CancellationTokenSource>> cancellationKeyValue = new Dictionary<string, List<CancellationTokenSource>>();
         private AdminDAO dao;
         private UtilityDAO _utilityDAO;
@@ -484,7 +485,7 @@ namespace DataWebApi.Controllers.Admin
                 var indexDomain = oAuth2RedirectURI.ToLower().IndexOf("oauth2");
                 var domain = oAuth2RedirectURI.Substring(0, indexDomain - 1);
 
-                string token = AdminController.token;
+                AdminController.tokens.TryGetValue(sessionState, out string token);
                 email = GetGoDaddyEmailSession(token, sessionState, domain);
             }
 
@@ -573,7 +574,7 @@ namespace DataWebApi.Controllers.Admin
         /// </summary>  
         [Route("saveEmailTransport")]
         [HttpPost]
-        public IHttpActionResult SaveEmailTransport(EmailTransport email)
+        public async Task<IHttpActionResult> SaveEmailTransport(EmailTransport email)
         {
             string method = "SaveEmailTransport";
             int result = -1;
@@ -592,7 +593,7 @@ namespace DataWebApi.Controllers.Admin
                         if (ConfigurationManager.AppSettings["OAuth2GrantType"].Equals(((KSOAuthFlow)KSOAuthFlow.ClientCredentialsFlow).ToString()))
                         {
                             MailServiceAccountDAO mailOauthServiceDAO = new MailServiceAccountDAO(logger);
-                            mailOauthServiceDAO.SaveAccessTokenWithClientCredentials(email);
+                            await mailOauthServiceDAO.SaveAccessTokenWithClientCredentials(email);
                         }
                     }
                 }
@@ -1078,8 +1079,8 @@ namespace DataWebApi.Controllers.Admin
                     var indexDomain = oAuth2RedirectURI.ToLower().IndexOf("oauth2");
                     var domain = oAuth2RedirectURI.Substring(0, indexDomain - 1);
 
-                    token = GetCloudToken(userInformation.ClientTelemetryData, domain);
-                    logger.Error(className, "getTokenOauth2", "Token: " + (string.IsNullOrEmpty(AdminController.token) ? "empty" : "received"));
+                    tokens[pkceChallenges.SessionState] = GetCloudToken(userInformation.ClientTelemetryData, domain);
+                    logger.Error(className, "getTokenOauth2", "Token: " + (string.IsNullOrEmpty(tokens[pkceChallenges.SessionState]) ? "empty" : "received"));
 
                     break;
 
