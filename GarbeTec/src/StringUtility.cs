@@ -307,15 +307,15 @@ namespace GarbeTec
         public static Dictionary<string,string> GetDictionaryProperties(string connectionString)
         {
             // Keys are trimmed and lower-cased, so "User ID" and "user id" collide and the later
-            // one wins. A piece without "=" is skipped. A value keeps only the text up to the next
-            // "=": "pwd=ab=" stores "ab".
+            // one wins. A piece without "=" is skipped. A value keeps the text after the first
+            // "=": "pwd=ab=" stores "ab=".
             var result = new Dictionary<string, string>();
             if (!string.IsNullOrEmpty(connectionString))
             {
                 var pieces = connectionString.Split(new[] { ';' });
                 foreach(var piece in pieces)
                 {
-                    var kvp = piece.Split(new[] { '=' });
+                    var kvp = piece.Split(new[] { '=' }, 2);
                     if(kvp.Length > 1)
                     {
                         result[kvp[0].Trim().ToLower()] = kvp[1].Trim();

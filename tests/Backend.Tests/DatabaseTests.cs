@@ -99,5 +99,26 @@ namespace Backend.Tests
             Assert.Equal("reader", AESCryption.DecryptStringAES(read.Username));
             Assert.Equal("api", AESCryption.DecryptStringAES(read.ApiUsername));
         }
+
+        [Fact]
+        public void ConnectionList_ReadsATypedConnectionStringWhosePasswordHoldsAnEqualsSign()
+        {
+            string name = "Typed connection " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            using (var con = new SqlConnection(KSSQLHelper.GetConnectionStringByName("KS_Object")))
+            {
+                con.Open();
+                var insert = new SqlCommand(
+                    "INSERT INTO dbo.[connection] (description, epak_id, type, dsnless, odbctype, command_timeout, conn_string_override, conn_string_data) " +
+                    "VALUES (@description, 0, 1, 1, 'SQLServer', 30, @yes, @data)", con);
+                insert.Parameters.Add("@description", SqlDbType.NVarChar).Value = name;
+                insert.Parameters.Add("@yes", SqlDbType.Bit).Value = true;
+                insert.Parameters.Add("@data", SqlDbType.NVarChar).Value = KSCrypt.EncryptPassword("Server=db.example;Database=sales;User Id=reader;Password=pa=ss");
+                Assert.Equal(1, insert.ExecuteNonQuery());
+            }
+
+            ClientConnection read = new ConnectionDAO((KSContracts.IKSLogger)null).GetAllConnectionDetails().Single(c => c.Text == name);
+            Assert.Equal("sales", read.Database);
+            Assert.Equal("pa=ss", AESCryption.DecryptStringAES(read.Password));
+        }
     }
 }
