@@ -72,7 +72,7 @@ namespace KSClientDAO
                                 break;
                         }
 
-                        if (!string.IsNullOrEmpty(determineValue) && c.Name != "Database Name") // Do not add empty properties. # Causing error for excel type data source
+                        if (!string.IsNullOrEmpty(determineValue) && c.Name != "Initial Catalog") // Do not add empty properties. # Causing error for excel type data source
                         {
                             connStrBuilder.Add(c.Name, determineValue); // If values are encrypted, decrypt them and then create connectionstring
                         }
