@@ -320,6 +320,10 @@ namespace TorroTec
             Dependencies = new List<MitaVel.Event>();
             SynergyRequests = new List<KSOutAction>();
             SQLQueries = new List<string>();
+            _logger = KSLogger.KSLoggerFactory.getInstance().getKSLogger(KSLogger.Category.Service.ToString());
+            helper = new ALMELIXHelper(_logger);
+            if (!int.TryParse(ConfigurationManager.AppSettings["TranslationAttempts"], out _translationAttempts))
+                _translationAttempts = 1;
 
             TranstalateType = TranstalateTypeEnum.Standard;
             _dbDao = new KSDBDAO(_logger);
