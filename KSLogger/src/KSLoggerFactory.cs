@@ -1,6 +1,7 @@
 using log4net.Appender;
 using log4net.Layout;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
@@ -23,7 +24,7 @@ namespace KSLogger
         private Dictionary<string, string> _loggerSettings;
         private ILayout _patternLayout;
 
-        private Dictionary<string, KSLogger> loggers = new Dictionary<string, KSLogger>();
+        private ConcurrentDictionary<string, KSLogger> loggers = new ConcurrentDictionary<string, KSLogger>();
 
         private ReadOnlyCollection<string> _staticLoggerList = new ReadOnlyCollection<string>(new string[]
         {
