@@ -88,8 +88,7 @@ namespace KSAction
     }
 
         /// <summary>
-        /// Each row overwrites the flag, so a completed report after an unfinished one makes the
-        /// result true; order of rows matters. An empty table returns true.
+        /// True only when every report row is completed. An empty table returns true.
         /// </summary>
         private bool ValidateAttachedReports(MitaVel.KSAction action)
         {
@@ -105,7 +104,7 @@ namespace KSAction
                 if (completed)
                 {
                     // Report is considered completed
-                    flag = true;
+                    continue;
                 }
                 else if (status < 0)
                 {

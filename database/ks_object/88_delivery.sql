@@ -50,7 +50,7 @@ $$;
 -- ReportDAO.GetReportStatusByPackageId: each report of the package, its name and status (the
 -- report module's: 0 made or not yet tried, -1 failed).
 CREATE FUNCTION getreportstatusbypackageid(id int DEFAULT NULL)
-RETURNS TABLE ("reportName" text, "reportStatus" int, "reportPrintFileName" text, complete boolean)
+RETURNS TABLE ("reportName" text, "reportStatus" int, "reportPrintFileName" text, "reportCompleted" boolean)
 LANGUAGE sql STABLE AS $$
     SELECT coalesce(d.name, d.description, ''), r.status, r.printfilename, r.complete
     FROM out_reports r LEFT JOIN report d ON d.id = r.report_id

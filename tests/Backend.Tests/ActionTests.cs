@@ -155,8 +155,8 @@ namespace Backend.Tests
 
         /// <summary>Run now, the trigger, the package and the event's action rows (see the class
         /// summary), then the module's pending actions of that package run by AppActionsExecutor;
-        /// the actions as they were read.</summary>
-        private List<MitaVel.KSAction> RunActions(int eventId)
+        /// the actions as they were read. beforeRun gets the package's id before the actions run.</summary>
+        private List<MitaVel.KSAction> RunActions(int eventId, Action<int> beforeRun = null)
         {
             Post("appEvents/runNow", new { section = 500, sectionId = eventId, priority = 3, description = "run", Created_User = "tester" });
             Event run = new KSDBDAO(logger).GetListOfPendingEvents(1).Single(e => e.SectionID == eventId);
@@ -200,6 +200,7 @@ namespace Backend.Tests
                 }
             List<MitaVel.KSAction> actions = new ActionDAO(logger).GetListOfActions(1).Where(a => a.Package_ID == context.CurrentPackage.Id).ToList();
             Assert.NotEmpty(actions);
+            beforeRun?.Invoke(context.CurrentPackage.Id);
             Type executorType = typeof(KSAction.IActionExecutor).Assembly.GetType("KSAction.AppActionsExecutor");
             object executor = Activator.CreateInstance(executorType, BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { actions[0].Application.Id }, null);
             executorType.GetMethod("ExecuteApplicationActions", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(executor, new object[] { actions, CancellationToken.None });
@@ -287,6 +288,29 @@ namespace Backend.Tests
 
             Assert.Equal("O'Brien's printer", (string)Client("SELECT state FROM " + _table + " WHERE id = 7"));
             Assert.NotNull(Monitored("Completed", action.Id));
+        }
+
+        [Fact]
+        public void SubmitSql_WaitingForReports_WaitsWhileAnEarlierReportIsUnfinished()
+        {
+            int connectionId = SaveConnection();
+            var action = RunActions(DefineEvent(connectionId, SaveApplication(connectionId), new
+            {
+                DeliverableType = (int)DeliverableTypes.SubmitSQL, deliverableOrder = 1,
+                sqlStatements = new[] { new { connection = new { Id = connectionId }, sqlStatement = "UPDATE " + _table + " SET state = 'seen' WHERE id = {Ticket}", waitForReports = true } }
+            }), package =>
+            {
+                using (var con = new NpgsqlConnection(ClientDb.Replace("ks_client", "ks_object")))
+                {
+                    con.Open();
+                    var insert = new NpgsqlCommand("INSERT INTO out_reports (package_id, complete, status) VALUES (@p, false, 0), (@p, true, 1)", con);
+                    insert.Parameters.AddWithValue("p", package);
+                    insert.ExecuteNonQuery();
+                }
+            }).Single();
+
+            Assert.Equal("open", (string)Client("SELECT state FROM " + _table + " WHERE id = 7"));
+            Assert.True(Pending(action.Id));
         }
 
         [Fact]
