@@ -232,9 +232,7 @@ namespace KSDAO
                 cmd.Parameters.Add("@userID", SqlDbType.Int).Value = user.Id;
                 cmd.Parameters.Add("@applicationID", SqlDbType.Int).Value = targetApplicationID;
 
-                // ExecuteNonQuery returns an affected row count, not a new id, so the value logged
-                // and returned here is a row count.
-                count = cmd.ExecuteNonQuery();
+                count = Convert.ToInt32(cmd.ExecuteScalar());
                 _logger.Info(_className, methodName, "dbo.duplicateScript call successful. Duplicate Script created, ID = " + count);
 
             }

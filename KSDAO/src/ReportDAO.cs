@@ -1340,7 +1340,7 @@ namespace KSDAO
         /// <param name="rpt">The report definition.</param>
         /// <param name="targetApplicationID">The target application ID to duplicate the report into, this can be -1 if it should be in the current application.</param>
         /// <param name="user">The current user.</param>
-        /// <returns>Number of rows affected, -1 on failure.</returns>
+        /// <returns>The new report's id, -1 on failure.</returns>
         public int DuplicateReport(KSReportDetails rpt, int targetApplicationID, KSUser user)
         {
             string methodName = "DuplicateReport";
@@ -1360,9 +1360,9 @@ namespace KSDAO
                 // the target application.
                 cmd.Parameters.Add("@applicationID", SqlDbType.Int).Value = targetApplicationID;
 
-                // The value returned is the affected-row count from ExecuteNonQuery. Exceptions
-                // are logged and swallowed, which leaves -1.
-                returnValue = cmd.ExecuteNonQuery();
+                // The value returned is the new report's id. Exceptions are logged and swallowed,
+                // which leaves -1.
+                returnValue = Convert.ToInt32(cmd.ExecuteScalar());
                 _logger.Info(_className, methodName, "dbo.duplicateReport call successful. Duplicate Report created, ID = " + returnValue.ToString());
             }
             catch (Exception ex)

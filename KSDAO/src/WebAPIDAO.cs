@@ -868,7 +868,7 @@ namespace KSDAO
                 cmd.Parameters.Add("@userID", SqlDbType.Int).Value = user.Id;
                 cmd.Parameters.Add("@applicationID", SqlDbType.Int).Value = targetApplicationID;
                 //Execute and get ID
-                newWebAPIDefinitionID = cmd.ExecuteNonQuery();
+                newWebAPIDefinitionID = Convert.ToInt32(cmd.ExecuteScalar());
 
                 _logger.Info(_className, SPName, "dbo.duplicateWebApiDefinition call successful. Duplicate Web API Definition created, ID = " + newWebAPIDefinitionID.ToString());
             }

@@ -71,11 +71,11 @@ RETURNS TABLE (columns_text text) LANGUAGE sql STABLE AS $$
     SELECT s.columns_text FROM script s WHERE s.id = getcolumnstextofscript.id
 $$;
 
--- Copies a script into the application given; the done-count is the copy's id (the DAO logs it
--- as the id).
+-- Copies a script into the application given; the row holds the copy's id (the DAO logs it as
+-- the id).
 CREATE FUNCTION duplicatescript(scriptid int DEFAULT NULL, ksversion text DEFAULT NULL, userid int DEFAULT NULL,
                                 applicationid int DEFAULT NULL)
-RETURNS TABLE (rowcount int) LANGUAGE plpgsql AS $$
+RETURNS TABLE (id int) LANGUAGE plpgsql AS $$
 #variable_conflict use_column
 DECLARE
     new_id int;
@@ -261,11 +261,11 @@ BEGIN
 END
 $$;
 
--- Copies a report or chart (with its sub-reports) into the application given; the done-count is
--- the copy's id.
+-- Copies a report or chart (with its sub-reports) into the application given; the row holds the
+-- copy's id.
 CREATE FUNCTION duplicatereport(reportid int DEFAULT NULL, ksversion text DEFAULT NULL, userid int DEFAULT NULL,
                                 applicationid int DEFAULT NULL)
-RETURNS TABLE (rowcount int) LANGUAGE plpgsql AS $$
+RETURNS TABLE (id int) LANGUAGE plpgsql AS $$
 #variable_conflict use_column
 DECLARE
     src report;
@@ -686,10 +686,10 @@ BEGIN
 END
 $$;
 
--- Copies a definition with its items into the application given; the done-count is the copy's id.
+-- Copies a definition with its items into the application given; the row holds the copy's id.
 CREATE FUNCTION duplicatewebapidefinition(webapiid int DEFAULT NULL, ksversion text DEFAULT NULL,
                                           userid int DEFAULT NULL, applicationid int DEFAULT NULL)
-RETURNS TABLE (rowcount int) LANGUAGE plpgsql AS $$
+RETURNS TABLE (id int) LANGUAGE plpgsql AS $$
 #variable_conflict use_column
 DECLARE
     src webapi;
