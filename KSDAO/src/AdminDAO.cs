@@ -1202,7 +1202,7 @@ namespace KSDAO
                 sqlConnection = KSSQLHelper.GetSqlConnection(_connectionString);
                 cmd = KSSQLHelper.GetSqlCommand("dbo.getWebcastersForUser", sqlConnection);
                 // A null user is sent as id 0.
-                cmd.Parameters.Add(new SqlParameter("id", SqlDbType.Int)).Value = user != null ? user.Id : 0;
+                cmd.Parameters.Add(new SqlParameter("@loggedInUserID", SqlDbType.Int)).Value = user != null ? user.Id : 0;
                 reader = cmd.ExecuteReader();
 
                 if (reader.HasRows)

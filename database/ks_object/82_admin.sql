@@ -557,9 +557,9 @@ CREATE TABLE webcaster (
     changed_version  varchar(32)
 );
 
--- GetWebcastLocations sends the signed-in and the edited user, GetWebcastDetailsForUser only "id".
-CREATE FUNCTION getwebcastersforuser(loggedinuserid int DEFAULT NULL, selecteduserid int DEFAULT NULL,
-                                     id int DEFAULT NULL)
+-- GetWebcastLocations sends the signed-in and the edited user, GetWebcastDetailsForUser only the
+-- signed-in user.
+CREATE FUNCTION getwebcastersforuser(loggedinuserid int DEFAULT NULL, selecteduserid int DEFAULT NULL)
 RETURNS TABLE (id int, ukey varchar, epak_id int, description varchar, active boolean, stage_location text,
                publish_location text, html_spec text, ftp boolean, ftp_host text, loginname text, notes text,
                created_user varchar, created_dt timestamp, changed_user varchar, changed_dt timestamp,
@@ -570,7 +570,7 @@ LANGUAGE sql STABLE AS $$
            w.created_version, w.changed_version,
            ks_access_selected(getwebcastersforuser.selecteduserid, 'webcast', w.id)
     FROM webcaster w
-    WHERE ks_access_can(coalesce(getwebcastersforuser.loggedinuserid, getwebcastersforuser.id), 'webcast', w.id)
+    WHERE ks_access_can(getwebcastersforuser.loggedinuserid, 'webcast', w.id)
     ORDER BY lower(w.description), w.id
 $$;
 
