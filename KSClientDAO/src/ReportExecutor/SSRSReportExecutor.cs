@@ -306,7 +306,7 @@ namespace KSClientDAO.ReportExecutor
 
         /// <summary>
         /// Loads stored parameters and lets ReplaceReportParameters adjust them for this output
-        /// report. On failure the error is logged and the list, possibly empty, is still returned.
+        /// report. On failure the error is logged and rethrown.
         /// </summary>
         public List<KSReportParameter> ReadReportParametersFromDB(KSOutReport details)
         {
@@ -322,6 +322,7 @@ namespace KSClientDAO.ReportExecutor
             catch (Exception e)
             {
                 _logger.Error(_className, methodName, e);
+                throw e;
             }
             _logger.ExitMessage(_className, methodName);
             return reportParams;
