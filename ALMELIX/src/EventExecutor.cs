@@ -244,7 +244,7 @@ namespace ALMELIX
         /// <summary>
         /// Walks rows of the first result table and groups them into packages. Each package gets
         /// its own file, report, out-action, attachment and per-subscriber deliverables. Exceptions
-        /// are logged and swallowed, so ExecuteEvent still marks the event as successful.
+        /// are logged and rethrown, so ExecuteEvent does not mark the event as successful.
         /// </summary>
         private void GenerateDeliverables(Event appEvent, EventExecutionContext execContext)
         {
@@ -443,10 +443,12 @@ namespace ALMELIX
             {
                 logger.Info(_className, methodName, "Cancellation has been requested so exiting the process");
                 logger.Error(_className, methodName, ex);
+                throw;
             }
             catch (Exception ex)
             {
                 logger.Error(_className, methodName, ex);
+                throw;
             }
         }
 
