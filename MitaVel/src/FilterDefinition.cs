@@ -880,7 +880,7 @@ namespace MitaVel
                     if (modifiedCompareValueString.StartsWith(leftChar) && modifiedCompareValueString.EndsWith(rightChar))
                         return modifiedCompareValueString;
                     else
-                        return GetModifiedCompareValueString(modifiedCompareValueString, leftChar, rightChar);
+                        return GetModifiedCompareValueString(modifiedCompareValueString.Replace("'", "''"), leftChar, rightChar);
 
                 case DataTypes.Date:
                     if (conn.IsOracle())

@@ -551,5 +551,16 @@ namespace Backend.Tests
             // The prompt is the query's first parameter, stored with the filter's column.
             Assert.Equal("!!c.region1!!\u0001c.region\u00011\u0001Region?\u0001", query.ParametersDB);
         }
+
+        [Fact]
+        public void QueryBuilding_QuotesACharacterFilterValue_DoublingItsQuotes()
+        {
+            var query = new Query();
+            query.SelectedTables.Add(new TableDefintion { name = "customers", alias = "c" });
+            query.ColumnList.Add(Column("c.name", "N"));
+            query.WhereFiltersDB = "c.name\u0001I\u0001=\u0001O'Brien\u00011\u0001A\u000112\u0001";
+
+            Assert.Contains(" WHERE c.name  = 'O''Brien'", Generate(query, new ClientConnection()));
+        }
     }
 }
