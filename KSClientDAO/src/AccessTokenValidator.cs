@@ -159,9 +159,10 @@ namespace KSClientDAO
                     if (refreshToken != null && !string.IsNullOrEmpty(refreshToken.Value))
                     {
                         var expireTime = webApi.Authorizations.FirstOrDefault(auth => auth.Name.Equals(EXPIRES_IN));
-                        // The "expires_in" value must parse as a date and time; a plain seconds
-                        // count that does not parse is skipped.
-                        if (expireTime != null && !string.IsNullOrEmpty(expireTime.Value) && DateTime.TryParse(expireTime.Value, out DateTime accessTokenExpiry))
+                        // The "expires_in" value must parse as a date and time in the invariant
+                        // format WebAPIDAO saves it in; a plain seconds count that does not parse
+                        // is skipped.
+                        if (expireTime != null && !string.IsNullOrEmpty(expireTime.Value) && DateTime.TryParse(expireTime.Value, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime accessTokenExpiry))
                         {
                             var accessTokenExpiryToCheck = accessTokenExpiry.AddSeconds(-90);
                             // Compared against local time, unlike the mail accounts, which use
