@@ -51,10 +51,10 @@ namespace KSDAO
                 connection = KSSQLHelper.GetSqlConnection(_connectionString);
                 SqlCommand command = KSSQLHelper.GetSqlCommand("dbo.saveLoginDetails", connection);
 
-                // decrypting the received username and password, then encrypting them for storage
+                // decrypting the received username and password, then encrypting the password for
+                // storage; the name is stored as typed, as getLoginInfo looks it up
                 userObject.UserName = AESCryption.DecryptStringAES(userObject.UserName);
                 userObject.Password = AESCryption.DecryptStringAES(userObject.Password);
-                userObject.UserName = KSCrypt.EncryptUser(userObject.UserName);
                 userObject.Password = KSCrypt.EncryptPassword(userObject.Password);
 
                 command.Parameters.Add("@userName", SqlDbType.VarChar).Value = userObject.UserName;
