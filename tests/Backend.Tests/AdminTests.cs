@@ -380,7 +380,24 @@ namespace Backend.Tests
         [Fact]
         public void LoginPages_ListKeepAndEndSessions()
         {
-            Assert.Equal("Success", (string)Ok("login/saveLogin", new { username = WebApiTests.UiEncrypt(Unique("legacy")), password = WebApiTests.UiEncrypt("pw") }));
+            string legacy = Unique("legacy");
+            Assert.Equal("Success", (string)Ok("login/saveLogin", new { username = WebApiTests.UiEncrypt(legacy), password = WebApiTests.UiEncrypt("pw") }));
+            // A session whose refresh token the API no longer holds (it was restarted): the refresh
+            // is refused, and the next sign-in gets a row of its own instead of taking that one.
+            string stale = Guid.NewGuid().ToString("N");
+            using (var con = new SqlConnection(KSSQLHelper.GetConnectionStringByName("KS_Object")))
+            {
+                con.Open();
+                var insert = new SqlCommand("INSERT INTO login_status (ksname, logintoken) VALUES (@name, @token)", con);
+                insert.Parameters.AddWithValue("@name", Unique("restarted"));
+                insert.Parameters.AddWithValue("@token", stale);
+                insert.ExecuteNonQuery();
+                Assert.Equal(HttpStatusCode.BadRequest, Token(new Dictionary<string, string> { { "grant_type", "refresh_token" }, { "refresh_token", stale } }).StatusCode);
+                Assert.Equal(HttpStatusCode.OK, SignIn(legacy, "pw").StatusCode);
+                var count = new SqlCommand("SELECT count(*) FROM login_status WHERE logintoken = @token", con);
+                count.Parameters.AddWithValue("@token", stale);
+                Assert.Equal(1, Convert.ToInt32(count.ExecuteScalar()));
+            }
             Assert.Contains(Ok("login/getMonitorLoginStatus", get: true), s => (string)s["userName"] == "admin" && !(bool)s["isLoginExpired"]);
             Ok("login/keepAlive", get: true);
             Assert.Contains(Ok("login/getKeyValues", get: true), k => (string)k["Key"] == "UiKey" && !string.IsNullOrEmpty((string)k["Value"]));

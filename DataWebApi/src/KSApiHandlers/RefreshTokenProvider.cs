@@ -21,7 +21,7 @@ namespace DataWebApi.KSApiHandlers
         private static KSLogger.KSLogger _logger = KSLoggerFactory.getInstance().getKSLogger("KSPortalLogger");
         LoginDAO dao = new LoginDAO(_logger);
         private static ConcurrentDictionary<string, AuthenticationTicket> _refreshTokens = new ConcurrentDictionary<string, AuthenticationTicket>();
-        private string _previousRefreshToken = string.Empty;
+        private const string _previousRefreshTokenKey = "ks.previousRefreshToken"; // kept per request in its OWIN environment
         private const string _defaultExpiredTime = "120"; // will be fallbacked here if settings doesn't exist.
         private const double _inactiveTimeToWaitUI = 0.16; // will wait 10s on client UI before navigating to login page.
 
@@ -58,13 +58,14 @@ namespace DataWebApi.KSApiHandlers
             userObject.Entitlements = userObject.GetEntitlements(entitlements);
 
             //update or save login_status table to store valid time
-            if (dao.FindLoginStatus(_previousRefreshToken))
+            var previousRefreshToken = context.OwinContext.Environment.TryGetValue(_previousRefreshTokenKey, out object previous) ? (string)previous : string.Empty;
+            if (dao.FindLoginStatus(previousRefreshToken))
             {
-                dao.UpdateLoginStatus(_previousRefreshToken, refreshTokenId);
+                dao.UpdateLoginStatus(previousRefreshToken, refreshTokenId);
             }
             else
             {
-                SaveLoginInformation(userObject, context, _previousRefreshToken);               
+                SaveLoginInformation(userObject, context, previousRefreshToken);               
             }
         }
 
@@ -80,7 +81,7 @@ namespace DataWebApi.KSApiHandlers
 
         public async Task ReceiveAsync(AuthenticationTokenReceiveContext context)
         {
-            _previousRefreshToken = context.Token; //save current refreshtoken before getting new refresh and token
+            context.OwinContext.Environment[_previousRefreshTokenKey] = context.Token; //save current refreshtoken before getting new refresh and token
 
             AuthenticationTicket ticket;
             if (_refreshTokens.TryRemove(context.Token, out ticket))
