@@ -521,7 +521,7 @@ namespace GarbeTec
 					}
 				}
 			}
-			var regex = new Regex(@"(?:@)?(?<host>[\d\.]+)(:(?<port>\d+))?");
+			var regex = new Regex(@"(?:.*@)?(?<host>[^@:/]+)(:(?<port>\d+))?");
 			var match = regex.Match(uri);
 
 			if (match.Success && match.Groups["port"].Success)

@@ -380,7 +380,7 @@ namespace Backend.Tests
             {
                 PendingCopy(source, "COPY", Path.Combine(dir, "out")),
                 PendingCopy(source, "FTP", FtpLocation(Setting("KsFtpServer"), folder + "-ftp")),
-                PendingCopy(source, "SFTP", FtpLocation(Setting("KsSftpServer"), folder + "-sftp"))
+                PendingCopy(source, "SFTP", FtpLocation(Setting("KsSftpServer").Replace("127.0.0.1", "localhost"), folder + "-sftp"))
             };
 
             CopyFiles(copies.ToArray());
